@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using NAudio.Wave;
-using SharpGLTF.Runtime;
 using SilkGL = Silk.NET.OpenGL.GL;
 using Silk.NET.OpenGL;
 using Silk.NET.Windowing;

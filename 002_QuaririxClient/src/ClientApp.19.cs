@@ -108,10 +108,10 @@ internal sealed partial class ClientApp
         {
             string motd = guild.Motd.Length > 0 ? guild.Motd : "(none set)";
             _renderer.Text(body.X, y, Fit(motd, body.W - 110, 1), guild.Motd.Length > 0 ? Ink : Dim, 1);
-            // Entering edit mode copies the current MOTD into the field and moves focus to 64; the
-            // description editor uses 65. A different value would leave keyboard input going
+            // Entering edit mode copies the current MOTD into the field and moves focus to 101; the
+            // description editor uses 102. A different value would leave keyboard input going
             // somewhere else.
-            if (canEdit && Button("guild-motd-edit", new Rect(body.X + body.W - 104, y - 4, 104, 26), "Edit")) { _guildMotdEdit = true; _guildMotdField = guild.Motd; _focus = 64; }
+            if (canEdit && Button("guild-motd-edit", new Rect(body.X + body.W - 104, y - 4, 104, 26), "Edit")) { _guildMotdEdit = true; _guildMotdField = guild.Motd; _focus = 101; }
             y += 30;
         }
         _renderer.Text(body.X, y, "Description", Gold, 2); y += 20;
@@ -129,7 +129,7 @@ internal sealed partial class ClientApp
         }
         string desc = guild.Description.Length > 0 ? guild.Description : "(none set)";
         _renderer.Text(body.X, y, Fit(desc, body.W - 110, 1), guild.Description.Length > 0 ? Ink : Dim, 1);
-        if (canEditD && Button("guild-desc-edit", new Rect(body.X + body.W - 104, y - 4, 104, 26), "Edit")) { _guildDescEdit = true; _guildDescField = guild.Description; _focus = 65; }
+        if (canEditD && Button("guild-desc-edit", new Rect(body.X + body.W - 104, y - 4, 104, 26), "Edit")) { _guildDescEdit = true; _guildDescField = guild.Description; _focus = 102; }
         y += 30;
     }
 

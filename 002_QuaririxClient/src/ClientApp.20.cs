@@ -192,7 +192,7 @@ internal sealed partial class ClientApp
                 else if (isItem)
                 {
                     // An assigned bag item is used from the bar directly.
-                    Send(PacketType.UseItem, new IndexRequest { Index = i });
+                    CastBar(i);
                 }
             }
         }

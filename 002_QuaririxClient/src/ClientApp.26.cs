@@ -108,7 +108,7 @@ internal sealed partial class ClientApp
     }
 
     // Loot names take the colour their rarity wears (p-qfh) instead of staining the whole panel.
-    private (float R, float G, float B) ItemRgb(string id) =>
+    private (float r, float g, float b) ItemRgb(string id) =>
         _content.Items.TryGetValue(id, out var item)
             ? Rarities.Rgb(item.Rarity)
             : Rarities.Rgb("gray");
@@ -386,7 +386,7 @@ internal sealed partial class ClientApp
 
         _renderer.Text(leftX, top, "MODEL", Gold);
         top += 16;
-        Field("field:socket-model", new Rect(leftX, top, col, 24), _socketModel, 320);
+        Field("field:320", new Rect(leftX, top, col, 24), _socketModel, 320);
         top += PanelHeaderH;
         // The model list is refreshed before it is drawn, so new files show this frame.
         RefreshSocketModels();

@@ -5,7 +5,6 @@ using Silk.NET.Maths;
 using Silk.NET.OpenGL;
 using Silk.NET.Windowing;
 using SharpGLTF.Schema2;
-using Quaririx.Client.Scene;
 using Quaririx.Shared;
 
 namespace Quaririx.Client;

@@ -189,7 +189,7 @@ internal sealed partial class ClientApp
     /// <summary>
     /// Keys ignore case, so the same ability written with different casing shares one entry.
     /// </summary>
-    private readonly Dictionary<string, (float, float)> _cd = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (float Remaining, float Total)> _cd = new(StringComparer.OrdinalIgnoreCase);
     private string _petUnlockedBanner = "";
 
     // Account

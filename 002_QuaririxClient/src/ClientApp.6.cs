@@ -347,7 +347,7 @@ internal sealed partial class ClientApp
             if (key == Key.Escape)
             {
                 if (_settingsOpen) { _settingsOpen = false; return; }
-                _screen = Screen.Login;
+                _screen = Screen.Login; _creating = false;
                 _focus = 2;
                 return;
             }

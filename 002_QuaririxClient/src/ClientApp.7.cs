@@ -5,11 +5,6 @@ using Silk.NET.Maths;
 using Silk.NET.OpenGL;
 using Silk.NET.Windowing;
 using Quaririx.Client.Assets;
-using Quaririx.Client.Audio;
-using Quaririx.Client.Network;
-using Quaririx.Client.RmlUi;
-using Quaririx.Client.Rendering;
-using Quaririx.Client.Rendering.Effects;
 using Quaririx.Shared;
 
 namespace Quaririx.Client;

@@ -139,7 +139,7 @@ internal sealed partial class ClientApp
             // In the forgot form, a reset code of exactly six digits turns the request into a
             // reset; fewer digits send a forgot request instead. Type caps the code at six digits.
             _pending = _loginForm == LoginForm.Register ? PendingAuth.Register
-                : _loginForm == LoginForm.Forgot ? (_resetCode.Length == 6 ? PendingAuth.Reset : PendingAuth.Forgot)
+                : _loginForm == LoginForm.Forgot ? (_resetCode.Length == 6 ? PendingAuth.ResetPassword : PendingAuth.Recover)
                 : PendingAuth.Login;
             Connect();
         }

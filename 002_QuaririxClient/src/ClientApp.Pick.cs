@@ -367,7 +367,7 @@ internal sealed partial class ClientApp
         // The light fields are only refreshed for kinds with a light preset. A bright value of
         // 0.01 or less falls back to the preset.
         LightKind preset = default;
-        if (Lights.TryGet(prop.Kind, ref preset))
+        if (Lights.TryGet(prop.Kind, out preset))
         {
             _lightRange = Lights.RangeOf(prop, preset).ToString("0.#",
                 CultureInfo.InvariantCulture);

@@ -6,7 +6,6 @@ using Silk.NET.Input;
 using Silk.NET.Windowing;
 using Quaririx.Client.Assets;
 using Quaririx.Shared;
-using static Quaririx.Client.Draw;
 using Key = Silk.NET.Input.Key;
 using MouseButton = Silk.NET.Input.MouseButton;
 using WindowState = Silk.NET.Windowing.WindowState;

@@ -213,7 +213,7 @@ internal sealed partial class ClientApp
             string hit = Hit(_prevHot);
             // This does not return. The same press still goes through the slider and panel checks
             // below.
-            if (SocketStageHot())
+            if (SocketGizmoHot())
             {
                 _socketDragging = true;
                 _socketStageDragArmed = true;

@@ -2,7 +2,6 @@ using System.Numerics;
 using Silk.NET.OpenGL;
 using StbImageSharp;
 using Quaririx.Client.Assets;
-using Quaririx.Client.World;
 using Quaririx.Shared;
 
 namespace Quaririx.Client;

@@ -103,7 +103,7 @@ internal sealed class EditorForm : Form
         bar.Controls.Add(ToolButton("Save all", SaveAll));
         bar.Controls.Add(ToolButton("Revert", Revert));
         _filter.Width = 160;
-        _filter.PlaceholderText = "filter rows";
+        bar.Controls.Add(new Label{Text = "filter rows", AutoSize = true, Margin = new Padding(8, 9, 0, 0)});
         // Each keystroke rebuilds the row list and clears the current selection.
         _filter.TextChanged += delegate { FillRows(); };
         bar.Controls.Add(_filter);
@@ -139,7 +139,7 @@ internal sealed class EditorForm : Form
         _fields.PropertySort = PropertySort.Alphabetical;
         _fields.BackColor = Paper;
         _fields.ViewBackColor = Paper;
-        _fields.CategorySplitterColor = Frame;
+        typeof(PropertyGrid).GetProperty("CategorySplitterColor")?.SetValue(_fields, Frame);
         _fields.LineColor = Frame;
 
         _empty.Dock = DockStyle.Fill;
@@ -179,9 +179,9 @@ internal sealed class EditorForm : Form
         // Max is never below left, so the clamp never gets an upper bound under its lower one.
         int max = Math.Max(left, _split.Width - right);
         // At 1200 wide the divider lands at 744: inside 320 to 840.
-        _split.SplitterDistance = Math.Clamp((int)(_split.Width * 0.62f), left, max);
+        _split.SplitterDistance = Math.Max(left, Math.Min(max, (int)(_split.Width * 0.62f)));
         if (_rowSplit.Height > 0)
-            _rowSplit.SplitterDistance = Math.Clamp((int)(_rowSplit.Height * 0.42f), 60, Math.Max(60, _rowSplit.Height - 120));
+            _rowSplit.SplitterDistance = Math.Max(60, Math.Min(Math.Max(60, _rowSplit.Height - 120), (int)(_rowSplit.Height * 0.42f)));
     }
 
     private Button ToolButton(string text, Action action)
@@ -234,7 +234,7 @@ internal sealed class EditorForm : Form
             total++;
             string id = EditorContext.RowId(row);
             // The filter matches anywhere in the id, ignoring case.
-            if (filter.Length > 0 && !id.Contains(filter, StringComparison.OrdinalIgnoreCase)) continue;
+            if (filter.Length > 0 && id.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
             _rows.Items.Add(id);
         }
         if (_rows.Items.Count == 0)
