@@ -594,7 +594,7 @@ internal sealed partial class ClientApp
             {
                 // A drift under 0.4 s is taken as local ticking and left alone, so each sync does
                 // not snap the bar back and forth.
-                if (MathF.Abs(prev.Left - c.Left) < 0.4f) continue;   // still locally ticking
+                if (MathF.Abs(prev.Remaining - c.Left) < 0.4f) continue;   // still locally ticking
                 // When the stored total still covers the server's remaining time, the old total is
                 // kept so the bar keeps its scale; otherwise the server's remaining time becomes
                 // the new full length.

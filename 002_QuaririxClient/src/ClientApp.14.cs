@@ -252,7 +252,7 @@ internal sealed partial class ClientApp
             }
         }
         else if (GatherKinds.Is(_brush))
-            _renderer.DrawGather(new GatherDef { Kind = _brush, X = wx, Z = wz, Yaw = yaw });
+            _renderer.DrawGatherGhost(new GatherDef { Kind = _brush, X = wx, Z = wz, Yaw = yaw });
         else if (Workstations.IsKind(_brush))
             _renderer.DrawWorkstation(new WorkstationDef { Kind = _brush, X = wx, Z = wz, Yaw = yaw });
         else if (ProfessionNodes.Find(_brush) is { } professionNode)

@@ -283,7 +283,7 @@ internal sealed partial class ClientApp {
     // While minimized, only network events are polled, so the connection stays serviced while all
     // simulation and timers pause.
     if (_minimized) {
-      _net.PollEvents(0);
+      _net.PollEvents();
       return;
     }
     // The clamp caps dt at 0.1 s, so a hitch cannot make timers, smoothing or movement jump by a
@@ -348,7 +348,7 @@ internal sealed partial class ClientApp {
       if (MathF.Abs(_corrZ) < 0.002f) _corrZ = 0f;
     }
 
-    _net.PollEvents(0);
+    _net.PollEvents();
     TickTargetLeash();
 
     // The threshold is 170 squared, compared against the squared distance so no square root is

@@ -60,7 +60,7 @@ void DrawDialog()
     // The options block is 16 px of margin, plus 28 px for each button, plus an 8 px gap between
     // buttons. Three options take 16 + 84 + 16 = 116 px. The text sections must stop above it.
     var bottom = r.Y + r.H - 56f - optionsH;
-    var x = r.X + 40f, w = r.W - 80f;
+    float x = r.X + 40f, w = r.W - 80f;
     var y = DrawWrapped(_dialog.Greeting, x, r.Y + 64f, w, ParchmentInk, 2f);
     y += 10f;
     foreach (var quest in _dialog.Available)

@@ -60,7 +60,7 @@ sealed partial class ClientApp
         if (roll.CanNeed && !answered)
         {
             if (Button($"roll-need:{roll.RollId}", needR, "Need", new Vector4(0.40f, 0.85f, 0.40f, 1f)))
-                Send<LootRollRequest>(PacketType.LootRoll, new LootRollRequest { RollId = roll.RollId, Choice = "need" }, allowDelivery: true);
+                Send<LootRollRequest>(PacketType.LootRoll, new LootRollRequest { RollId = roll.RollId, Choice = "need" }, reliable: true);
         }
         else
         {
@@ -74,9 +74,9 @@ sealed partial class ClientApp
         if (!answered)
         {
             if (Button($"roll-greed:{roll.RollId}", new Rect(needR.X + bw + gap, by, bw, 30f), "Greed"))
-                Send<LootRollRequest>(PacketType.LootRoll, new LootRollRequest { RollId = roll.RollId, Choice = "greed" }, allowDelivery: true);
+                Send<LootRollRequest>(PacketType.LootRoll, new LootRollRequest { RollId = roll.RollId, Choice = "greed" }, reliable: true);
             if (Button($"roll-pass:{roll.RollId}", new Rect(needR.X + (bw + gap) * 2f, by, bw, 30f), "Pass"))
-                Send<LootRollRequest>(PacketType.LootRoll, new LootRollRequest { RollId = roll.RollId, Choice = "pass" }, allowDelivery: true);
+                Send<LootRollRequest>(PacketType.LootRoll, new LootRollRequest { RollId = roll.RollId, Choice = "pass" }, reliable: true);
         }
         else
         {
@@ -164,7 +164,7 @@ sealed partial class ClientApp
                 // The button id holds the item ref and the target index, so each pairing keeps its
                 // own hover and press state across rows.
                 if (Button($"ml:{mit.ItemRef}:{ti}", new Rect(tx, ty, bw, 20f), tLabel, mt.CanUse ? new Vector4(0.5f, 0.8f, 0.5f, 1f) : ButtonInk))
-                    Send<MasterLootRequest>(PacketType.MasterLoot, new MasterLootRequest { ItemRef = mit.ItemRef, TargetName = mt.Name }, allowDelivery: true);
+                    Send<MasterLootRequest>(PacketType.MasterLoot, new MasterLootRequest { ItemRef = mit.ItemRef, TargetName = mt.Name }, reliable: true);
                 tx += bw + 4f;
             }
             y += 96f;
@@ -270,7 +270,7 @@ sealed partial class ClientApp
             _confirmStuck = false;
             // The flag is cleared first, so the dialog closes at once and a second click in the
             // same frame cannot send a second request.
-            Send<UnstuckRequest>(PacketType.Unstuck, new UnstuckRequest(), allowDelivery: true);
+            Send<UnstuckRequest>(PacketType.Unstuck, new UnstuckRequest(), reliable: true);
         }
         if (Button("stuck-confirm-no", new Rect(left + bw + gap, mr.Y + 124f, bw, 36f), "No"))
             _confirmStuck = false;
@@ -301,7 +301,7 @@ sealed partial class ClientApp
             // The index is sent before _pendingTrash is cleared, and that order is what keeps the
             // right slot. It is a bag index, so it refers to whatever sits in that slot when the
             // server handles it.
-            Send<IndexRequest>(PacketType.Trash, new IndexRequest { Index = _pendingTrash }, allowDelivery: true);
+            Send<IndexRequest>(PacketType.Trash, new IndexRequest { Index = _pendingTrash }, reliable: true);
             _pendingTrash = -1;
         }
         if (Button("trash-no", new Rect(left + bw + gap, mr.Y + 132f, bw, 36f), "No"))
@@ -418,7 +418,7 @@ sealed partial class ClientApp
         return width + Math.Max(0, parts - 1) * 3f;
     }
 
-    void ItemButton(string id, Rect rect, BagSlotDto? item, string empty, bool slotFrame = false, string ghost = "")
+    void ItemButton(string id, Rect rect, BagSlotDto? item, string empty = "", bool slotFrame = false, string ghost = "")
     {
         Hot(id, rect);
         var hover = rect.Contains(UiMouse.X, UiMouse.Y);
@@ -437,7 +437,7 @@ sealed partial class ClientApp
             _renderer.Fill(rect.X, rect.Y, rect.W, rect.H, hover ? ButtonHot : new Vector4(0.10f, 0.09f, 0.11f, 1f));
         }
         var (r, g, b) = occupied ? ItemRgb(item!.ItemId) : (0.35f, 0.3f, 0.2f);
-        if (!hasFrame && !hasGhost) Frame(rect, new Vector4(r, g, b, 1f), thick: 2f);
+        if (!hasFrame && !hasGhost) Frame(rect, new Vector4(r, g, b, 1f), 2f);
         else if (hasGhost && occupied) Frame(rect, new Vector4(r, g, b, 1f));
         // While this slot is the drag source, its contents are drawn by DrawDragSprite at the
         // cursor, so the slot shows only its frame.
@@ -478,11 +478,11 @@ sealed partial class ClientApp
             _renderer.BlitIcon(icon, drag.X + 4f, drag.Y + 4f, drag.W - 8f, drag.H - 8f);
         else if (label.Length > 0)
             _renderer.Text(drag.X + 4f, drag.Y + 12f, Fit(label, drag.W - 6f), ink);
-        Frame(drag, ink, thick: 2f);
+        Frame(drag, ink, 2f);
         if (count > 1) _renderer.Text(drag.X + 4f, drag.Y + 26f, count.ToString(), Ink);
     }
 
-    void TipItem(string itemId, BagSlotDto? stack, bool includeFooter = true)
+    void TipItem(string itemId, BagSlotDto? stack = null, bool includeFooter = true)
     {
         if (!_content.Items.TryGetValue(itemId, out var item)) return;
         var rc = Rarities.Rgb(item.Rarity);

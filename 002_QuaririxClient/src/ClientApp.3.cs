@@ -182,7 +182,7 @@ internal sealed partial class ClientApp
                 else
                     _renderer.DrawActor(new Vector3(a.X, y, a.Z), a.Yaw, a.Colors, mesh, a.Kind, a.Phase, a.Gait,
                         a.Attack, a.Anim == 4, airborne, dead, _time, false,
-                        emote: EmotePose(a.Anim), modelFile: VisualModel(a));
+                        emote: EmotePose(a.Anim), model: VisualModel(a));
             }
 
             if (_localPlayer != null && _havePos && _actors.TryGetValue(_localPlayer.EntityId, out ActorView? mine))
@@ -216,7 +216,7 @@ internal sealed partial class ClientApp
                         _face, colors, selfTransform, 1,
                         mine.Phase, mine.Gait, mine.Attack, mine.Anim == 4, !_buildMode && _air > 0.05f,
                         _localPlayer.Hp <= 0f, _time, false,
-                        gather: selfTransform.Length > 0 ? "" : GatherTool(),
+                        gatherTool: selfTransform.Length > 0 ? "" : GatherTool(),
                         emote: EmotePose(mine.Anim));
                 }
             }
@@ -286,7 +286,7 @@ internal sealed partial class ClientApp
                 _renderer.MainFamily = _renderer.OffFamily = "";
             _renderer.BeginPreview((int)_npcStage.X, (int)_npcStage.Y, (int)_npcStage.W, (int)_npcStage.H, 1.8f);
             _renderer.DrawActor(Vector3.Zero, _time * LoadingFadeOut, NpcPreviewColors(), "", 2, 0f, 0f, 0f, false, false,
-                false, _time, modelFile: _npcModelPath.Trim());
+                false, _time, model: _npcModelPath.Trim());
             _renderer.EndPreview();
             _renderer.BlitPreview();
         }
@@ -300,7 +300,7 @@ internal sealed partial class ClientApp
             _renderer.BeginPreview((int)_enemyStage.X, (int)_enemyStage.Y, (int)_enemyStage.W, (int)_enemyStage.H,
                 1.8f);
             _renderer.DrawActor(Vector3.Zero, _time * LoadingFadeOut, EnemyPreviewColors(), EnemyMesh(), 3, 0f, 0f, 0f,
-                false, false, false, _time, modelFile: _enemyModelPath.Trim());
+                false, false, false, _time, model: _enemyModelPath.Trim());
             _renderer.EndPreview();
             _renderer.BlitPreview();
         }

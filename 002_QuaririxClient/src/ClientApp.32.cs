@@ -158,13 +158,13 @@ internal sealed partial class ClientApp
     /// file.
     /// </summary>
     private static string SettingsDir { get; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Quaririx");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Quaririx");
     private static string SettingsPath { get; } = Path.Combine(SettingsDir, "settings.json");
     /// <summary>
     /// Reading ignores case, so a settings file written with other casing still loads; writing uses
     /// camelCase with indented output.
     /// </summary>
-    private static readonly JsonSerializerOptions JsonOpt = new() { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase, WriteIndented = true };
+    private static readonly JsonSerializerOptions JsonOpt = new() { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase, WriteIndented = true, IncludeFields = true };
 
     private readonly Renderer _renderer = new();
     private readonly Music _music = new();

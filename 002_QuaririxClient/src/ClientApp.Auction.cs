@@ -683,7 +683,7 @@ internal sealed partial class ClientApp
     /// Wraps text on single spaces and returns the Y below the last line, so callers can stack
     /// content. Line height is 8 * scale + 3. Empty text returns y unchanged.
     /// </summary>
-    private float DrawWrapped(string text, float x, float y, float maxWidth, Vector4 color, float scale)
+    private float DrawWrapped(string text, float x, float y, float maxWidth, Vector4 color, float scale = 1f)
     {
         if (text.Length == 0) return y;
         string line = "";

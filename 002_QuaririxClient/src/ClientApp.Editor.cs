@@ -55,7 +55,7 @@ sealed partial class ClientApp
         y += 34;
         // Resets every form field, including all six colour rows, the look preset and the default
         // shop price.
-        if (Button("npc-new", new(panel.X + 16, y, 176, 26), "Clear form")) { _selectedNpc = ""; _npcName = ""; _npcTalk = ""; _npcPre = ""; _npcActive = ""; _npcDone = ""; _npcAfter = ""; _npcTrainer = false; _npcProfession = ""; _npcAuctioneer = false; _npcBanker = false; _npcRegistrar = false; _npcGuildBanker = false; _npcVendor = false; _npcLook = "town"; ApplyParts(NpcLooks.FromPreset("town")); _npcModel = 0; _npcArchIndex = -1; _npcHeight = 1f; _npcPantsStyle = 0; _npcModelPath = ""; for (var i = 0; i < 6; i++) SetRgbRow(i, null); _npcWares = ""; _shopItem = ""; _shopPrice = "10"; }
+        if (Button("npc-new", new(panel.X + 16, y, 176, 26), "Clear form")) { _selectedNpc = ""; _npcName = ""; _npcTalk = ""; _npcPre = ""; _npcActive = ""; _npcDone = ""; _npcAfter = ""; _npcTrainer = false; _npcProfession = ""; _npcAuctioneer = false; _npcBanker = false; _npcRegistrar = false; _npcGuildBanker = false; _npcVendor = false; _npcLook = "town"; ApplyParts(NpcLooks.FromPreset("town")); _npcModel = 0; _npcArchIndex = -1; _npcHeight = 1f; _npcPantsStyle = 0; _npcModelPath = ""; for (var i = 0; i < 6; i++) SetRgbRow(i, (float[])null); _npcWares = ""; _shopItem = ""; _shopPrice = "10"; }
         // The label also shows the armed state for duplicate placement, not only for the "npc"
         // brush.
         if (Button("npc-arm", new(panel.X + 200, y, 176, 26), _placeArmed && (_brush == "npc" || _brush == "npc-dup") ? "Click ground..." : _selectedNpc.Length == 0 ? "Place on click" : "Move on click")) ArmPlace("npc");
@@ -152,7 +152,7 @@ sealed partial class ClientApp
         Card(panel.X + 12, y, panel.W - 24, 34);
         _renderer.Text(panel.X + 20, y + 12, "Model", Dim);
         if (Button("npc-model", new(panel.X + 70, y + 4, 96, 24), CreatureVisualMask.ModelLabel(_npcModel)))
-        { EnsureNpcCustom(); _npcModel = NpcLooks.Wrap(_npcModel + 1, CreatureVisualMask.ModelTemplates.Length); _npcArchIndex = -1; if (_npcModel > 0) SetRgbRow(0, CreatureVisualMask.ModelTemplates[_npcModel].Color); else SetRgbRow(0, null); }
+        { EnsureNpcCustom(); _npcModel = NpcLooks.Wrap(_npcModel + 1, CreatureVisualMask.ModelTemplates.Length); _npcArchIndex = -1; if (_npcModel > 0) SetRgbRow(0, CreatureVisualMask.ModelTemplates[_npcModel].Color); else SetRgbRow(0, (float[])null); }
         _renderer.Text(panel.X + 170, y + 12, "Shape", Dim);
         // When no shape is chosen (-1), stepping back starts at the last archetype instead of
         // wrapping from -1.

@@ -224,7 +224,7 @@ internal sealed partial class ClientApp
         {
             string gone = _deletePendingId;
             _deletePendingId = "";
-            if (reply.Ok) ForgetItem(gone, save: true);
+            if (reply.Ok) ForgetItem(gone, clearEditor: true);
         }
         if (reply.Notice.Length > 0)
         {

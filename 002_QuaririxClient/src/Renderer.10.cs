@@ -129,7 +129,7 @@ public sealed unsafe partial class Renderer : IDisposable
         Draw(_box, Matrix4x4.CreateScale(0.34f, 0.32f, 0.34f) * Matrix4x4.CreateTranslation(0f, 1.74f, 0f) * world, spirit * 0.7f);
         Draw(_box, Matrix4x4.CreateScale(0.20f, 0.18f, 0.10f) * Matrix4x4.CreateTranslation(0f, 1.74f, 0.16f) * world, new Vector3(0.02f, 0.02f, 0.05f));
         // The eye orb is drawn through Glow at strength 0.5.
-        Glow(() => Draw(_orb, Matrix4x4.CreateScale(0.11f) * Matrix4x4.CreateTranslation(0f, 1.76f, 0.16f) * world, glow), 0.5f, solid: true);
+        Glow(() => Draw(_orb, Matrix4x4.CreateScale(0.11f) * Matrix4x4.CreateTranslation(0f, 1.76f, 0.16f) * world, glow), 0.5f, additive: false);
         DrawBlade(world, 0.44f, arm, glow, 0.6f, 0.05f);
     }
 
@@ -421,7 +421,7 @@ public sealed unsafe partial class Renderer : IDisposable
                  new Vector3(0.35f, 0.62f, 1.00f));
             Draw(_cone, Matrix4x4.CreateScale(0.55f, 2.20f, 0.55f) * Matrix4x4.CreateTranslation(0f, 1.15f, 0f) * world,
                  new Vector3(0.72f, 0.90f, 1.00f));
-        }, breathe, solid: true);
+        }, breathe, additive: false);
 
         for (int i = 0; i < 5; i++)
         {
@@ -432,7 +432,7 @@ public sealed unsafe partial class Renderer : IDisposable
             float rise = 0.25f + cycle * 1.8f;
             Glow(() => Draw(_orb, Matrix4x4.CreateScale(0.08f) * Matrix4x4.CreateTranslation(
                     MathF.Cos(ang) * 0.32f, rise, MathF.Sin(ang) * 0.32f) * world,
-                new Vector3(0.80f, 0.92f, 1.00f)), 0.85f, solid: true);
+                new Vector3(0.80f, 0.92f, 1.00f)), 0.85f, additive: false);
         }
     }
 }

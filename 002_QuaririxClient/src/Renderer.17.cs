@@ -367,11 +367,11 @@ public sealed partial class Renderer : IDisposable
     private string _skinProp = ""; private float _skinRu = 1, _skinRv = 1;
     private string _forced = "";
     private Vector4 _skinUv = new(0, 0, 1, 1);
-    private readonly Dictionary<string, (uint Tex, int W, int H)> _covers = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (uint Tex, int W, int H)> _frames = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (uint tex, int w, int h)> _covers = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (uint tex, int w, int h)> _frames = new(StringComparer.OrdinalIgnoreCase);
     private string _legacySkin = "";
     private readonly Dictionary<string, uint> _icons = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (uint Tex, int S)> _paintTex = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (uint tex, int key)> _paintTex = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<SkinBox> _pieces = new();
 
     private readonly partial struct SkinBox : IEquatable<SkinBox>
@@ -384,7 +384,7 @@ public sealed partial class Renderer : IDisposable
         private readonly Matrix4x4 localWorld;
     }
 
-    private readonly Dictionary<string, (uint Tex, int S)> _skins = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (uint tex, int key)> _skins = new(StringComparer.OrdinalIgnoreCase);
     private string _previewProp = "", _previewPiece = "", _previewTex = "";
     public Matrix4x4 ActorWorld = Matrix4x4.Identity, ActorWorldInv = Matrix4x4.Identity;
     private string _waterKey = "";

@@ -115,6 +115,9 @@ public sealed partial class Renderer
         public List<float> values;
     }
 
+    /// <summary>A nine-slice frame drawn untinted.</summary>
+    public void BlitFrame(string name, float x, float y, float w, float h, float slice) => BlitFrame(name, x, y, w, h, slice, Vector4.One);
+
     /// <summary>The gear a socket carries.</summary>
     private enum GearName { None, Main, Off, Helm, Chest, Legs, Boots }
 

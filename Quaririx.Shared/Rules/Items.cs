@@ -65,6 +65,7 @@ public static partial class TradeOps
 }
 
 /// <summary>The six base stats.</summary>
+[System.ComponentModel.TypeConverter(typeof(System.ComponentModel.ExpandableObjectConverter))]
 public partial class StatBlock
 {
     public int Str { get; set; }

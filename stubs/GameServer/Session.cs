@@ -10,7 +10,10 @@ internal sealed class Session
     public Account Account;
     /// <summary>The character in the world, or null on the login and character screens.</summary>
     public PlayerStateDto Player;
-    public float X, Z, Yaw, Air, AirVel;
+    public float X, Z, Yaw, Air, AirVel, AirTime, ApexY;
+    /// <summary>Seconds to the next auto-attack swing; whether it moved since the last snapshot.</summary>
+    public float Swing;
+    public bool Moved;
 }
 
 internal sealed class Account

@@ -371,8 +371,8 @@ public static class GltfLoader
         // A primitive with no positions is skipped.
         if (!primitive.VertexAccessors.TryGetValue("POSITION", out var positionAccessor)) return null;
         var positions = positionAccessor.AsVector3Array();
-        var normals = primitive.VertexAccessors.TryGetValue("NORMAL", out var normalAccessor) ? normalAccessor.AsVector3Array() : new List<Vector3>();
-        var uvs = primitive.VertexAccessors.TryGetValue("TEXCOORD_0", out var uvAccessor) ? uvAccessor.AsVector2Array() : new List<Vector2>();
+        var normals = primitive.VertexAccessors.TryGetValue("NORMAL", out var normalAccessor) ? (IList<Vector3>)normalAccessor.AsVector3Array() : new List<Vector3>();
+        var uvs = primitive.VertexAccessors.TryGetValue("TEXCOORD_0", out var uvAccessor) ? (IList<Vector2>)uvAccessor.AsVector2Array() : new List<Vector2>();
 
         // Joints/Weights are attached whenever the file carries both. A model with neither stays rigid.
         primitive.VertexAccessors.TryGetValue("JOINTS_0", out var jointsAccessor);

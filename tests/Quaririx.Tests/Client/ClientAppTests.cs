@@ -1,3 +1,4 @@
+using System.Numerics;
 using System.Reflection;
 using Quaririx.Client;
 using Silk.NET.Input;
@@ -73,6 +74,7 @@ public class ClientAppTests
         Call(app, "SetMusicVolume", 0.25f);
         Call(app, "SetCameraFov", 1f);
         app.Binds["Jump"] = Key.J;
+        Get<Dictionary<string, Vector2>>(app, "_panelPos")["bags"] = new Vector2(40f, 50f);
         Call(app, "SetWindowMode", "borderless");
 
         var again = new ClientApp();
@@ -82,5 +84,6 @@ public class ClientAppTests
         Assert.Equal(110f, Get<float>(again, "_camFov"), 3);
         Assert.Equal("borderless", Get<string>(again, "_windowMode"));
         Assert.Equal(Key.J, again.Binds["Jump"]);
+        Assert.Equal(new Vector2(40f, 50f), Get<Dictionary<string, Vector2>>(again, "_panelPos")["bags"]);
     }
 }

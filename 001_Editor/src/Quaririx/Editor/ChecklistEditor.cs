@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Drawing;
 using System.Drawing.Design;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
@@ -19,7 +20,8 @@ internal sealed class ChecklistEditor : UITypeEditor
             || !(provider?.GetService(typeof(IWindowsFormsEditorService)) is IWindowsFormsEditorService service))
             return value;
         var held = value as IEnumerable<string> ?? Array.Empty<string>();
-        var list = new CheckedListBox{Dock = DockStyle.Fill, CheckOnClick = true, IntegralHeight = false, BorderStyle = BorderStyle.None};
+        var list = new CheckedListBox{Dock = DockStyle.Fill, CheckOnClick = true, IntegralHeight = false, BorderStyle = BorderStyle.None,
+            Font = new Font("Consolas", 9f)};
         foreach (var id in ReferenceCatalog.For(context.PropertyDescriptor.ComponentType, context.PropertyDescriptor.Name))
             list.Items.Add(id, held.Contains(id));
         foreach (var id in held)
@@ -37,7 +39,9 @@ internal sealed class ChecklistEditor : UITypeEditor
         panel.Controls.Add(list);
         panel.Controls.Add(add);
         service.DropDownControl(panel);
-        var ticked = list.CheckedItems.Cast<string>().ToList();
+        var checkedIds = list.CheckedItems.Cast<string>().ToList();
+        // Ids kept stay in the row's order; newly ticked ones follow.
+        var ticked = held.Where(checkedIds.Contains).Concat(checkedIds.Except(held)).ToList();
         if (ticked.SequenceEqual(held)) return value;
         return context.PropertyDescriptor.PropertyType == typeof(string[]) ? ticked.ToArray() : ticked;
     }

@@ -343,7 +343,9 @@ internal sealed class EditorForm : Form
     private void SaveAll()
     {
         if (_ctx == null) return;
-        // SaveAll does not re-key the maps first, unlike SaveType.
+        // Every map is re-keyed first, as SaveType does, so an empty or shared id refuses the whole save.
+        foreach (var type in _ctx.Content.Registry.Types)
+            if (_ctx.NormalizeKeys(type.Name) is string issue) { _status.Text = $"Not saved: {type.Label}: {issue}"; return; }
         try { _ctx.SaveAll(); _status.Text = "Saved every content type."; FillRows(); }
         catch (Exception ex) { _status.Text = "Save all failed: " + ex.Message; }
     }

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Drawing;
 using System.Drawing.Design;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
@@ -15,7 +16,7 @@ internal sealed class RefDropdownEditor : UITypeEditor
         if (context?.PropertyDescriptor == null
             || !(provider?.GetService(typeof(IWindowsFormsEditorService)) is IWindowsFormsEditorService service))
             return value;
-        var list = new ListBox{BorderStyle = BorderStyle.None, IntegralHeight = false};
+        var list = new ListBox{BorderStyle = BorderStyle.None, IntegralHeight = false, Font = new Font("Consolas", 9f)};
         list.Items.Add("(none)");
         list.Items.AddRange(ReferenceCatalog.For(context.PropertyDescriptor.ComponentType, context.PropertyDescriptor.Name));
         list.Height = Math.Min(list.Items.Count, 14) * list.ItemHeight + 4;

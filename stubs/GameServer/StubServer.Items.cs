@@ -1,0 +1,371 @@
+// Stand-in for the game server: bags, equipment, the bank, shops and loot. Items move as told,
+// priced at their rows' Cost and SellValue; no other rules.
+using Quaririx.Shared;
+
+namespace Quaririx.ServerStub;
+
+internal sealed partial class StubServer
+{
+    private int _nextRoll = 1;
+    /// <summary>Open need/greed rolls: the item, who may vote and the votes so far.</summary>
+    private readonly Dictionary<int, (string item, List<int> voters, Dictionary<int, string> votes, double ends)> _rolls = new();
+
+    private void RegisterItems()
+    {
+        On<BuyRequest>(PacketType.BuyRequest, OnBuy);
+        On<IndexRequest>(PacketType.Sell, OnSell);
+        On<IndexRequest>(PacketType.Equip, OnEquip);
+        On<UnequipRequest>(PacketType.Unequip, (s, r) => { if (s.Player != null) Unequip(s, r.Slot); });
+        On<IndexRequest>(PacketType.UseItem, (s, r) => OnUse(s, r.Index, r.Loc, false));
+        On<EatRequest>(PacketType.Eat, (s, r) => OnUse(s, r.Index, r.Loc, true));
+        On<IndexRequest>(PacketType.Trash, (s, r) =>
+        {
+            if (SlotAt(s.Player, r.Index, r.Loc) is not { Has: true } slot) return;
+            Tell(s, $"You destroyed {ItemName(slot.ItemId)}.");
+            Clear(slot);
+            SendState(s);
+        });
+        On<MoveItemRequest>(PacketType.MoveItem, (s, r) => Move(s, Inv(r.From), Inv(r.To)));
+        On<ItemMoveRequest>(PacketType.MoveItemLoc, (s, r) => Move(s, r.From, r.To));
+        On<SplitItemRequest>(PacketType.SplitItem, OnSplit);
+        On<BankDepositRequest>(PacketType.BankDeposit, (s, r) => Move(s, Inv(r.BagIndex), new MoveLoc { Container = ItemContainer.Bank, SlotIndex = r.BankIndex }));
+        On<BankWithdrawRequest>(PacketType.BankWithdraw, (s, r) => Move(s, new MoveLoc { Container = ItemContainer.Bank, SlotIndex = r.BankIndex }, Inv(r.BagIndex)));
+        On<BankMoveRequest>(PacketType.BankMove, (s, r) => Move(s, new MoveLoc { Container = ItemContainer.Bank, SlotIndex = r.FromBankIndex }, new MoveLoc { Container = ItemContainer.Bank, SlotIndex = r.ToBankIndex }));
+        On<BankUnlockRequest>(PacketType.BankUnlockRequest, (s, _) =>
+        {
+            var p = s.Player;
+            if (p == null || p.BankBagsUnlocked >= Rules.BankBagCosts.Length) return;
+            int cost = Rules.BankBagCosts[p.BankBagsUnlocked];
+            if (p.Copper < cost) { Notice(s, "You cannot afford that."); return; }
+            p.Copper -= cost;
+            p.BankBagsUnlocked++;
+            for (int i = 0; i < 10; i++) p.Bank.Add(new BagSlotDto());
+            SendState(s);
+        });
+        On<LootRequest>(PacketType.LootRequest, OnLoot);
+        On<LootRollRequest>(PacketType.LootRoll, OnRoll);
+        On<MasterLootRequest>(PacketType.MasterLoot, OnMasterLoot);
+    }
+
+    private static MoveLoc Inv(int index) => new() { Container = ItemContainer.Inventory, SlotIndex = index };
+
+    /// <summary>The slot a location names (bag, worn bag, inside a worn bag, bank), or null.</summary>
+    internal static BagSlotDto At(PlayerStateDto p, MoveLoc loc)
+    {
+        if (p == null || loc == null) return null;
+        static BagSlotDto Of(List<BagSlotDto> list, int i) => i >= 0 && i < list.Count ? list[i] : null;
+        string bag = loc.ContainerIndex >= 0 && loc.ContainerIndex < Slots.BagEquip.Length ? Slots.BagEquip[loc.ContainerIndex] : "";
+        var worn = p.Equipment.FirstOrDefault(e => e.Slot.Equals(bag, StringComparison.OrdinalIgnoreCase))?.Item;
+        return loc.Container switch
+        {
+            ItemContainer.Inventory => loc.SlotIndex < 0 ? p.Bag.FirstOrDefault(b => !b.Has) : Of(p.Bag, loc.SlotIndex),
+            ItemContainer.Equipment => worn,
+            ItemContainer.BagContent => worn == null ? null : Of(worn.Contents, loc.SlotIndex),
+            ItemContainer.Bank => loc.SlotIndex < 0 ? p.Bank.FirstOrDefault(b => !b.Has) : Of(p.Bank, loc.SlotIndex),
+            _ => null,
+        };
+    }
+
+    /// <summary>A bag index, or with index -1 the location.</summary>
+    private static BagSlotDto SlotAt(PlayerStateDto p, int index, MoveLoc loc) => index >= 0 ? At(p, Inv(index)) : At(p, loc);
+
+    private static void Swap(BagSlotDto a, BagSlotDto b)
+    {
+        (a.Has, b.Has) = (b.Has, a.Has);
+        (a.ItemId, b.ItemId) = (b.ItemId, a.ItemId);
+        (a.Count, b.Count) = (b.Count, a.Count);
+        (a.Bound, b.Bound) = (b.Bound, a.Bound);
+        (a.Contents, b.Contents) = (b.Contents, a.Contents);
+    }
+
+    private static void Clear(BagSlotDto a)
+    {
+        a.Has = a.Bound = false;
+        a.ItemId = "";
+        a.Count = 0;
+        a.Contents = new();
+    }
+
+    /// <summary>Moves (or swaps) what sits at one location into another; a stack onto the same item merges.</summary>
+    private void Move(Session s, MoveLoc from, MoveLoc to)
+    {
+        var p = s.Player;
+        var a = At(p, from);
+        var b = At(p, to);
+        if (a is not { Has: true } || b == null || a == b) { Notice(s, "You cannot put that there."); return; }
+        if (to.Container == ItemContainer.Equipment && !(Content.Items.TryGetValue(a.ItemId, out var bagDef) && bagDef.IsBag))
+        {
+            Notice(s, "Only a bag goes there.");
+            return;
+        }
+        if (b.Has && b.ItemId == a.ItemId && Content.Items.TryGetValue(a.ItemId, out var def) && def.Stackable)
+        {
+            b.Count += a.Count;
+            Clear(a);
+        }
+        else
+        {
+            Swap(a, b);
+            if (to.Container == ItemContainer.Equipment) Fit(b);
+        }
+        SendState(s);
+    }
+
+    /// <summary>A bag worn for the first time gets its empty slots.</summary>
+    private void Fit(BagSlotDto bag)
+    {
+        if (!bag.Has || !Content.Items.TryGetValue(bag.ItemId, out var def)) return;
+        while (bag.Contents.Count < def.BagCapacity) bag.Contents.Add(new BagSlotDto());
+    }
+
+    private void OnSplit(Session s, SplitItemRequest r)
+    {
+        var p = s.Player;
+        var a = At(p, r.From);
+        var b = At(p, r.To) ?? FirstFree(p);
+        if (a is not { Has: true } || b == null || b.Has || r.Count <= 0 || r.Count >= a.Count) { Notice(s, "You cannot split that."); return; }
+        a.Count -= r.Count;
+        (b.Has, b.ItemId, b.Count) = (true, a.ItemId, r.Count);
+        SendState(s);
+    }
+
+    private static BagSlotDto FirstFree(PlayerStateDto p) => p.Bag.FirstOrDefault(b => !b.Has)
+        ?? p.Equipment.Where(e => e.Item.Has).SelectMany(e => e.Item.Contents).FirstOrDefault(b => !b.Has);
+
+    /// <summary>Every stack the player carries: the bag and inside worn bags.</summary>
+    private static IEnumerable<BagSlotDto> Carried(PlayerStateDto p) =>
+        p.Bag.Concat(p.Equipment.Where(e => e.Item.Has).SelectMany(e => e.Item.Contents)).Where(b => b.Has);
+
+    internal static int Count(PlayerStateDto p, string itemId) =>
+        Carried(p).Where(b => b.ItemId.Equals(itemId, StringComparison.OrdinalIgnoreCase)).Sum(b => b.Count);
+
+    /// <summary>Takes count of an item from the bags, stack by stack.</summary>
+    internal static void Take(PlayerStateDto p, string itemId, int count)
+    {
+        foreach (var b in Carried(p).Where(b => b.ItemId.Equals(itemId, StringComparison.OrdinalIgnoreCase)).ToList())
+        {
+            int n = Math.Min(count, b.Count);
+            b.Count -= n;
+            count -= n;
+            if (b.Count <= 0) Clear(b);
+            if (count <= 0) return;
+        }
+    }
+
+    /// <summary>Puts count of an item into the bags (onto a stack of it first when it stacks); false when there is no room.</summary>
+    internal bool Give(PlayerStateDto p, string itemId, int count)
+    {
+        if (!Content.Items.TryGetValue(itemId, out var def) || count <= 0) return false;
+        var slot = def.Stackable ? Carried(p).FirstOrDefault(b => b.ItemId.Equals(def.Id, StringComparison.OrdinalIgnoreCase)) : null;
+        slot ??= FirstFree(p);
+        if (slot == null) return false;
+        slot.Count = slot.Has ? slot.Count + count : count;
+        slot.Has = true;
+        slot.ItemId = def.Id;
+        return true;
+    }
+
+    /// <summary>The item worn in an equipment slot, or null.</summary>
+    internal ItemDef Worn(PlayerStateDto p, string slot)
+    {
+        var e = p.Equipment.FirstOrDefault(x => x.Slot.Equals(slot, StringComparison.OrdinalIgnoreCase));
+        return e is { Item.Has: true } && Content.Items.TryGetValue(e.Item.ItemId, out var def) ? def : null;
+    }
+
+    private void OnBuy(Session s, BuyRequest r)
+    {
+        var p = s.Player;
+        if (p == null || ActorAt(s, r.NpcId) is not { Npc: { } npc }) return;
+        var wares = npc.Shop.Where(Content.Items.ContainsKey).ToList();
+        if (r.Index < 0 || r.Index >= wares.Count) return;
+        var item = Content.Items[wares[r.Index]];
+        if (p.Copper < item.Cost) { Notice(s, "You cannot afford that."); return; }
+        if (!Give(p, item.Id, 1)) { Notice(s, "Your bags are full."); return; }
+        p.Copper -= item.Cost;
+        Send(s, PacketType.Combat, new CombatDto { Kind = (byte)CombatKind.Loss, Amount = item.Cost, Text = $"You bought {item.Name} for {Money.Text(item.Cost)}.", ShowInLog = true, X = s.X, Z = s.Z });
+        SendState(s);
+    }
+
+    private void OnSell(Session s, IndexRequest r)
+    {
+        var p = s.Player;
+        if (SlotAt(p, r.Index, r.Loc) is not { Has: true } slot || !Content.Items.TryGetValue(slot.ItemId, out var item)) return;
+        if (!item.Sellable) { Notice(s, $"{item.Name} cannot be sold."); return; }
+        int price = item.SellValue * Math.Max(1, slot.Count);
+        p.Copper += price;
+        Send(s, PacketType.Combat, new CombatDto { Kind = (byte)CombatKind.CoinGain, Amount = price, Text = $"You sold {item.Name} for {Money.Text(price)}.", ShowInLog = true, X = s.X, Z = s.Z });
+        Clear(slot);
+        SendState(s);
+    }
+
+    /// <summary>Wears the item of a bag slot in its slot (or the one named), the worn one going back to the bag.</summary>
+    private void OnEquip(Session s, IndexRequest r)
+    {
+        var p = s.Player;
+        if (SlotAt(p, r.Index, r.Loc) is not { Has: true } slot || !Content.Items.TryGetValue(slot.ItemId, out var item)) return;
+        string name = item.IsBag ? Slots.BagEquip.FirstOrDefault(b => p.Equipment.Any(e => e.Slot == b && !e.Item.Has)) ?? ""
+            : r.Slot.Length > 0 ? r.Slot : item.Slot;
+        var worn = p.Equipment.FirstOrDefault(e => e.Slot.Equals(name, StringComparison.OrdinalIgnoreCase));
+        if (worn == null || (!item.IsBag && !item.Slot.Equals(name, StringComparison.OrdinalIgnoreCase)))
+        {
+            Notice(s, item.IsBag ? "You have no free bag slot." : $"{item.Name} does not go there.");
+            return;
+        }
+        Swap(slot, worn.Item);
+        Fit(worn.Item);
+        SendState(s);
+        Broadcast(s, PacketType.SpawnBatch, new SpawnBatch { Entities = { SpawnOf(s) } });
+    }
+
+    private void Unequip(Session s, string slotName)
+    {
+        var p = s.Player;
+        var worn = p.Equipment.FirstOrDefault(e => e.Slot.Equals(slotName, StringComparison.OrdinalIgnoreCase));
+        if (worn is not { Item.Has: true }) return;
+        var free = p.Bag.FirstOrDefault(b => !b.Has);
+        if (free == null) { Notice(s, "Your bags are full."); return; }
+        Swap(worn.Item, free);
+        SendState(s);
+    }
+
+    /// <summary>Eats, drinks or uses a bag item: its own heal and mana, its pet or mount; one of the stack is spent.</summary>
+    private void OnUse(Session s, int index, MoveLoc loc, bool eat)
+    {
+        var p = s.Player;
+        if (SlotAt(p, index, loc) is not { Has: true } slot || !Content.Items.TryGetValue(slot.ItemId, out var item)) return;
+        if (eat != item.IsFood || (!eat && !item.IsUsable)) { Notice(s, $"You cannot {(eat ? "eat" : "use")} {item.Name}."); return; }
+        int heal = eat ? item.FoodHeal : item.Heal, mana = eat ? item.FoodMana : item.ManaRestore;
+        p.Hp = Math.Min(p.MaxHp, p.Hp + heal);
+        p.Mana = Math.Min(p.MaxMana, p.Mana + mana);
+        if (heal > 0) Send(s, PacketType.Combat, new CombatDto { EntityId = p.EntityId, Kind = (byte)CombatKind.Heal, Amount = heal, Text = $"{item.Name} restores {heal} health.", ShowInLog = true, X = s.X, Z = s.Z });
+        if (item.IsPetWhistle && Content.Pets.TryGetValue(item.PetUnlockId, out var pet))
+        {
+            Pets(p).Add(pet.Id);
+            Send(s, PacketType.PetUnlocked, new PetUnlockedDto { Name = pet.Name });
+        }
+        if (item.MountSpeed > 0f) (p.Mounted, p.MountItemId) = (true, item.Id);
+        if (item.IsPetWhistle || item.Stackable || item.IsFood || item.IsPotion)
+        {
+            slot.Count--;
+            if (slot.Count <= 0) Clear(slot);
+        }
+        var cds = Cooldowns(p);
+        cds[item.IsPotion ? "potion" : item.IsFood ? "food" : item.Id] = Now + 10;
+        SendState(s);
+    }
+
+    private void OpenLoot(Session s, Actor a)
+    {
+        if (a.Loot == null) return;
+        var party = PartyOf(s).ToList();
+        var group = _parties.TryGetValue(s.Player.EntityId, out var pt) ? pt : null;
+        if (group != null && group.LootMode == "group" && a.Loot.Items.Count > 0)
+        {
+            foreach (var item in a.Loot.Items)
+                _rolls[_nextRoll++] = (item.ItemId, party.Select(o => o.Player.EntityId).ToList(), new Dictionary<int, string>(), Now + LootRules.Active.RollSeconds);
+            a.Loot.Items.Clear();
+            SendRolls();
+        }
+        else if (group != null && group.LootMode == "master" && a.Loot.Items.Count > 0 && Leader(group) is { } leader)
+        {
+            Send(leader, PacketType.MasterLootList, new MasterLootDto
+            {
+                Items = a.Loot.Items.Select((it, i) => new MasterLootItemDto { ItemRef = $"{a.Id}:{i}", ItemId = it.ItemId, ItemName = ItemName(it.ItemId), Rarity = Content.Items[it.ItemId].Rarity, Count = it.Count }).ToList(),
+                Targets = party.Select(o => new MasterLootTargetDto { Name = o.Player.Name, CanUse = true }).ToList(),
+            });
+        }
+        Send(s, PacketType.Loot, a.Loot);
+    }
+
+    /// <summary>Index: an item, -1 the coin, -2 everything.</summary>
+    private void OnLoot(Session s, LootRequest r)
+    {
+        var p = s.Player;
+        if (p == null || ActorAt(s, r.CorpseId) is not { Loot: { } loot } a) return;
+        if (r.Index is -1 or -2 && loot.Copper > 0)
+        {
+            p.Copper += loot.Copper;
+            Send(s, PacketType.Combat, new CombatDto { Kind = (byte)CombatKind.CoinGain, Amount = loot.Copper, Text = $"You loot {Money.Text(loot.Copper)}.", ShowInLog = true, X = s.X, Z = s.Z });
+            loot.Copper = 0;
+        }
+        var take = r.Index == -2 ? loot.Items.ToList() : r.Index >= 0 && r.Index < loot.Items.Count ? new List<BagSlotDto> { loot.Items[r.Index] } : new();
+        foreach (var item in take)
+        {
+            if (!Give(p, item.ItemId, item.Count)) { Notice(s, "Your bags are full."); break; }
+            loot.Items.Remove(item);
+            Gained(s, item.ItemId, item.Count);
+        }
+        if (loot.Copper == 0 && loot.Items.Count == 0)
+        {
+            a.Loot = null;
+            a.Mark = 0;
+            Send(s, PacketType.Close, new CloseDto { Window = 2 });
+            foreach (var o in InZone(a.ZoneId).ToList()) Send(o, PacketType.SpawnBatch, new SpawnBatch { Entities = { SpawnOf(a) } });
+        }
+        else Send(s, PacketType.Loot, loot);
+        SendState(s);
+    }
+
+    private void SendRolls()
+    {
+        foreach (var s in InWorld.ToList())
+        {
+            var mine = _rolls.Where(r => r.Value.voters.Contains(s.Player.EntityId)).Select(r =>
+            {
+                var item = Content.Items[r.Value.item];
+                return new LootRollDto
+                {
+                    RollId = r.Key, ItemId = item.Id, ItemName = item.Name, Rarity = item.Rarity, CanNeed = true,
+                    MyVote = r.Value.votes.TryGetValue(s.Player.EntityId, out var v) ? v : "", SecondsLeft = (float)Math.Max(0, r.Value.ends - Now),
+                    VotedCount = r.Value.votes.Count, EligibleCount = r.Value.voters.Count,
+                };
+            }).ToList();
+            if (mine.Count > 0 || s.Player.EntityId == _lastRollView.GetValueOrDefault(s.Player.EntityId)) Send(s, PacketType.LootRolls, new LootRollsDto { Rolls = mine });
+            if (mine.Count > 0) _lastRollView[s.Player.EntityId] = s.Player.EntityId; else _lastRollView.Remove(s.Player.EntityId);
+        }
+    }
+
+    private readonly Dictionary<int, int> _lastRollView = new();
+
+    /// <summary>A vote; once all have voted the item goes to the first who chose need, else the first who chose greed.</summary>
+    private void OnRoll(Session s, LootRollRequest r)
+    {
+        if (s.Player == null || !_rolls.TryGetValue(r.RollId, out var roll) || !roll.voters.Contains(s.Player.EntityId)) return;
+        roll.votes[s.Player.EntityId] = r.Choice;
+        if (roll.votes.Count >= roll.voters.Count) AwardRoll(r.RollId);
+        SendRolls();
+    }
+
+    private void AwardRoll(int id)
+    {
+        var roll = _rolls[id];
+        _rolls.Remove(id);
+        int winner = roll.votes.FirstOrDefault(v => v.Value == "need").Key;
+        if (winner == 0) winner = roll.votes.FirstOrDefault(v => v.Value == "greed").Key;
+        var to = InWorld.FirstOrDefault(o => o.Player.EntityId == winner);
+        var all = InWorld.Where(o => roll.voters.Contains(o.Player.EntityId)).ToList();
+        if (to == null || !Give(to.Player, roll.item, 1)) { foreach (var o in all) Tell(o, $"Everyone passed on {ItemName(roll.item)}."); return; }
+        foreach (var o in all) Tell(o, $"{to.Player.Name} wins {ItemName(roll.item)} ({roll.votes[winner]}).");
+        Gained(to, roll.item, 1);
+    }
+
+    private void OnMasterLoot(Session s, MasterLootRequest r)
+    {
+        var parts = r.ItemRef.Split(':');
+        if (s.Player == null || parts.Length != 2 || !int.TryParse(parts[0], out var corpse) || !int.TryParse(parts[1], out var index)) return;
+        if (ActorAt(s, corpse) is not { Loot: { } loot } || index < 0 || index >= loot.Items.Count) return;
+        var to = PartyOf(s).FirstOrDefault(o => o.Player.Name.Equals(r.TargetName, StringComparison.OrdinalIgnoreCase));
+        if (to == null || !Give(to.Player, loot.Items[index].ItemId, loot.Items[index].Count)) { Notice(s, "They cannot take that."); return; }
+        var item = loot.Items[index];
+        loot.Items[index] = new BagSlotDto();
+        foreach (var o in PartyOf(s)) Tell(o, $"{s.Player.Name} gives {ItemName(item.ItemId)} to {to.Player.Name}.");
+        Gained(to, item.ItemId, item.Count);
+        var rest = new MasterLootDto
+        {
+            Items = loot.Items.Select((it, i) => (it, i)).Where(x => x.it.Has).Select(x => new MasterLootItemDto { ItemRef = $"{corpse}:{x.i}", ItemId = x.it.ItemId, ItemName = ItemName(x.it.ItemId), Rarity = Content.Items[x.it.ItemId].Rarity, Count = x.it.Count }).ToList(),
+            Targets = PartyOf(s).Select(o => new MasterLootTargetDto { Name = o.Player.Name, CanUse = true }).ToList(),
+        };
+        loot.Items.RemoveAll(it => !it.Has && rest.Items.Count == 0);
+        Send(s, PacketType.MasterLootList, rest);
+    }
+}
