@@ -102,7 +102,7 @@ internal sealed partial class StubServer
             EntityId = id, Name = name, ClassId = cls.Id, Level = 1, XpToNext = 100,
             Hp = 100, MaxHp = 100, Mana = 100, MaxMana = 100,
             Str = cls.Stats.Str, Dex = cls.Stats.Dex, Agi = cls.Stats.Agi, Vit = cls.Stats.Vit, IntStat = cls.Stats.Int, Wis = cls.Stats.Wis,
-            MoveSpeed = 5.2f, Carry = 100, Copper = 1000, BankBagsUnlocked = 1,
+            MoveSpeed = 5.2f, Carry = 100, Copper = 2_000_000, BankBagsUnlocked = 1,
         };
         for (int i = 0; i < 10; i++) p.ActionBar.Add(i == 0 ? cls.StarterSkill : "");
         for (int i = 0; i < BagSize; i++) p.Bag.Add(new BagSlotDto());

@@ -82,13 +82,13 @@ internal sealed partial class StubServer
                 if (other != s) { Send(other, PacketType.Combat, heal); SendState(other); }
             }
         }
-        else if (ActorAt(s, target) is { Kind: ActorKind.Mob } || PlayerAt(s, target) is { } && target != p.EntityId)
+        else if (Hostile(s, target))
         {
             Hit(s, target, skill.Power, skill.Name);
         }
         else
         {
-            Notice(s, "You have no target.");
+            Notice(s, target == 0 ? "You have no target." : "You cannot attack that.");
             return;
         }
         p.Mana -= skill.ManaCost;
@@ -131,6 +131,16 @@ internal sealed partial class StubServer
     internal void Notice(Session s, string text) =>
         Send(s, PacketType.Combat, new CombatDto { Kind = (byte)CombatKind.Notice, Text = text });
 
+    /// <summary>A live creature, the duel partner, or a player when both stand in a PvP area.</summary>
+    private bool Hostile(Session s, int id)
+    {
+        if (ActorAt(s, id) is { } a) return a.Kind == ActorKind.Mob && a.Hp > 0f;
+        var o = PlayerAt(s, id);
+        if (o == null || o == s || o.Player.Hp <= 0f) return false;
+        WorldGen.SetZone(MapOf(s.Player.ZoneId));
+        return _duels.TryGetValue(s.Player.EntityId, out var duel) && duel == o.Player.EntityId || WorldGen.PvpAt(s.X, s.Z) && WorldGen.PvpAt(o.X, o.Z);
+    }
+
     /// <summary>amount off a creature or a player, told to the attacker, the one hit and those around.</summary>
     private void Hit(Session s, int targetId, int amount, string what)
     {
@@ -146,7 +156,7 @@ internal sealed partial class StubServer
             return;
         }
         var o = PlayerAt(s, targetId);
-        if (o == null || o.Player.Hp <= 0f) { p.Attacking = false; return; }
+        if (!Hostile(s, targetId)) { p.Attacking = false; return; }
         o.Player.Hp = Math.Max(0f, o.Player.Hp - amount);
         bool dead = o.Player.Hp <= 0f;
         var hit = new CombatDto { EntityId = o.Player.EntityId, Kind = (byte)(dead ? CombatKind.Fatal : CombatKind.PlayerDamage), Amount = amount, Text = $"{p.Name}'s {what} hits {o.Player.Name} for {amount}.", ShowInLog = true, X = o.X, Z = o.Z };

@@ -234,6 +234,10 @@ internal sealed partial class StubServer
         var p = s.Player;
         if (SlotAt(p, index, loc) is not { Has: true } slot || !Content.Items.TryGetValue(slot.ItemId, out var item)) return;
         if (eat != item.IsFood || (!eat && !item.IsUsable)) { Notice(s, $"You cannot {(eat ? "eat" : "use")} {item.Name}."); return; }
+        var cds = Cooldowns(p);
+        string group = item.IsPotion ? "potion" : item.IsFood ? "food" : item.IsPetFood ? "pet_food" : "";
+        if (group.Length > 0 && cds.TryGetValue(group, out var until) && until > Now) { Notice(s, $"{item.Name} is not ready yet."); return; }
+        if (group.Length > 0) cds[group] = Now + (group == "pet_food" ? 60 : 30);
         int heal = eat ? item.FoodHeal : item.Heal, mana = eat ? item.FoodMana : item.ManaRestore;
         p.Hp = Math.Min(p.MaxHp, p.Hp + heal);
         p.Mana = Math.Min(p.MaxMana, p.Mana + mana);
@@ -249,8 +253,6 @@ internal sealed partial class StubServer
             slot.Count--;
             if (slot.Count <= 0) Clear(slot);
         }
-        var cds = Cooldowns(p);
-        cds[item.IsPotion ? "potion" : item.IsFood ? "food" : item.Id] = Now + 10;
         SendState(s);
     }
 
@@ -268,11 +270,7 @@ internal sealed partial class StubServer
         }
         else if (group != null && group.LootMode == "master" && a.Loot.Items.Count > 0 && Leader(group) is { } leader)
         {
-            Send(leader, PacketType.MasterLootList, new MasterLootDto
-            {
-                Items = a.Loot.Items.Select((it, i) => new MasterLootItemDto { ItemRef = $"{a.Id}:{i}", ItemId = it.ItemId, ItemName = ItemName(it.ItemId), Rarity = Content.Items[it.ItemId].Rarity, Count = it.Count }).ToList(),
-                Targets = party.Select(o => new MasterLootTargetDto { Name = o.Player.Name, CanUse = true }).ToList(),
-            });
+            Send(leader, PacketType.MasterLootList, MasterList(leader, a));
         }
         Send(s, PacketType.Loot, a.Loot);
     }
@@ -306,26 +304,32 @@ internal sealed partial class StubServer
         SendState(s);
     }
 
+    private readonly HashSet<int> _rollViewers = new();
+
+    /// <summary>Each voter's open rolls; someone whose last roll closed gets the empty list.</summary>
     private void SendRolls()
     {
         foreach (var s in InWorld.ToList())
         {
-            var mine = _rolls.Where(r => r.Value.voters.Contains(s.Player.EntityId)).Select(r =>
+            int me = s.Player.EntityId;
+            var mine = _rolls.Where(r => r.Value.voters.Contains(me)).Select(r => new LootRollDto
             {
-                var item = Content.Items[r.Value.item];
-                return new LootRollDto
-                {
-                    RollId = r.Key, ItemId = item.Id, ItemName = item.Name, Rarity = item.Rarity, CanNeed = true,
-                    MyVote = r.Value.votes.TryGetValue(s.Player.EntityId, out var v) ? v : "", SecondsLeft = (float)Math.Max(0, r.Value.ends - Now),
-                    VotedCount = r.Value.votes.Count, EligibleCount = r.Value.voters.Count,
-                };
+                RollId = r.Key, ItemId = r.Value.item, ItemName = ItemName(r.Value.item), Rarity = Content.Items[r.Value.item].Rarity, CanNeed = true,
+                MyVote = r.Value.votes.TryGetValue(me, out var v) ? v : "", SecondsLeft = (float)Math.Max(0, r.Value.ends - Now),
+                VotedCount = r.Value.votes.Count, EligibleCount = r.Value.voters.Count,
             }).ToList();
-            if (mine.Count > 0 || s.Player.EntityId == _lastRollView.GetValueOrDefault(s.Player.EntityId)) Send(s, PacketType.LootRolls, new LootRollsDto { Rolls = mine });
-            if (mine.Count > 0) _lastRollView[s.Player.EntityId] = s.Player.EntityId; else _lastRollView.Remove(s.Player.EntityId);
+            bool had = _rollViewers.Remove(me);
+            if (mine.Count > 0) _rollViewers.Add(me);
+            if (mine.Count > 0 || had) Send(s, PacketType.LootRolls, new LootRollsDto { Rolls = mine });
         }
     }
 
-    private readonly Dictionary<int, int> _lastRollView = new();
+    private void TickItems()
+    {
+        var ended = _rolls.Where(r => r.Value.ends <= Now).Select(r => r.Key).ToList();
+        foreach (var id in ended) AwardRoll(id);
+        if (ended.Count > 0) SendRolls();
+    }
 
     /// <summary>A vote; once all have voted the item goes to the first who chose need, else the first who chose greed.</summary>
     private void OnRoll(Session s, LootRollRequest r)
@@ -349,23 +353,25 @@ internal sealed partial class StubServer
         Gained(to, roll.item, 1);
     }
 
+    private MasterLootDto MasterList(Session s, Actor a) => new()
+    {
+        Items = a.Loot?.Items.Select(it => new MasterLootItemDto { ItemRef = $"{a.Id}:{it.ItemId}", ItemId = it.ItemId, ItemName = ItemName(it.ItemId), Rarity = Content.Items[it.ItemId].Rarity, Count = it.Count }).ToList() ?? new(),
+        Targets = PartyOf(s).Select(o => new MasterLootTargetDto { Name = o.Player.Name, CanUse = true }).ToList(),
+    };
+
+    /// <summary>The leader hands one item of a body to a member.</summary>
     private void OnMasterLoot(Session s, MasterLootRequest r)
     {
-        var parts = r.ItemRef.Split(':');
-        if (s.Player == null || parts.Length != 2 || !int.TryParse(parts[0], out var corpse) || !int.TryParse(parts[1], out var index)) return;
-        if (ActorAt(s, corpse) is not { Loot: { } loot } || index < 0 || index >= loot.Items.Count) return;
+        int cut = r.ItemRef.IndexOf(':');
+        if (s.Player == null || cut <= 0 || !int.TryParse(r.ItemRef.Substring(0, cut), out var corpse) || ActorAt(s, corpse) is not { Loot: { } loot } a) return;
+        var item = loot.Items.FirstOrDefault(it => it.ItemId == r.ItemRef.Substring(cut + 1));
         var to = PartyOf(s).FirstOrDefault(o => o.Player.Name.Equals(r.TargetName, StringComparison.OrdinalIgnoreCase));
-        if (to == null || !Give(to.Player, loot.Items[index].ItemId, loot.Items[index].Count)) { Notice(s, "They cannot take that."); return; }
-        var item = loot.Items[index];
-        loot.Items[index] = new BagSlotDto();
+        if (item == null || to == null || !Give(to.Player, item.ItemId, item.Count)) { Notice(s, "They cannot take that."); return; }
+        loot.Items.Remove(item);
         foreach (var o in PartyOf(s)) Tell(o, $"{s.Player.Name} gives {ItemName(item.ItemId)} to {to.Player.Name}.");
         Gained(to, item.ItemId, item.Count);
-        var rest = new MasterLootDto
-        {
-            Items = loot.Items.Select((it, i) => (it, i)).Where(x => x.it.Has).Select(x => new MasterLootItemDto { ItemRef = $"{corpse}:{x.i}", ItemId = x.it.ItemId, ItemName = ItemName(x.it.ItemId), Rarity = Content.Items[x.it.ItemId].Rarity, Count = x.it.Count }).ToList(),
-            Targets = PartyOf(s).Select(o => new MasterLootTargetDto { Name = o.Player.Name, CanUse = true }).ToList(),
-        };
-        loot.Items.RemoveAll(it => !it.Has && rest.Items.Count == 0);
-        Send(s, PacketType.MasterLootList, rest);
+        SendState(to);
+        Send(s, PacketType.MasterLootList, MasterList(s, a));
+        Send(s, PacketType.Loot, loot);
     }
 }

@@ -143,7 +143,6 @@ internal sealed partial class StubServer
         RegisterMapEdits(Op);
         RegisterDesigners(Op);
         On<GmRequest>(PacketType.GmRequest, OnGm);
-        On<DungeonRequest>(PacketType.DungeonRequest, OnDungeonTravel);
     }
 
     private void OnGm(Session s, GmRequest r)

@@ -1,4 +1,4 @@
-// Stand-in for the game server: the item designer, the dungeon editor (and dungeon travel), the test
+// Stand-in for the game server: the item designer, the dungeon editor, the test
 // realm, the socket editor's world save and the GM clock.
 using Quaririx.Shared;
 
@@ -61,40 +61,50 @@ internal sealed partial class StubServer
         item.ModelPath = b[21].Trim();
         item.HandEdited = true;
         Content.Items[id] = item;
-        Reply(s, editing ? $"Saved {name}." : $"Created {name} ({id}).");
         AllItems(new ItemCatalog { Items = { item } });
+        if (editing) { Reply(s, $"Saved {name}."); return; }
+        // A new item goes to its maker too.
+        bool given = Give(s.Player, id, 1);
+        if (given) SendState(s);
+        Reply(s, given ? $"Created {name} ({id}); it is in your bag." : $"Created {name} ({id}); your bag is full.");
     }
 
-    /// <summary>Deletes an item and every mention of it: shops, drops, quest rewards and what players carry.</summary>
+    /// <summary>Deletes an item and every mention of it: shops, drops, quest rewards and what players carry. Detail is the report, a line each.</summary>
     private void RemoveItem(Session s, GmRequest r)
     {
-        if (!Content.Items.TryGetValue(r.A ?? "", out var item)) { Send(s, PacketType.GmInfo, new GmReply { Ok = false, Text = $"No item {r.A}." }); return; }
+        if (!Content.Items.TryGetValue(r.A ?? "", out var item))
+        {
+            Send(s, PacketType.GmInfo, new GmReply { Ok = false, Text = $"No item {r.A}.", Detail = $"Cannot delete item\nNo item has the id {r.A}." });
+            return;
+        }
         bool Same(string id) => Is2(id, item.Id);
         Content.Items.Remove(item.Id);
-        int shops = 0, drops = 0, rewards = 0, carried = 0;
-        foreach (var npc in Content.Npcs.Values)
-            if (npc.Shop.RemoveAll(Same) > 0)
-            {
-                shops++;
-                if (_npcWares.TryGetValue(npc.Id, out var wares))
-                    _npcWares[npc.Id] = string.Join(";", wares.Split(';').Where(w => !Same(w.Split(':')[0].Trim())));
-            }
-        foreach (var c in Content.Creatures.Values) drops += c.Drops.RemoveAll(d => Same(d.ItemId)) > 0 ? 1 : 0;
+        var report = new List<string> { $"Deleted {item.Name} ({item.Id})" };
+        foreach (var npc in Content.Npcs.Values.Where(n => n.Shop.RemoveAll(Same) > 0))
+        {
+            report.Add($"Taken out of {npc.Name}'s shop");
+            if (_npcWares.TryGetValue(npc.Id, out var wares))
+                _npcWares[npc.Id] = string.Join(";", wares.Split(';').Where(w => !Same(w.Split(':')[0].Trim())));
+        }
+        foreach (var c in Content.Creatures.Values.Where(c => c.Drops.RemoveAll(d => Same(d.ItemId)) > 0))
+            report.Add($"Taken off {c.Name}'s drops");
         foreach (var q in Content.Quests.Values)
         {
             bool had = q.Rewards.RemoveAll(Same) > 0 | Same(q.RewardItem);
             if (Same(q.RewardItem)) q.RewardItem = "";
-            if (had) rewards++;
+            if (had) report.Add($"Taken off the rewards of {q.Name}");
         }
         foreach (var o in InWorld.ToList())
         {
             var slots = o.Player.Bag.Concat(o.Player.Bank).Concat(o.Player.Equipment.Select(e => e.Item)).Where(x => x.Has && Same(x.ItemId)).ToList();
-            foreach (var slot in slots) { slot.Has = false; slot.ItemId = ""; slot.Count = 0; carried++; }
-            if (slots.Count > 0) SendState(o);
+            foreach (var slot in slots) { slot.Has = false; slot.ItemId = ""; slot.Count = 0; }
+            if (slots.Count == 0) continue;
+            report.Add($"Taken from {o.Player.Name} ({slots.Count} stack(s))");
+            SendState(o);
         }
-        string detail = $"Deleted {item.Name}: taken from {shops} shop(s), {drops} drop list(s), {rewards} quest reward(s), {carried} carried stack(s).";
-        Send(s, PacketType.GmInfo, new GmReply { Ok = true, Text = $"Deleted {item.Name}.", Detail = detail });
+        if (report.Count == 1) report.Add("Nothing else used it.");
         AllItems(new ItemCatalog { Removed = { item.Id } });
+        Send(s, PacketType.GmInfo, new GmReply { Ok = true, Text = $"Deleted {item.Name}.", Detail = string.Join("\n", report) });
     }
 
     // ----- dungeons
@@ -221,40 +231,11 @@ internal sealed partial class StubServer
         Reply(s, $"Saved {d.Name}.");
     }
 
-    /// <summary>Carries a player to x, z of another zone (the overworld, a dungeon or the test realm).</summary>
-    internal void Transfer(Session s, string zoneId, float x, float z)
-    {
-        var map = MapOf(zoneId);
-        Send(s, PacketType.ZoneTransfer, new ZoneTransferDto { ZoneId = zoneId, Name = map.Name, IsDungeon = Content.IsDungeon(zoneId), X = x, Z = z, Yaw = s.Yaw });
-        EnterWorld(s, s.Player, zoneId, x, z);
-    }
-
     private void Realm(Session s, GmRequest r)
     {
         if (r.A == "test") { Transfer(s, TestRealmId, _testRealm.SpawnX, _testRealm.SpawnZ); Reply(s, "In the test realm."); }
         else if (r.A == "world") { Transfer(s, Content.Zone.Id, Content.Zone.SpawnX, Content.Zone.SpawnZ); Reply(s, $"Back in {Content.Zone.Name}."); }
         else Reply(s, $"No realm \"{r.A}\".", false);
-    }
-
-    /// <summary>The door dialog's answer: Op 1 enters the dungeon, 2 leaves it, 3 cancels.</summary>
-    private void OnDungeonTravel(Session s, DungeonRequest r)
-    {
-        if (s.Player == null || r.Op == 3) return;
-        if (r.Op == 2)
-        {
-            var from = Content.Dungeons.TryGetValue(s.Player.ZoneId, out var inside) ? inside : null;
-            if (from == null) return;
-            bool back = from.ReturnX != 0f || from.ReturnZ != 0f;
-            Transfer(s, Content.Zone.Id, back ? from.ReturnX : Content.Zone.SpawnX, back ? from.ReturnZ : Content.Zone.SpawnZ);
-            return;
-        }
-        if (r.Op != 1 || !Content.Dungeons.TryGetValue(r.DungeonId ?? "", out var d)) return;
-        if (s.Player.Level < d.RequiredLevel)
-        {
-            Send(s, PacketType.ChatMessage, new ChatMessage { Channel = ChatChannels.System, Text = $"You must be level {d.RequiredLevel} to enter {d.Name}." });
-            return;
-        }
-        Transfer(s, d.Id, d.SpawnX, d.SpawnZ);
     }
 
     // ----- sockets

@@ -181,7 +181,10 @@ internal sealed partial class StubServer
         }, "");
     }
 
-    /// <summary>Repaints the ground under x, z: the stroke showing there over its own extent, else the land band (biome) there, else the whole map.</summary>
+    /// <summary>
+    /// Repaints the ground under x, z: the stroke showing there over its own extent (just above it), else the
+    /// land band (biome) there, else the whole map, beneath every stroke, so painted patches stay.
+    /// </summary>
     private void Fill(Session s, GmRequest r)
     {
         var zone = ZoneOf(s);
@@ -190,23 +193,24 @@ internal sealed partial class StubServer
         if (!OnMap(s, zone, r.X, r.Z)) return;
         WorldGen.SetZone(zone);
         var fill = new TerrainEdit { Kind = kind, Opacity = Math.Clamp(F(r.B, 1f), 0.05f, 1f) };
+        int at = 0;
         string what;
         if (WorldGen.TopPaintAt(r.X, r.Z, out var top))
         {
-            (fill.Shape, fill.X, fill.Z, fill.X2, fill.Z2, fill.Radius, fill.Yaw) = (top.Shape, top.X, top.Z, top.X2, top.Z2, top.Radius, top.Yaw);
+            (fill.Shape, fill.X, fill.Z, fill.X2, fill.Z2, fill.Radius, fill.Yaw, fill.Order) = (top.Shape, top.X, top.Z, top.X2, top.Z2, top.Radius, top.Yaw, top.Order);
+            at = zone.Terrain.IndexOf(top) + 1;
             what = TerrainKinds.Label(top.Kind).ToLowerInvariant() + " patch";
-        }
-        else if (WorldGen.BiomeAt(r.X, r.Z) is { } biome)
-        {
-            (fill.X, fill.Z, fill.Radius) = (biome.X, biome.Z, biome.Radius);
-            what = biome.Name;
         }
         else
         {
-            (fill.Shape, fill.X, fill.Z, fill.Radius) = ("box", zone.Size * 0.5f, zone.Size * 0.5f, zone.Size * 0.5f);
-            what = "the map";
+            var biome = WorldGen.BiomeAt(r.X, r.Z);
+            if (biome != null) (fill.X, fill.Z, fill.Radius, what) = (biome.X, biome.Z, biome.Radius, biome.Name);
+            else (fill.Shape, fill.X, fill.Z, fill.Radius, what) = ("box", zone.Size * 0.5f, zone.Size * 0.5f, zone.Size * 0.5f, "the map");
+            fill.Order = zone.Terrain.Count == 0 ? 0 : zone.Terrain.Min(t => t.Order) - 1;
         }
-        Stamp(s, zone, fill, $"Filled {what} with {kind}.");
+        Remember(zone);
+        zone.Terrain.Insert(at, fill);
+        Changed(s, zone, $"Filled {what} with {kind}.");
     }
 
     private void Flat(Session s, GmRequest r)

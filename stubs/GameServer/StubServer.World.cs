@@ -44,6 +44,7 @@ internal sealed partial class StubServer
         SpawnActors();
         On<MoveRequest>(PacketType.Move, OnMove);
         RegisterCombat();
+        RegisterNpc();
         RegisterItems();
         RegisterSocial();
     }
@@ -104,7 +105,8 @@ internal sealed partial class StubServer
         p.ZoneId = zoneId;
         p.ZoneName = map.Name;
         s.X = x; s.Z = z; s.Air = s.AirVel = s.AirTime = s.ApexY = 0f;
-        Send(s, PacketType.PlayerState, p);
+        if (p.Pet != null && Actors.TryGetValue(PetId(p), out var pet)) (pet.ZoneId, pet.X, pet.Z) = (zoneId, x + 1.5f, z);
+        SendState(s);
         var batch = new SpawnBatch();
         batch.Entities.Add(SpawnOf(s));
         foreach (var other in InZone(zoneId).Where(o => o != s)) batch.Entities.Add(SpawnOf(other));
@@ -114,6 +116,9 @@ internal sealed partial class StubServer
         Send(s, PacketType.WorldLayout, zoneId == TestRealmId ? new WorldEditDto() : Layout(zoneId));
         Send(s, PacketType.Day, Day(zoneId));
         Send(s, PacketType.ItemCatalog, new ItemCatalog { Items = Content.Items.Values.ToList() });
+        if (_tickets.Any(t => t.Owner == p.EntityId)) Send(s, PacketType.TicketBoard, OwnBoard(p));
+        if (AccountRanks.Tickets(p.Role) && _tickets.Count > 0) Send(s, PacketType.TicketBoard, Inbox(0));
+        if (_mail.Any(m => m.To == p.Name && !m.Read && !m.GoneTo)) Send(s, PacketType.MailBox, MailBox(p));
     }
 
     /// <summary>The character leaves the world: the others see it go and what it had open with them ends.</summary>
@@ -133,7 +138,18 @@ internal sealed partial class StubServer
         foreach (var other in InZone(from.Player.ZoneId).Where(o => o != from).ToList()) Send(other, type, value);
     }
 
-    internal void SendState(Session s) { if (s.Player != null) Send(s, PacketType.PlayerState, s.Player); }
+    /// <summary>Sends the player's state, its cooldowns and taken nodes brought up to the moment.</summary>
+    internal void SendState(Session s)
+    {
+        var p = s.Player;
+        if (p == null) return;
+        p.Cooldowns = _cooldowns.TryGetValue(p.EntityId, out var cds)
+            ? cds.Where(c => c.Value > Now).Select(c => new CooldownDto { Id = c.Key, Left = (float)(c.Value - Now) }).ToList() : new();
+        var taken = _taken.TryGetValue(p.EntityId, out var t) ? t.Where(x => x.Value > Now).Select(x => x.Key).ToList() : new();
+        p.GatherHidden = taken.Where(k => k.StartsWith("gather:")).Select(k => k.Substring(7)).ToList();
+        p.ProfessionHidden = taken.Where(k => k.StartsWith("prof:")).Select(k => k.Substring(5)).ToList();
+        Send(s, PacketType.PlayerState, p);
+    }
 
     internal SpawnDto SpawnOf(Session s)
     {
@@ -190,8 +206,12 @@ internal sealed partial class StubServer
         float dt = (float)(now - _lastTick);
         _lastTick = now;
         TickCombat(dt);
+        TickItems();
         if (now - _lastSnap < SnapEvery) return;
         _lastSnap = now;
+        foreach (var s in InWorld.Where(s => s.Player.Pet != null).ToList())
+            if (Actors.TryGetValue(PetId(s.Player), out var pet) && (MathF.Abs(pet.X - s.X) > 4f || MathF.Abs(pet.Z - s.Z) > 4f))
+                (pet.X, pet.Z, pet.Yaw) = (s.X - MathF.Sin(s.Yaw) * 1.5f, s.Z - MathF.Cos(s.Yaw) * 1.5f, s.Yaw);
         foreach (var zone in InWorld.GroupBy(s => s.Player.ZoneId).ToList())
         {
             var entries = zone.Select(o => new SnapPack.Entry
