@@ -449,6 +449,7 @@ public sealed partial class Renderer : IDisposable
 
     public void PushClip(float x, float y, float w, float h)
     {
+        FlushUi();
         var rect = new Rect(x, y, w, h);
         if (_clips.Count > 0)
         {
@@ -464,7 +465,7 @@ public sealed partial class Renderer : IDisposable
     /// <summary>
     /// Extra pops on an empty stack are ignored.
     /// </summary>
-    public void PopClip() { if (_clips.Count > 0) _clips.Pop(); }
+    public void PopClip() { FlushUi(); if (_clips.Count > 0) _clips.Pop(); }
 
     // Draws a nine-slice image: corners keep their size while the edges and
     // middle stretch.

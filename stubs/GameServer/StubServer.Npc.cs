@@ -29,6 +29,7 @@ internal sealed partial class StubServer
     {
         var p = s.Player;
         if (p == null) return;
+        Console.WriteLine($"   DEBUG at {s.X:0.0},{s.Z:0.0} yaw {s.Yaw:0.00}; " + string.Join(" ", Actors.Values.Where(a => a.ZoneId == p.ZoneId && a.Kind != 2).Select(a => $"{a.Id}:{a.Kind}@{a.X:0},{a.Z:0}")));
         if (p.Ghost)
         {
             if (Actors.Values.Any(a => a.ZoneId == p.ZoneId && a.Npc is { SpiritHealer: true } && Near(s, a.X, a.Z, 8f))) Revive(s, s.X, s.Z);
@@ -269,10 +270,10 @@ internal sealed partial class StubServer
                 if (skill == null) { Notice(s, $"You need {Professions.Name(node.Profession)} to work this."); return; }
                 string tool = Professions.Find(node.Profession)?.ToolItemId ?? "";
                 if (tool.Length > 0 && Count(p, tool) == 0) { Notice(s, $"You need a {ItemName(tool)}."); return; }
-                if (!Give(p, node.ItemId, Math.Max(1, node.YieldMin))) { Notice(s, "Your bags are full."); return; }
+                if (!Give(p, node.ItemId, Math.Max(1, node.YieldMax))) { Notice(s, "Your bags are full."); return; }
                 skill.Skill++;
                 Took(p, kind + node.Id, node.Respawn);
-                Gained(s, node.ItemId, Math.Max(1, node.YieldMin));
+                Gained(s, node.ItemId, Math.Max(1, node.YieldMax));
                 return;
             case "station:":
                 Send(s, PacketType.ProfessionWindow, ProfessionWindow(p, true));

@@ -48,9 +48,9 @@ internal sealed partial class StubServer
         Texture = b.Texture ?? "", Pieces = PieceWire.Pack(b.Pieces), ModelPath = b.ModelPath ?? "",
     };
 
-    private static SpawnerDto ToDto(SpawnerDef s) => new()
+    private SpawnerDto ToDto(SpawnerDef s) => new()
     {
-        Id = s.Id, Name = s.Template, Template = s.Template, Level = s.Level, Count = s.Count, Respawn = s.Respawn,
+        Id = s.Id, Name = Content.Creatures.TryGetValue(s.Template, out var c) ? c.Name : s.Template, Template = s.Template, Level = s.Level, Count = s.Count, Respawn = s.Respawn,
         Radius = s.Radius, Xp = s.Xp, Enabled = s.Enabled, X = s.X, Z = s.Z,
     };
 

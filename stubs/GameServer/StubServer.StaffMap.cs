@@ -6,7 +6,7 @@ namespace Quaririx.ServerStub;
 
 internal sealed partial class StubServer
 {
-    private int _nextMobId = 30001;
+    private int _nextMobId = 50001;
 
     private void RegisterMapEdits(Action<string, byte, Action<Session, GmRequest>> op)
     {
@@ -455,12 +455,7 @@ internal sealed partial class StubServer
         }
         town.Name = name;
         town.Radius = Math.Max(1f, F(r.C, town.Radius > 0 ? town.Radius : 20f));
-        if (points.Count > 0)
-        {
-            town.Points = points;
-            // The spot of a shape is the middle of its corners.
-            (town.X, town.Z) = (Enumerable.Range(0, points.Count / 2).Average(i => points[i * 2]), Enumerable.Range(0, points.Count / 2).Average(i => points[i * 2 + 1]));
-        }
+        if (points.Count > 0) town.Points = points;
         (town.Weather, town.Pvp, town.WeatherMode) = (weather, r.F == "1", r.WeatherMode);
         town.WeatherDurationMinutes = Math.Max(1, r.WeatherDurationMinutes);
         town.WeatherDays = days;

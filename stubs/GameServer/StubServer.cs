@@ -38,6 +38,8 @@ internal sealed partial class StubServer
 
     public void Start() => _net.Start(System.Net.IPAddress.Loopback, System.Net.IPAddress.IPv6Loopback, _options.Port);
 
+    public void Stop() => _net.Stop();
+
     public void Poll()
     {
         _net.PollEvents();

@@ -59,6 +59,7 @@ internal sealed unsafe class GlfwWindow : IWindow
 
         Glfw.glfwMakeContextCurrent(_handle);
         Glfw.glfwSwapInterval(options.VSync ? 1 : 0);
+        _vsync = options.VSync;
         // A click shorter than one frame still reads as pressed once.
         Glfw.glfwSetInputMode(_handle, Glfw.StickyMouseButtons, 1);
         Glfw.glfwSetFramebufferSizeCallback(_handle, &OnFramebufferSize);
@@ -151,6 +152,8 @@ internal sealed unsafe class GlfwWindow : IWindow
 
     /// <summary>Raises Load, then Update and Render (seconds since the last one) each frame until the window
     /// is asked to close; then Closing with the context still current, and the window is destroyed.</summary>
+    private readonly bool _vsync;
+
     public void Run()
     {
         if (_handle == 0) throw new InvalidOperationException("The window has already run and closed.");
@@ -173,6 +176,9 @@ internal sealed unsafe class GlfwWindow : IWindow
                 Render?.Invoke(now - lastRender);
                 lastRender = now;
                 Glfw.glfwSwapBuffers(_handle);
+                // Xvfb has no vertical blank: VSync paces frames at 60 a second here.
+                double wait = lastRender + 1.0 / 60 - Glfw.glfwGetTime();
+                if (_vsync && wait > 0) System.Threading.Thread.Sleep((int)(wait * 1000));
             }
             Closing?.Invoke();
         }

@@ -1,0 +1,225 @@
+using Quaririx.Client;
+using Quaririx.Client.Assets;
+using Quaririx.Shared;
+using Silk.NET.Input;
+using Xunit;
+using static Quaririx.Tests.StubLink;
+
+namespace Quaririx.Tests;
+
+/// <summary>The staff tools (JOBS.md C13-C18) from the program's start: a staff account (--role 4) in a
+/// windowless client runs each tool through the client's own code against the server stand-in.</summary>
+[Collection("WorldGen")]
+public class StaffJobTests
+{
+    private static string Status(ClientApp app) => Get<string>(app, "_gmStatus");
+
+    /// <summary>Types into a field as the keyboard does: focus it, then one key a character.</summary>
+    private static void Type(ClientApp app, int field, string text)
+    {
+        Set(app, "_focus", field);
+        foreach (char c in text.ToLowerInvariant())
+            Call(app, "OnKey", c == ' ' ? Key.Space : c == '.' ? Key.Period : char.IsDigit(c) ? Key.Number0 + (c - '0') : Key.A + (c - 'a'));
+    }
+
+    private static readonly string Assets = Path.Combine(Path.GetTempPath(), "quaririx-staff-assets-" + Environment.ProcessId);
+
+    /// <summary>A staff character in the world, with the asset, model and socket pipeline its OnLoad sets up.</summary>
+    private static ClientApp Staff(StubLink link)
+    {
+        var app = link.Player("boss", "Boss");
+        Directory.CreateDirectory(Assets);
+        var assets = new AssetManager(Assets);
+        var models = new ModelManager(assets);
+        Set(app, "_assets", assets);
+        Set(app, "_models", models);
+        Set(app, "_sockets", new SocketResolver(models));
+        return app;
+    }
+
+    [Fact]
+    public void C13GmPanelListsPlayersAndSetsTheClock()
+    {
+        using var link = new StubLink("--role", "4");
+        var app = Staff(link);
+        Call(app, "OnKey", Key.Keypad1);
+        Assert.True(link.Pump(() => Get<List<string>>(app, "_gmPlayers").Contains("Boss")));
+        Assert.True(link.Pump(() => Get<List<DungeonEditDto>>(app, "_dungeons").Any(d => d.Id == "crypt")));
+
+        Set(app, "_dayLen", "");
+        Type(app, 77, "0");
+        Call(app, "SendClock", "apply");
+        Assert.True(link.Pump(() => Status(app).StartsWith("Day and night are 1 minute")));
+        Call(app, "SendClock", "morning");
+        Assert.True(link.Pump(() => Status(app).StartsWith("Clock set to 08:00")));
+    }
+
+    [Fact]
+    public void C14ItemDesignerCreatesGivesAndDeletes()
+    {
+        using var link = new StubLink("--role", "4");
+        var app = Staff(link);
+        Call(app, "OnKey", Key.I);
+        Assert.True(Get<bool>(app, "_forgeOpen"));
+        Set(app, "_forgeName", "");
+        Type(app, 40, "x");
+        Call(app, "SaveForgedItem");            // one letter is too short: nothing goes out
+        Set(app, "_forgeName", "");
+        Type(app, 40, "ember axe");
+        Set(app, "_forgeSlot", "mainhand");
+        Get<int[]>(app, "_paint")[5] = 0xC03020;
+        Call(app, "SaveForgedItem");
+        Assert.True(link.Pump(() => Me(app).Bag.Any(b => b.ItemId == "custom_emberaxe")));
+        Assert.False(link.Server.Content.Items.ContainsKey("custom_x"));
+        Assert.Equal(0xC03020, link.Server.Content.Items["custom_emberaxe"].Paint[5]);
+        Assert.Equal("ember axe", Get<ContentDb>(app, "_content").Items["custom_emberaxe"].Name);
+
+        // The confirm dialog's Yes: the id is noted, then the request goes out.
+        Set(app, "_deletePendingId", "custom_emberaxe");
+        Send(app, PacketType.GmRequest, new GmRequest { Op = "delitem", A = "custom_emberaxe" });
+        Assert.True(link.Pump(() => Get<string>(app, "_deleteReport").StartsWith("Deleted ember axe")));
+        Assert.False(Get<ContentDb>(app, "_content").Items.ContainsKey("custom_emberaxe"));
+        Assert.DoesNotContain(Me(app).Bag, b => b.ItemId == "custom_emberaxe");
+    }
+
+    [Fact]
+    public void C15WorldBuilderPlacesPaintsSignsAndSkins()
+    {
+        using var link = new StubLink("--role", "4");
+        var app = Staff(link);
+        var zone = link.Server.Content.Zone;
+        Call(app, "OnKey", Key.Keypad2);
+        Assert.True(Get<bool>(app, "_buildMode"));
+        int houses = zone.Buildings.Count(b => b.Kind == "house");
+        Set(app, "_brush", "house");
+        Call(app, "UseBuild", 150f, 150f);
+        Assert.True(link.Pump(() => WorldGen.Zone.Buildings.Count(b => b.Kind == "house") == houses + 1));
+        Assert.Equal(houses + 1, zone.Buildings.Count(b => b.Kind == "house"));
+
+        Set(app, "_brush", "sand");
+        Set(app, "_paintKind", "sand");
+        Call(app, "PaintTerrain", 160f, 150f);
+        Assert.True(link.Pump(() => WorldGen.Zone.Terrain.Any(t => t.Kind == "sand" && t.X == 160f)));
+        Set(app, "_paintKind", "raise");
+        Call(app, "FillTerrain", 160f, 150f);     // fill takes only a solid paint
+        Assert.Equal("Pick a solid ground paint first.", Status(app));
+
+        Set(app, "_brush", "sign_post_2");
+        Call(app, "UseBuild", 156f, 140f);
+        Assert.True(link.Pump(() => WorldGen.Zone.Props.Any(p => p.Kind == "sign_post_2")));
+        var sign = zone.Props.First(p => p.Kind == "sign_post_2");
+        Set(app, "_selKind", "prop");
+        Set(app, "_selId", sign.Id);
+        Set(app, "_signLeft", "");
+        Type(app, 92, "to the crypt");
+        Call(app, "SaveSignDescriptions");
+        Assert.True(link.Pump(() => WorldGen.Zone.Props.Any(p => p.Id == sign.Id && p.SignLeft == "to the crypt")));
+
+        Set(app, "_selX", sign.X);
+        Set(app, "_selZ", sign.Z);
+        Call(app, "SendXform", 1);
+        Assert.True(link.Pump(() => WorldGen.Zone.Props.Count(p => p.Kind == "sign_post_2") == 2));
+
+        // Last, as a windowless client can't upload texture skins: the server side alone is watched.
+        Set(app, "_texName", "");
+        Type(app, 58, "red brick");
+        Array.Fill(Get<int[]>(app, "_texPaint"), 0xAA2222);
+        Call(app, "SaveTexPrefab");
+        Assert.True(ServerPump(link, () => zone.Textures.Any(t => t.Name == "red brick" && t.Pixels[0] == 0xAA2222)));
+        Send(app, PacketType.Gm, new GmRequest { Op = "skin", A = "tex_red_brick", B = "wall", C = sign.Id });
+        Assert.True(ServerPump(link, () => sign.Pieces.TryGetValue("wall", out var t) && t == "tex_red_brick"));
+    }
+
+    private static bool ServerPump(StubLink link, Func<bool> until)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < end; Thread.Sleep(5))
+        {
+            link.Server.Poll();
+            if (until()) return true;
+        }
+        return false;
+    }
+
+    [Fact]
+    public void C16MapBuilderAddsNpcsSpawnsEnemiesAndAreas()
+    {
+        using var link = new StubLink("--role", "4");
+        var app = Staff(link);
+        var actors = Get<Dictionary<int, ActorView>>(app, "_actors");
+        Set(app, "_npcName", "");
+        Call(app, "SendNpc", 130f, 130f, true);
+        Assert.True(link.Pump(() => Status(app) == "Give the NPC a name first."));
+        Type(app, 28, "mara");
+        Type(app, 29, "hello there");
+        Call(app, "SendNpc", 130f, 130f, true);
+        Assert.True(link.Pump(() => actors.Values.Any(a => a.Kind == ActorKind.Npc && a.Name == "mara")));
+        Assert.Equal("hello there", link.Server.Content.Npcs["mara"].Greeting);
+
+        int wolves = actors.Values.Count(a => a.Template == "wolf");
+        Set(app, "_spTemplate", "");
+        Type(app, 23, "wolf");
+        Set(app, "_placeArmed", true);
+        Set(app, "_brush", "spawn");
+        Call(app, "UseBrush", 140f, 100f);
+        Assert.True(link.Pump(() => actors.Values.Count(a => a.Template == "wolf") == wolves + 3));
+
+        Set(app, "_enemyName", "");
+        Call(app, "SendEnemy", true);
+        Assert.Equal("Give the enemy a name first.", Status(app));
+        Type(app, 220, "bog brute");
+        Call(app, "SendEnemy", true);
+        Assert.True(link.Pump(() => Get<List<CreatureDto>>(app, "_creatures").Any(c => c.Id == "bog_brute")));
+
+        Type(app, 68, "yard");
+        Set(app, "_regionClosed", true);
+        Get<List<float>>(app, "_regionPoints").AddRange(new[] { 10f, 10f, 30f, 10f, 30f, 30f });
+        Call(app, "SendRegion", "");
+        Assert.True(link.Pump(() => WorldGen.Zone.Towns.Any(t => t.Name == "yard" && t.Shaped)));
+    }
+
+    [Fact]
+    public void C17DungeonEditorCreatesDoorsAndDeletes()
+    {
+        using var link = new StubLink("--role", "4");
+        var app = Staff(link);
+        var dungeons = Get<List<DungeonEditDto>>(app, "_dungeons");
+        Set(app, "_dgNew", true);
+        Set(app, "_dgName", "");
+        Call(app, "SendDungeonSave");
+        Assert.True(link.Pump(() => Status(app) == "Name the dungeon first."));
+        Set(app, "_dgNew", true);
+        Type(app, 130, "bog den");
+        Call(app, "SendDungeonSave");
+        Assert.True(link.Pump(() => dungeons.Any(d => d.Id == "bog_den")));
+
+        Call(app, "SendDungeonAction", "door", "bog_den", true);
+        Assert.True(link.Pump(() => dungeons.Any(d => d.Id == "bog_den" && d.EntranceProps == 1)));
+        Call(app, "SendDungeonAction", "enter", "bog_den", false);
+        Assert.True(link.Pump(() => Me(app).ZoneId == "bog_den"));
+        Call(app, "SendDungeonAction", "delete", "bog_den", true);
+        Assert.True(link.Pump(() => Me(app).ZoneId == link.Server.Content.Zone.Id && dungeons.All(d => d.Id != "bog_den")));
+        Assert.DoesNotContain(link.Server.Content.Zone.Props, p => p.Kind == "dungeon_entrance" && p.Pieces.ContainsValue("bog_den"));
+    }
+
+    [Fact]
+    public void C18SocketEditorSavesTheSidecarAndTheWorld()
+    {
+        using var link = new StubLink("--role", "4");
+        var app = Staff(link);
+        Set(app, "_socketModel", "");
+        Call(app, "LoadSocketsForModel");
+        Call(app, "SaveSocketOverride");
+        Assert.Equal("Pick a model first.", Status(app));
+
+        Set(app, "_socketModel", "models/crate.obj");
+        Call(app, "LoadSocketsForModel");
+        Get<string[]>(app, "_socketText")[0] = "";
+        Type(app, 310, "0.7");                  // the selected socket's X
+        Call(app, "SaveSocketSidecar");
+        Assert.Contains("0.7,", File.ReadAllText(Path.Combine(Assets, "models", "crate.obj.sockets.json")));
+        Call(app, "SaveSocketOverride");
+        Assert.True(link.Pump(() => Status(app).StartsWith("Saved 6 socket(s) for models/crate.obj")));
+        Send(app, PacketType.GmRequest, new GmRequest { Op = "socketdel", ModelPath = "models/crate.obj" });
+        Assert.True(link.Pump(() => Status(app).StartsWith("Cleared the world sockets")));
+    }
+}
