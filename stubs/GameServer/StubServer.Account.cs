@@ -22,7 +22,10 @@ internal sealed partial class StubServer
         });
         On<AuthRequest>(PacketType.Login, (s, r) =>
         {
-            if (!_accounts.TryGetValue(r.Username.Trim(), out var account)) { Auth(s, false, "No account has that name."); return; }
+            // The login screen says new names are registered: an unknown name makes its account.
+            if (r.Username.Trim().Length == 0 || r.Password.Length == 0) { Auth(s, false, "Enter a name and a password."); return; }
+            if (!_accounts.TryGetValue(r.Username.Trim(), out var account))
+                account = _accounts[r.Username.Trim()] = new Account { Username = r.Username.Trim(), Password = r.Password };
             if (account.Password != r.Password) { Auth(s, false, "Wrong password."); return; }
             s.Account = account;
             Auth(s, true, "");

@@ -118,7 +118,7 @@ internal sealed partial class StubServer
         p.Skills.Add(skill.Id);
         Tell(s, $"You have learned {skill.Name}.");
         SendState(s);
-        if (_lastDialog.TryGetValue(p.EntityId, out var npcId) && Actors.TryGetValue(npcId, out var a)) SendDialog(s, a);
+        RefreshDialog(s);
     }
 
     private Dictionary<string, double> Cooldowns(PlayerStateDto p)
@@ -323,7 +323,11 @@ internal sealed partial class StubServer
             a.Hp = a.MaxHp;
             a.Anim = a.Mark = 0;
             a.Loot = null;
-            foreach (var o in InZone(a.ZoneId).ToList()) Send(o, PacketType.SpawnBatch, new SpawnBatch { Entities = { SpawnOf(a) } });
+            foreach (var o in InZone(a.ZoneId).ToList())
+            {
+                Send(o, PacketType.Despawn, new DespawnDto { Id = a.Id });
+                Send(o, PacketType.SpawnBatch, new SpawnBatch { Entities = { SpawnOf(a) } });
+            }
         }
     }
 }

@@ -95,7 +95,7 @@ internal sealed partial class StubServer
 
     private void RefreshDialog(Session s)
     {
-        if (_lastDialog.TryGetValue(s.Player.EntityId, out var id) && Actors.TryGetValue(id, out var a) && a.Npc != null) SendDialog(s, a);
+        if (_lastDialog.TryGetValue(s.Player.EntityId, out var id) && Actors.TryGetValue(id, out var a) && a.Npc != null && Near(s, a.X, a.Z, 6f)) SendDialog(s, a);
     }
 
     private void AcceptQuest(Session s, string questId)
@@ -182,7 +182,7 @@ internal sealed partial class StubServer
         Professions = p.Professions.Select(x =>
         {
             var prof = Professions.Find(x.Id);
-            return new ProfessionLineDto { Id = x.Id, Name = Professions.Name(x.Id), Skill = x.Skill, Max = 300, Tool = prof?.ToolItemId ?? "", Workstation = prof?.Workstation ?? "" };
+            return new ProfessionLineDto { Id = x.Id, Name = Professions.Name(x.Id), Skill = x.Skill, Max = 300, Tool = prof != null && prof.ToolItemId.Length > 0 ? ItemName(prof.ToolItemId) : "", Workstation = prof?.Workstation ?? "" };
         }).ToList(),
         Recipes = Content.Recipes.Values.Where(r => Learned(p).Contains(r.Id)).Select(r => RecipeLine(p, r)).ToList(),
     };
@@ -235,7 +235,7 @@ internal sealed partial class StubServer
         }
         SendState(s);
         Send(s, PacketType.ProfessionWindow, ProfessionWindow(p, false));
-        RefreshDialog(s);
+        if (r.Op != "craft") RefreshDialog(s);
     }
 
     internal string ItemName(string id) => Content.Items.TryGetValue(id, out var it) ? it.Name : id;
