@@ -116,7 +116,7 @@ internal sealed partial class StubServer
         return p;
     }
 
-    private const int BagSize = 24, BankSize = 24;
+    private const int BagSize = 24, BankSize = 20;
     private static readonly string[] EquipSlots =
         { "mainhand", "offhand", "helmet", "chest", "legs", "boots", "necklace", "ring", "bag1", "bag2", "bag3", "bag4" };
 }

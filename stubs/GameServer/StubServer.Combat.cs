@@ -200,6 +200,7 @@ internal sealed partial class StubServer
             p.Level++;
             p.Points += 5;
             p.XpToNext = 100 * p.Level;
+            if (_parties.TryGetValue(p.EntityId, out var party)) SendParty(party);
         }
         foreach (var m in PartyOf(s)) Credit(m, "kill", c.Id, 1);
         SendState(s);
@@ -274,6 +275,7 @@ internal sealed partial class StubServer
         {
             x.Player.Attacking = false;
             Send(x, PacketType.DuelState, new DuelDto());
+            SendState(x);
             if (text.Length > 0) Tell(x, text);
         }
     }

@@ -9,6 +9,8 @@ internal sealed partial class StubServer
     private int _nextRoll = 1;
     /// <summary>Open need/greed rolls: the item, who may vote and the votes so far.</summary>
     private readonly Dictionary<int, (string item, List<int> voters, Dictionary<int, string> votes, double ends)> _rolls = new();
+    /// <summary>When each character's timed item effects (buffs) end, in run seconds.</summary>
+    private readonly Dictionary<(int, string), double> _buffUntil = new();
 
     private void RegisterItems()
     {
@@ -242,6 +244,14 @@ internal sealed partial class StubServer
         p.Hp = Math.Min(p.MaxHp, p.Hp + heal);
         p.Mana = Math.Min(p.MaxMana, p.Mana + mana);
         if (heal > 0) Send(s, PacketType.Combat, new CombatDto { EntityId = p.EntityId, Kind = (byte)CombatKind.Heal, Amount = heal, Text = $"{item.Name} restores {heal} health.", ShowInLog = true, X = s.X, Z = s.Z });
+        float lasts = new[] { item.StatBuffDuration, item.SpeedBuffDuration, item.HealthBuffDuration, item.ArmorMultiplierDuration, item.GlassCannonDuration, item.InvisibilityDuration,
+            item.ManaCostReductionDuration, item.XpBonusDuration, item.HealingReceivedDuration, item.PirateDuration, item.TransformDuration }.Max();
+        if (lasts > 0f)
+        {
+            _buffUntil[(p.EntityId, item.Id)] = Now + lasts;
+            p.Buffs.RemoveAll(b => b.Id == item.Id);
+            p.Buffs.Add(new BuffDto { Id = item.Id, Name = item.Name, Icon = item.Icon, Duration = lasts, Left = lasts });
+        }
         if (item.IsPetWhistle && Content.Pets.TryGetValue(item.PetUnlockId, out var pet))
         {
             Pets(p).Add(pet.Id);

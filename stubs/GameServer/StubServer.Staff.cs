@@ -239,6 +239,7 @@ internal sealed partial class StubServer
         var victim = InWorld.FirstOrDefault(o => o.Player.EntityId == target && o.Player.Hp > 0f);
         if (victim == null) { Reply(s, "Nothing to kill: no living target.", false); return; }
         victim.Player.Hp = 0f;
+        (victim.Player.CorpseX, victim.Player.CorpseZ, _deadFor[victim.Player.EntityId]) = (victim.X, victim.Z, 0f);
         SendState(victim);
         Reply(s, $"Killed {victim.Player.Name}.");
     }

@@ -116,6 +116,7 @@ internal sealed partial class StubServer
         Send(s, PacketType.WorldLayout, zoneId == TestRealmId ? new WorldEditDto() : Layout(zoneId));
         Send(s, PacketType.Day, Day(zoneId));
         Send(s, PacketType.ItemCatalog, new ItemCatalog { Items = Content.Items.Values.ToList() });
+        Send(s, PacketType.Guild, GuildOfPlayer(s) is { } guild ? GuildView(guild, p.EntityId) : new GuildDto());
         if (_tickets.Any(t => t.Owner == p.EntityId)) Send(s, PacketType.TicketBoard, OwnBoard(p));
         if (AccountRanks.Tickets(p.Role) && _tickets.Count > 0) Send(s, PacketType.TicketBoard, Inbox(0));
         if (_mail.Any(m => m.To == p.Name && !m.Read && !m.GoneTo)) Send(s, PacketType.MailBox, MailBox(p));
@@ -148,6 +149,7 @@ internal sealed partial class StubServer
         var taken = _taken.TryGetValue(p.EntityId, out var t) ? t.Where(x => x.Value > Now).Select(x => x.Key).ToList() : new();
         p.GatherHidden = taken.Where(k => k.StartsWith("gather:")).Select(k => k.Substring(7)).ToList();
         p.ProfessionHidden = taken.Where(k => k.StartsWith("prof:")).Select(k => k.Substring(5)).ToList();
+        p.Buffs.RemoveAll(b => !_buffUntil.TryGetValue((p.EntityId, b.Id), out var end) || (b.Left = (float)(end - Now)) <= 0f);
         Send(s, PacketType.PlayerState, p);
     }
 
