@@ -200,7 +200,6 @@ internal sealed partial class StubServer
             p.Level++;
             p.Points += 5;
             p.XpToNext = 100 * p.Level;
-            if (_parties.TryGetValue(p.EntityId, out var party)) SendParty(party);
         }
         foreach (var m in PartyOf(s)) Credit(m, "kill", c.Id, 1);
         SendState(s);

@@ -256,6 +256,7 @@ internal sealed partial class StubServer
         {
             Pets(p).Add(pet.Id);
             Send(s, PacketType.PetUnlocked, new PetUnlockedDto { Name = pet.Name });
+            SendRoster(s);
         }
         if (item.MountSpeed > 0f) (p.Mounted, p.MountItemId) = (true, item.Id);
         if (item.IsPetWhistle || item.Stackable || item.IsFood || item.IsPotion)

@@ -29,7 +29,6 @@ internal sealed partial class StubServer
     {
         var p = s.Player;
         if (p == null) return;
-        Console.WriteLine($"   DEBUG at {s.X:0.0},{s.Z:0.0} yaw {s.Yaw:0.00}; " + string.Join(" ", Actors.Values.Where(a => a.ZoneId == p.ZoneId && a.Kind != 2).Select(a => $"{a.Id}:{a.Kind}@{a.X:0},{a.Z:0}")));
         if (p.Ghost)
         {
             if (Actors.Values.Any(a => a.ZoneId == p.ZoneId && a.Npc is { SpiritHealer: true } && Near(s, a.X, a.Z, 8f))) Revive(s, s.X, s.Z);

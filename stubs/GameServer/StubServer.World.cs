@@ -151,6 +151,7 @@ internal sealed partial class StubServer
         p.ProfessionHidden = taken.Where(k => k.StartsWith("prof:")).Select(k => k.Substring(5)).ToList();
         p.Buffs.RemoveAll(b => !_buffUntil.TryGetValue((p.EntityId, b.Id), out var end) || (b.Left = (float)(end - Now)) <= 0f);
         Send(s, PacketType.PlayerState, p);
+        if (_parties.TryGetValue(p.EntityId, out var party)) SendParty(party);
     }
 
     internal SpawnDto SpawnOf(Session s)

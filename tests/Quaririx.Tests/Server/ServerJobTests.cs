@@ -199,6 +199,7 @@ public class ServerJobTests
         Send(jon, PacketType.TradeAction, new TradeRequest { Op = "accept" });
         Assert.True(link.Pump(() => Get<TradeDto>(ivy, "_trade") != null));
         Send(ivy, PacketType.TradeAction, new TradeRequest { Op = "copper", Copper = 500 });
+        Assert.True(link.Pump(() => Get<TradeDto>(jon, "_trade") is { TheirCopper: 500 }));
         foreach (var a in new[] { ivy, jon }) Send(a, PacketType.TradeAction, new TradeRequest { Op = "confirm" });
         Assert.True(link.Pump(() => Me(jon).Copper == Me(ivy).Copper + 1000));
 
