@@ -27,6 +27,7 @@ internal sealed partial class StubServer
             if (!_accounts.TryGetValue(r.Username.Trim(), out var account))
                 account = _accounts[r.Username.Trim()] = new Account { Username = r.Username.Trim(), Password = r.Password };
             if (account.Password != r.Password) { Auth(s, false, "Wrong password."); return; }
+            if (Banned(account.Username)) { Auth(s, false, "This account is banned."); return; }
             s.Account = account;
             Auth(s, true, "");
         });
@@ -75,7 +76,7 @@ internal sealed partial class StubServer
                 Auth(s, false, "No such character.");
                 return;
             }
-            state.Role = _options.Role;
+            state.Role = RoleOf(s.Account.Username);
             bool test = r.Realm == TestRealmId;
             EnterWorld(s, state, test ? TestRealmId : Content.Zone.Id, Content.Zone.SpawnX, Content.Zone.SpawnZ);
         });

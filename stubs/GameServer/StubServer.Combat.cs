@@ -192,8 +192,16 @@ internal sealed partial class StubServer
         foreach (var d in c.Drops.Where(d => Content.Items.ContainsKey(d.ItemId))) a.Loot.Items.Add(new BagSlotDto { Has = true, ItemId = d.ItemId, Count = 1 });
         foreach (var o in InZone(a.ZoneId).ToList()) Send(o, PacketType.SpawnBatch, new SpawnBatch { Entities = { SpawnOf(a) } });
         int xp = c.Xp > 0 ? c.Xp : 10;
-        p.Xp += xp;
         Send(s, PacketType.Combat, new CombatDto { Kind = (byte)CombatKind.Notice, Text = $"{a.Name} dies. You gain {xp} experience.", ShowInLog = true });
+        GainXp(p, xp);
+        foreach (var m in PartyOf(s)) Credit(m, "kill", c.Id, 1);
+        SendState(s);
+    }
+
+    /// <summary>Experience from a row's own number; each full bar is a level and five stat points.</summary>
+    internal static void GainXp(PlayerStateDto p, int xp)
+    {
+        p.Xp += xp;
         while (p.Xp >= p.XpToNext && p.XpToNext > 0)
         {
             p.Xp -= p.XpToNext;
@@ -201,8 +209,6 @@ internal sealed partial class StubServer
             p.Points += 5;
             p.XpToNext = 100 * p.Level;
         }
-        foreach (var m in PartyOf(s)) Credit(m, "kill", c.Id, 1);
-        SendState(s);
     }
 
     /// <summary>One step of progress on every open objective of that type and target.</summary>

@@ -121,7 +121,7 @@ internal sealed partial class StubServer
         if (item.Length > 0 && !Give(p, item, 1)) { Notice(s, "Your bags are full."); return; }
         qp.TurnedIn = true;
         p.Copper += q.Copper;
-        p.Xp += q.Xp;
+        GainXp(p, q.Xp);
         Tell(s, $"Quest complete: {q.Name}");
         Send(s, PacketType.Combat, new CombatDto { Kind = (byte)CombatKind.CoinGain, Amount = q.Copper, Text = $"You receive {Money.Text(q.Copper)}.", ShowInLog = true, X = s.X, Z = s.Z });
         SendState(s);

@@ -65,6 +65,8 @@ internal sealed partial class StubServer
     private readonly List<Ticket> _tickets = new();
     private readonly Dictionary<int, HashSet<string>> _pets = new();
     private int _nextMail = 1, _nextListing = 1, _nextTicket = 1;
+    /// <summary>Until when a pet sent to attack stays at its target instead of following.</summary>
+    private readonly Dictionary<int, double> _petHold = new();
 
     private void RegisterSocial()
     {
@@ -120,6 +122,7 @@ internal sealed partial class StubServer
         if (p == null) return;
         string text = m.Text.Trim();
         if (text.Length == 0) return;
+        if (Muted(s)) { Tell(s, "You are muted."); return; }
         if (text.StartsWith("/w ", StringComparison.OrdinalIgnoreCase))
         {
             var rest = text.Substring(3).Trim();
@@ -748,9 +751,15 @@ internal sealed partial class StubServer
         if (r.Command == "attack" && ActorAt(s, p.TargetId) is { Kind: ActorKind.Mob } target)
         {
             (pet.X, pet.Z) = (target.X + 1f, target.Z);
+            _petHold[pet.Id] = Now + 5;
             Hit(s, target.Id, def.Damage, pet.Name + "'s bite");
         }
-        else if (r.Command == "return") (pet.X, pet.Z) = (s.X + 1.5f, s.Z);
+        else if (r.Command == "attack") Notice(s, "Your pet needs a hostile target.");
+        else if (r.Command == "return")
+        {
+            _petHold.Remove(pet.Id);
+            (pet.X, pet.Z) = (s.X + 1.5f, s.Z);
+        }
     }
 
     /// <summary>What a leaving character had open with others ends; its pet goes with it.</summary>

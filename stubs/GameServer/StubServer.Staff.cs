@@ -232,7 +232,7 @@ internal sealed partial class StubServer
         if (Actors.TryGetValue(target, out var a) && a.Kind != ActorKind.Npc && a.Hp > 0f)
         {
             a.Hp = 0f;
-            a.Anim = (byte)Anim.Dead;
+            if (a.Creature != null) Kill(s, a); else a.Anim = (byte)Anim.Dead;
             Reply(s, $"Killed {a.Name}.");
             return;
         }

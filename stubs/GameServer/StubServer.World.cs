@@ -116,6 +116,7 @@ internal sealed partial class StubServer
         Send(s, PacketType.WorldLayout, zoneId == TestRealmId ? new WorldEditDto() : Layout(zoneId));
         Send(s, PacketType.Day, Day(zoneId));
         Send(s, PacketType.ItemCatalog, new ItemCatalog { Items = Content.Items.Values.ToList() });
+        if (_socketSets.Count > 0) Send(s, PacketType.SocketCatalog, new SocketCatalog { Sets = _socketSets.Values.ToList() });
         Send(s, PacketType.Guild, GuildOfPlayer(s) is { } guild ? GuildView(guild, p.EntityId) : new GuildDto());
         if (_tickets.Any(t => t.Owner == p.EntityId)) Send(s, PacketType.TicketBoard, OwnBoard(p));
         if (AccountRanks.Tickets(p.Role) && _tickets.Count > 0) Send(s, PacketType.TicketBoard, Inbox(0));
@@ -213,7 +214,7 @@ internal sealed partial class StubServer
         if (now - _lastSnap < SnapEvery) return;
         _lastSnap = now;
         foreach (var s in InWorld.Where(s => s.Player.Pet != null).ToList())
-            if (Actors.TryGetValue(PetId(s.Player), out var pet) && (MathF.Abs(pet.X - s.X) > 4f || MathF.Abs(pet.Z - s.Z) > 4f))
+            if (Actors.TryGetValue(PetId(s.Player), out var pet) && !(_petHold.TryGetValue(pet.Id, out var hold) && hold > Now) && (MathF.Abs(pet.X - s.X) > 4f || MathF.Abs(pet.Z - s.Z) > 4f))
                 (pet.X, pet.Z, pet.Yaw) = (s.X - MathF.Sin(s.Yaw) * 1.5f, s.Z - MathF.Cos(s.Yaw) * 1.5f, s.Yaw);
         foreach (var zone in InWorld.GroupBy(s => s.Player.ZoneId).ToList())
         {
