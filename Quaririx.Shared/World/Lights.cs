@@ -84,12 +84,12 @@ public static partial class Interactables
 
     public static bool IsPropKind(string kind) => kind is "mailbox" or "portal" or "dungeon_entrance" or "dungeon_return";
 
-    /// <summary>Gates are walked up to from further off; bigger props reach further.</summary>
+    /// <summary>A prop is used from within its scaled radius plus slack, the distance past which the
+    /// client closes a gate's window again.</summary>
     public static float PropReach(PropDef prop)
     {
-        PropAxes.Of(prop, out float x, out _, out float z);
-        float near = prop.Kind == "mailbox" ? 3f : 6f;
-        return near * Math.Max(1f, Math.Max(x, z));
+        float size = prop.Scale < 0.25f ? 1f : prop.Scale;
+        return size * 1.35f + 1.6f;
     }
 
     /// <summary>A station is worked from inside its radius (3 when unset).</summary>
