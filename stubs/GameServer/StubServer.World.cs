@@ -200,6 +200,12 @@ internal sealed partial class StubServer
         MovementMotor.Step(ref st, ref input, 0.05f, speed, p.Mounted);
         s.Moved |= st.X != s.X || st.Z != s.Z || st.Air != s.Air;
         (s.X, s.Z, s.Yaw, s.Air, s.AirVel, s.AirTime, s.ApexY) = (st.X, st.Z, st.Yaw, st.Air, st.AirVel, st.AirTime, st.ApexY);
+        // Walking away from the NPC last talked to closes its dialog.
+        if (_lastDialog.TryGetValue(p.EntityId, out var npc) && Actors.TryGetValue(npc, out var a) && !Near(s, a.X, a.Z, 6f))
+        {
+            _lastDialog.Remove(p.EntityId);
+            Send(s, PacketType.Close, new CloseDto { Window = 1 });
+        }
         if (m.Seq != 0)
             Send(s, PacketType.MoveAck, new MoveAckDto { Seq = m.Seq, X = st.X, Z = st.Z, Air = st.Air, AirVel = st.AirVel, Speed = speed }, false);
     }
