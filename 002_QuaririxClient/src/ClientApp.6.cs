@@ -502,7 +502,7 @@ internal sealed partial class ClientApp
             return;
         }
         // Interact with the current target.
-        if (key == Binds["Interact"]) { TryInteract(InteractableTargetId(), ""); return; }
+        if (key == Binds["Interact"]) { TryInteract(InteractableTargetId(), _interact.WorldTarget); return; }
         // Jump (outside build mode).
         if (key == Binds["Jump"]) { if (!_buildMode) _jumpSend = 0.16f; return; }
         // Cycle through targets.
