@@ -14,9 +14,6 @@ internal sealed partial class StubServer
     private readonly Dictionary<NetPeer, Session> _sessions = new();
     internal ContentDb Content { get; private set; }
 
-    /// <summary>Everything sent, for tests: (peer, type, body).</summary>
-    internal Action<Session, PacketType, object> Sent;
-
     public StubServer(StubOptions options)
     {
         _options = options;
@@ -59,7 +56,6 @@ internal sealed partial class StubServer
 
     internal void Send<T>(Session session, PacketType type, T value, bool reliable = true)
     {
-        Sent?.Invoke(session, type, value);
         session.Peer?.Send(Packets.Write(type, value), reliable ? DeliveryMethod.ReliableOrdered : DeliveryMethod.Unreliable);
     }
 
