@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Drawing.Design;
 using System.Runtime.CompilerServices;
+using System.Windows.Forms;
 using Quaririx.Editor;
 using Quaririx.Shared;
 using Xunit;
@@ -81,7 +82,22 @@ public class EditorTests : IDisposable
         Assert.Equal("new_item", EditorContext.RowId(_ctx.NewRow(typeof(ItemDef))));
         Assert.Equal("new_item_2", EditorContext.RowId(_ctx.NewRow(typeof(ItemDef))));
         Assert.Contains("new_item_2", Ids("item"));
+
+        // Through the window: New row with a filter the new id does not match lists and selects it.
+        using var form = new EditorForm(_dir);
+        form.Show();
+        var all = Controls(form).ToList();
+        var types = all.OfType<ListBox>().First(l => l.Items.Count > 0 && !(l.Items[0] is string));
+        types.SelectedIndex = types.Items.Cast<object>().Select(t => t.ToString()).ToList().IndexOf("Items");
+        all.OfType<TextBox>().Single(t => t.Parent is FlowLayoutPanel).Text = "sword";
+        all.OfType<Button>().Single(b => b.Text == "New row").PerformClick();
+        var rows = all.OfType<ListBox>().Single(l => l.Items.Contains("new_item"));
+        Assert.Equal("new_item", rows.SelectedItem);
+        Assert.Same(ReferenceCatalog.Content.Items["new_item"], all.OfType<PropertyGrid>().Single().SelectedObject);
     }
+
+    private static IEnumerable<Control> Controls(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
     [Fact]
     public void E5_Duplicate_IsADeepCopyUnderCopyIds()

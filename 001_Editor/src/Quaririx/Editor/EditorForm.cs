@@ -290,6 +290,8 @@ internal sealed class EditorForm : Form
         if (type == null) return;
         var row = _ctx.NewRow(type.RowType);
         if (row == null) { _status.Text = "This type cannot be added to."; return; }
+        // The filter is cleared so the new id is listed whatever the box held.
+        _filter.Text = "";
         FillRows();
         // The list was rebuilt, so the new row is found by id to select it.
         SelectId(EditorContext.RowId(row));
