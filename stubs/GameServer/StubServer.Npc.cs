@@ -62,10 +62,13 @@ internal sealed partial class StubServer
             ProfessionTrainer = prof == "cooking" ? "" : prof, CookingTrainer = prof == "cooking",
             ProfessionKnown = p.Professions.Any(x => x.Id.Equals(prof, StringComparison.OrdinalIgnoreCase)),
         };
+        // A designed NPC's wares keep the price typed for each item ("id:price;...").
+        var kept = (_npcWares.TryGetValue(n.Id, out var w) ? w : "").Split(';').Select(x => x.Split(':')).Where(x => x.Length > 1).ToList();
         foreach (var id in n.Shop.Where(Content.Items.ContainsKey))
         {
             var item = Content.Items[id];
-            d.Shop.Add(new ShopLineDto { ItemId = item.Id, Name = item.Name, Rarity = item.Rarity, Price = item.Cost, LevelReq = item.LevelReq });
+            var typed = kept.FirstOrDefault(x => x[0].Trim().Equals(id, StringComparison.OrdinalIgnoreCase));
+            d.Shop.Add(new ShopLineDto { ItemId = item.Id, Name = item.Name, Rarity = item.Rarity, Price = typed != null ? I(typed[1], item.Cost) : item.Cost, LevelReq = item.LevelReq });
         }
         if (n.Trainer)
             foreach (var sk in Content.Skills.Values.Where(k => k.ClassId.Equals(p.ClassId, StringComparison.OrdinalIgnoreCase)).OrderBy(k => k.LevelReq))

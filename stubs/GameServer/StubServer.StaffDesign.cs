@@ -14,7 +14,7 @@ internal sealed partial class StubServer
         op("mkitem", AccountRanks.Gm, (s, r) => SaveItem(s, r, false));
         op("edititem", AccountRanks.Gm, (s, r) => SaveItem(s, r, true));
         op("delitem", AccountRanks.Gm, RemoveItem);
-        op("dungeon", AccountRanks.Builder, Dungeon);
+        op("dungeon", AccountRanks.Seer, Dungeon);
         op("realm", AccountRanks.Builder, Realm);
         op("socketsave", AccountRanks.Builder, SaveSockets);
         op("socketdel", AccountRanks.Builder, RemoveSockets);
@@ -131,6 +131,8 @@ internal sealed partial class StubServer
     {
         string action = r.A ?? "";
         if (action == "list") { Send(s, PacketType.DungeonCatalog, Catalog()); return; }
+        // The list only reads and is answered for every staff rank; the edits keep builder rank.
+        if (s.Player.Role < AccountRanks.Builder) { Reply(s, "Your rank does not allow that.", false); return; }
         if (action == "create") { CreateDungeon(s, r); return; }
         if (!Content.Dungeons.TryGetValue(r.H ?? "", out var d)) { Reply(s, $"No dungeon \"{r.H}\".", false); return; }
         switch (action)

@@ -290,16 +290,16 @@ internal sealed partial class StubServer
             if (!Content.Items.ContainsKey(item)) { Reply(s, $"No item {item} to drop.", false); return; }
             drops.Add(new CreatureDrop { ItemId = item, Chance = Math.Clamp(F(cut > 0 ? pair.Substring(cut + 1) : "0") / 100f, 0f, 1f) });
         }
-        int min = I(d[7], c.CopperMin), max = I(d[8], c.CopperMax);
+        int min = I(d[6], c.CopperMin), max = I(d[7], c.CopperMax);
         if (min < 0 || max < min) { Reply(s, "Copper: Lo must be 0 or more and Hi at least Lo.", false); return; }
         c.Hp = Math.Max(0.01f, F(d[0], c.Hp * 100f) / 100f);
         c.Damage = Math.Max(0f, F(d[1], c.Damage * 100f) / 100f);
         c.Armor = Math.Max(0f, F(d[2], c.Armor * 100f) / 100f);
         c.GearChance = Math.Clamp(F(d[3], c.GearChance * 100f) / 100f, 0f, 1f);
         (c.CopperMin, c.CopperMax) = (min, max);
-        c.CopperChance = Math.Clamp(F(d[9], c.CopperChance * 100f) / 100f, 0f, 1f);
-        c.Archetype = d[10].Trim();
-        if (I(d[11]) > 0) c.Height = I(d[11]) / 100f;
+        c.CopperChance = Math.Clamp(F(d[8], c.CopperChance * 100f) / 100f, 0f, 1f);
+        c.Archetype = d[9].Trim();
+        if (I(d[10]) > 0) c.Height = I(d[10]) / 100f;
         c.Drops = drops;
         RespawnMobsOf(c.Id);
         Changed(s, ZoneOf(s), $"Saved {c.Name}: {drops.Count} drop(s).");

@@ -170,6 +170,20 @@ public class StaffJobTests
         Call(app, "SendEnemy", true);
         Assert.True(link.Pump(() => Get<List<CreatureDto>>(app, "_creatures").Any(c => c.Id == "bog_brute")));
 
+        // Creature stats: the typed copper range and shape, sent as "Save creature & drops" builds its form.
+        Call(app, "LoadCreature", "wolf");
+        Set(app, "_mobGoldMin", "");
+        Type(app, 85, "3");
+        Set(app, "_mobGoldMax", "");
+        Type(app, 86, "9");
+        Set(app, "_mobArchetype", "beast");
+        string V(string field) => Get<string>(app, field);
+        Send(app, PacketType.GmRequest, new GmRequest { Op = "mob", A = "wolf", E = "", F = "drops-v1",
+            D = $"{V("_mobHp")}|{V("_mobDmg")}|{V("_mobArm")}|{V("_mobGear")}|||{V("_mobGoldMin")}|{V("_mobGoldMax")}|{V("_mobGoldChance")}|{V("_mobArchetype")}|100" });
+        var wolf = link.Server.Content.Creatures["wolf"];
+        Assert.True(link.Pump(() => wolf.CopperMax == 9));
+        Assert.Equal((3, "beast"), (wolf.CopperMin, wolf.Archetype));
+
         Type(app, 68, "yard");
         Set(app, "_regionClosed", true);
         Get<List<float>>(app, "_regionPoints").AddRange(new[] { 10f, 10f, 30f, 10f, 30f, 30f });
