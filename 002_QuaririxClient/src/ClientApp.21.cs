@@ -85,6 +85,8 @@ internal sealed partial class ClientApp
         var p = new Rect(UiWidth - 408f - 632f, 88f, 616f, 510f);
         if (_renderer.HasFrame("bag")) _renderer.BlitFrame("bag", p.X, p.Y, p.W, p.H, 36f, Vector4.One);
         else Panel(p, "Guild Bank");
+        // The vault's free area: a bag item dropped here goes to the first free slot.
+        Hot("guildbank", p);
         if (Button("guildbank-close", new Rect(p.X + p.W - 30f, p.Y + 4f, 24f, 20f), "x"))
         {
             _guildBankOpen = false;

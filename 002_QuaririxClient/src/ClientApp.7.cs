@@ -643,6 +643,9 @@ internal sealed partial class ClientApp
                     _localPlayer.ActionBar[barSlot] = skillId;
             }
         }
+        // A bag item dropped on the guild bank goes through its deposit, which reads _dragBag.
+        else if (hit == "guildbank" || hit.StartsWith("guildbank:", StringComparison.Ordinal))
+            FinishDrag(hit);
         else if (TargetLoc(hit) is { } to)
         {
             if (to.Container == ItemContainer.Offer)

@@ -150,7 +150,7 @@ public class ServerJobTests
     [Fact]
     public void C8EquipBankAndActionBar()
     {
-        using var link = new StubLink();
+        using var link = new StubLink("--role", "3");
         var app = link.Player("gus", "Gus");
         Call(app, "HandleRight", "bag:0");
         Assert.True(link.Pump(() => Me(app).Equipment.Any(e => e.Slot == "mainhand" && e.Item.ItemId == "iron_sword")));
@@ -162,6 +162,23 @@ public class ServerJobTests
         Assert.True(link.Pump(() => Me(app).Bag[10].Has && !Me(app).Bag[0].Has));
         Send(app, PacketType.BankDeposit, new BankDepositRequest { BagIndex = 10, BankIndex = -1 });
         Assert.True(link.Pump(() => Me(app).Bank[0].Has && !Me(app).Bag[10].Has));
+
+        // Guild bank: a bag item dragged onto a vault slot lands there, onto the vault's free area in the first free slot.
+        Send(app, PacketType.GmRequest, new GmRequest { Op = "gold", B = "Gus", N = 1_000_000 });
+        Assert.True(link.Pump(() => Me(app).Copper >= 1_000_000));
+        Set(app, "_guildCreateField", "Vaulters");
+        Call(app, "SubmitGuildCreate");
+        Assert.True(link.Pump(() => Get<GuildDto>(app, "_guild") != null));
+        foreach (var (slot, hit) in new[] { (1, "guildbank:3"), (2, "guildbank") })
+        {
+            // A press on bag slot N sets both; the release finishes the drag on what is under the pointer.
+            Set(app, "_dragBag", slot);
+            Set(app, "_dragLoc", new MoveLoc { Container = 0, SlotIndex = slot });
+            Call(app, "FinishDragLoc", hit);
+            Assert.True(link.Pump(() => !Me(app).Bag[slot].Has));
+        }
+        var vault = Get<GuildBankDto>(app, "_guildBank").Slots;
+        Assert.Equal(("wooden_shield", "padded_vest"), (vault[3].ItemId, vault[0].ItemId));
     }
 
     [Fact]
