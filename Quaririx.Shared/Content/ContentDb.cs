@@ -58,11 +58,24 @@ public partial class ContentDb
         return db;
     }
 
-    /// <summary>The map of a zone id: a dungeon's own map, or the overworld under its id; else null.</summary>
+    /// <summary>The test realm's zone id.</summary>
+    public const string TestRealmId = "testrealm";
+    private ZoneDef _testRealm;
+
+    /// <summary>
+    /// The map of a zone id: a dungeon's own map, the test realm (flat, bare and empty, the
+    /// overworld's size and spawn; one map for the run), or the overworld under its id; else null.
+    /// </summary>
     public ZoneDef ZoneMap(string zoneId)
     {
         if (string.IsNullOrEmpty(zoneId)) return null;
         if (Dungeons.TryGetValue(zoneId, out var dungeon)) return dungeon.Map;
+        if (zoneId.Equals(TestRealmId, StringComparison.OrdinalIgnoreCase))
+            return _testRealm ??= new ZoneDef
+            {
+                Id = TestRealmId, Name = "Test Realm", Size = Zone.Size, SpawnX = Zone.SpawnX, SpawnZ = Zone.SpawnZ,
+                Indoor = true, Bare = true, // Indoor keeps the ground flat (Heightfield.Base).
+            };
         return zoneId.Equals(Zone.Id, StringComparison.OrdinalIgnoreCase) ? Zone : null;
     }
 

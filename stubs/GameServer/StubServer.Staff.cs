@@ -205,7 +205,7 @@ internal sealed partial class StubServer
 
     private ZoneDef ZoneOf(Session s) => MapOf(s.Player?.ZoneId ?? "");
 
-    private string ZoneIdOf(ZoneDef zone) => zone == _testRealm ? TestRealmId
+    private string ZoneIdOf(ZoneDef zone) => zone == MapOf(TestRealmId) ? TestRealmId
         : Content.Dungeons.Values.FirstOrDefault(d => d.Map == zone)?.Id ?? Content.Zone.Id;
 
     // ----- the GM panel

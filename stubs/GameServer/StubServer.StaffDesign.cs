@@ -235,7 +235,7 @@ internal sealed partial class StubServer
 
     private void Realm(Session s, GmRequest r)
     {
-        if (r.A == "test") { Transfer(s, TestRealmId, _testRealm.SpawnX, _testRealm.SpawnZ); Reply(s, "In the test realm."); }
+        if (r.A == "test") { Transfer(s, TestRealmId, MapOf(TestRealmId).SpawnX, MapOf(TestRealmId).SpawnZ); Reply(s, "In the test realm."); }
         else if (r.A == "world") { Transfer(s, Content.Zone.Id, Content.Zone.SpawnX, Content.Zone.SpawnZ); Reply(s, $"Back in {Content.Zone.Name}."); }
         else Reply(s, $"No realm \"{r.A}\".", false);
     }

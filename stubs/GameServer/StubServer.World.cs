@@ -24,11 +24,10 @@ internal sealed class Actor
 
 internal sealed partial class StubServer
 {
-    internal const string TestRealmId = "testrealm";
+    internal const string TestRealmId = ContentDb.TestRealmId;
     private const float SprintFactor = 1.1f, SnapEvery = 0.1f;
 
     internal readonly Dictionary<int, Actor> Actors = new();
-    private ZoneDef _testRealm;
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private double _lastTick, _lastSnap;
     /// <summary>The day cycle, in minutes, and where the clock stood (seconds) when the run began.</summary>
@@ -36,11 +35,6 @@ internal sealed partial class StubServer
 
     private void RegisterWorld()
     {
-        _testRealm = new ZoneDef
-        {
-            Id = TestRealmId, Name = "Test Realm", Size = Content.Zone.Size, Seed = Content.Zone.Seed,
-            SpawnX = Content.Zone.SpawnX, SpawnZ = Content.Zone.SpawnZ, Biomes = Content.Zone.Biomes, Towns = Content.Zone.Towns,
-        };
         SpawnActors();
         On<MoveRequest>(PacketType.Move, OnMove);
         RegisterCombat();
@@ -90,7 +84,7 @@ internal sealed partial class StubServer
     }
 
     /// <summary>The map a zone id walks on: the test realm, a dungeon's map or the overworld.</summary>
-    internal ZoneDef MapOf(string zoneId) => zoneId == TestRealmId ? _testRealm : Content.ZoneMap(zoneId) ?? Content.Zone;
+    internal ZoneDef MapOf(string zoneId) => Content.ZoneMap(zoneId) ?? Content.Zone;
 
     /// <summary>
     /// Puts a character into a zone at x, z: its state first, then the actors there, the layout, the

@@ -64,6 +64,11 @@ public class ServerJobTests
         Call(app, "EnterSelected");
         Assert.True(link.Pump(() => Me(app) != null));
         Assert.Equal(StubServer.TestRealmId, Me(app).ZoneId);
+        // The client walks the test realm's own map: flat ground, no town or biome to name the area.
+        Assert.True(link.Pump(() => WorldGen.Zone.Id == StubServer.TestRealmId));
+        float x = WorldGen.Zone.SpawnX, z = WorldGen.Zone.SpawnZ;
+        Assert.Single(new[] { (x, z), (x + 40f, z - 30f), (10f, 10f) }.Select(p => WorldGen.Height(p.Item1, p.Item2)).Distinct());
+        Assert.Equal("Test Realm", WorldGen.AreaName(x, z));
     }
 
     [Fact]
