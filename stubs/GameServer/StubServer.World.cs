@@ -107,7 +107,7 @@ internal sealed partial class StubServer
         foreach (var a in Actors.Values.Where(a => a.ZoneId == zoneId)) batch.Entities.Add(SpawnOf(a));
         Send(s, PacketType.SpawnBatch, batch);
         Broadcast(s, PacketType.SpawnBatch, new SpawnBatch { Entities = { SpawnOf(s) } });
-        Send(s, PacketType.WorldLayout, zoneId == TestRealmId ? new WorldEditDto() : Layout(zoneId));
+        Send(s, PacketType.WorldLayout, Layout(zoneId));
         Send(s, PacketType.Day, Day(zoneId));
         Send(s, PacketType.ItemCatalog, new ItemCatalog { Items = Content.Items.Values.ToList() });
         if (_socketSets.Count > 0) Send(s, PacketType.SocketCatalog, new SocketCatalog { Sets = _socketSets.Values.ToList() });
