@@ -372,6 +372,8 @@ internal sealed partial class ClientApp
         {
             Panel(r1, "Bags");
         }
+        // The bags' free area: a bank item dropped here goes to the first free bag slot.
+        Hot("bags", r1);
         PanelDragHandle("bags", r1, ParchmentTitleRect(r1));
         _renderer.Text(r1.X + 36, r1.Y + PanelHeaderH, "Bags", Gold, 2f);
         DrawMoney(r1.X + 36, r1.Y + 52, _localPlayer.Copper, ParchmentDim);

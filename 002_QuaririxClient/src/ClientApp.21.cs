@@ -18,6 +18,8 @@ internal sealed partial class ClientApp
         var p = new Rect(UiWidth - 408f - 632f, 88f, 616f, 510f);
         if (_renderer.HasFrame("bag")) _renderer.BlitFrame("bag", p.X, p.Y, p.W, p.H, 36f, Vector4.One);
         else Panel(p, "Bank");
+        // The bank's free area: a bag item dropped here goes to the end of the bank.
+        Hot("bank", p);
         if (Button("bank-close", new Rect(p.X + p.W - 30f, p.Y + 4f, 24f, 20f), "x")) _dialog = null;
         _renderer.Text(p.X + PanelHeaderH, p.Y + PanelHeaderH, "Bank", Gold, 2f);
 

@@ -369,6 +369,10 @@ internal sealed partial class ClientApp
                 }
                 _clicked = "";
             }
+            else if (hit == "region-map" && TryMapTeleport(UiMouse, hit))
+            {
+                _clicked = "";
+            }
             else if (hit == "region-map")
             {
                 _regionDrag = true;

@@ -181,10 +181,11 @@ internal sealed partial class StubServer
         var wares = npc.Shop.Where(Content.Items.ContainsKey).ToList();
         if (r.Index < 0 || r.Index >= wares.Count) return;
         var item = Content.Items[wares[r.Index]];
-        if (p.Copper < item.Cost) { Notice(s, "You cannot afford that."); return; }
+        int price = WarePrice(npc, item);
+        if (p.Copper < price) { Notice(s, "You cannot afford that."); return; }
         if (!Give(p, item.Id, 1)) { Notice(s, "Your bags are full."); return; }
-        p.Copper -= item.Cost;
-        Send(s, PacketType.Combat, new CombatDto { Kind = (byte)CombatKind.Loss, Amount = item.Cost, Text = $"You bought {item.Name} for {Money.Text(item.Cost)}.", ShowInLog = true, X = s.X, Z = s.Z });
+        p.Copper -= price;
+        Send(s, PacketType.Combat, new CombatDto { Kind = (byte)CombatKind.Loss, Amount = price, Text = $"You bought {item.Name} for {Money.Text(price)}.", ShowInLog = true, X = s.X, Z = s.Z });
         SendState(s);
     }
 

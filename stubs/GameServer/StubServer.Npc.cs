@@ -45,6 +45,14 @@ internal sealed partial class StubServer
 
     private static bool Near(Session s, float x, float z, float reach) => (s.X - x) * (s.X - x) + (s.Z - z) * (s.Z - z) <= reach * reach;
 
+    /// <summary>What an NPC asks for an item: a designed NPC's wares keep the price typed for each item ("id:price;..."), else its content cost.</summary>
+    private int WarePrice(NpcDef n, ItemDef item)
+    {
+        var typed = (_npcWares.TryGetValue(n.Id, out var w) ? w : "").Split(';').Select(x => x.Split(':'))
+            .FirstOrDefault(x => x.Length > 1 && x[0].Trim().Equals(item.Id, StringComparison.OrdinalIgnoreCase));
+        return typed != null ? I(typed[1], item.Cost) : item.Cost;
+    }
+
     /// <summary>An NPC's dialog from its row: its greeting and quest line, wares, skills, quests and roles.</summary>
     internal void SendDialog(Session s, Actor a)
     {
@@ -62,13 +70,10 @@ internal sealed partial class StubServer
             ProfessionTrainer = prof == "cooking" ? "" : prof, CookingTrainer = prof == "cooking",
             ProfessionKnown = p.Professions.Any(x => x.Id.Equals(prof, StringComparison.OrdinalIgnoreCase)),
         };
-        // A designed NPC's wares keep the price typed for each item ("id:price;...").
-        var kept = (_npcWares.TryGetValue(n.Id, out var w) ? w : "").Split(';').Select(x => x.Split(':')).Where(x => x.Length > 1).ToList();
         foreach (var id in n.Shop.Where(Content.Items.ContainsKey))
         {
             var item = Content.Items[id];
-            var typed = kept.FirstOrDefault(x => x[0].Trim().Equals(id, StringComparison.OrdinalIgnoreCase));
-            d.Shop.Add(new ShopLineDto { ItemId = item.Id, Name = item.Name, Rarity = item.Rarity, Price = typed != null ? I(typed[1], item.Cost) : item.Cost, LevelReq = item.LevelReq });
+            d.Shop.Add(new ShopLineDto { ItemId = item.Id, Name = item.Name, Rarity = item.Rarity, Price = WarePrice(n, item), LevelReq = item.LevelReq });
         }
         if (n.Trainer)
             foreach (var sk in Content.Skills.Values.Where(k => k.ClassId.Equals(p.ClassId, StringComparison.OrdinalIgnoreCase)).OrderBy(k => k.LevelReq))

@@ -184,6 +184,22 @@ public class ServerJobTests
         }
         var vault = Get<GuildBankDto>(app, "_guildBank").Slots;
         Assert.Equal(("wooden_shield", "padded_vest"), (vault[3].ItemId, vault[0].ItemId));
+
+        // Free areas, dragged with the mouse over the drawn windows: a guild-bank item and a bank item dropped on the
+        // bags window go to the first free bag slot, a bag item dropped on the bank window to the bank's first free slot.
+        var mouse = new TestMouse(app);
+        foreach (var (window, from, to, landed) in new (string, string, string, Func<bool>)[]
+        {
+            ("DrawGuildBank", "guildbank:0", "bags", () => Me(app).Bag[0].ItemId == "padded_vest"),
+            ("DrawBank", "bank:0", "bags", () => Me(app).Bag[1].ItemId == "iron_sword"),
+            ("DrawBank", "bag:0", "bank", () => Me(app).Bank[0].ItemId == "padded_vest"),
+        })
+        {
+            TestMouse.Draw(app, "DrawBags", window);
+            mouse.Frame(app, TestMouse.Corner(app, from), true);
+            mouse.Frame(app, TestMouse.Corner(app, to), false);
+            Assert.True(link.Pump(landed));
+        }
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Numerics;
 using Quaririx.Client;
 using Quaririx.Client.Assets;
 using Quaririx.Shared;
@@ -151,9 +152,22 @@ public class StaffJobTests
         Assert.True(link.Pump(() => Status(app) == "Give the NPC a name first."));
         Type(app, 28, "mara");
         Type(app, 29, "hello there");
+        Set(app, "_npcVendor", true);
+        Set(app, "_shopItem", "bread");
+        Set(app, "_shopPrice", "77");
+        Call(app, "AddWare");
         Call(app, "SendNpc", 130f, 130f, true);
         Assert.True(link.Pump(() => actors.Values.Any(a => a.Kind == ActorKind.Npc && a.Name == "mara")));
         Assert.Equal("hello there", link.Server.Content.Npcs["mara"].Greeting);
+
+        // Her shop charges the price typed for her wares, the one her dialog shows (bread's content cost is 10).
+        var mara = actors.Values.First(a => a.Name == "mara");
+        Set(app, "_focus", -1);
+        Call(app, "TryInteract", mara.Id, "");
+        Assert.True(link.Pump(() => Get<DialogDto>(app, "_dialog") is { Shop: [{ Price: 77 }] }));
+        int copper = Me(app).Copper;
+        Send(app, PacketType.BuyRequest, new BuyRequest { NpcId = mara.Id, Index = 0 });
+        Assert.True(link.Pump(() => Me(app).Copper == copper - 77));
 
         int wolves = actors.Values.Count(a => a.Template == "wolf");
         Set(app, "_spTemplate", "");
@@ -189,6 +203,19 @@ public class StaffJobTests
         Get<List<float>>(app, "_regionPoints").AddRange(new[] { 10f, 10f, 30f, 10f, 30f, 30f });
         Call(app, "SendRegion", "");
         Assert.True(link.Pump(() => WorldGen.Zone.Towns.Any(t => t.Name == "yard" && t.Shaped)));
+
+        // The region map (Areas tab) with Teleport ON: a double-click on it travels there.
+        var region = new Rect(300, 200, 400, 400);
+        Set(app, "_mapOpen", true);
+        Set(app, "_mapTab", 3);
+        Set(app, "_regionMap", region);
+        Set(app, "_mapTpEnabled", true);
+        Set(app, "_focus", -1);
+        var mouse = new TestMouse(app);
+        Get<List<(string, Rect)>>(app, "_prevHot").Add(("region-map", region));
+        var (x0, z0) = (Get<float>(app, "_x"), Get<float>(app, "_z"));
+        foreach (bool down in new[] { true, false, true, false }) mouse.Frame(app, new Vector2(350, 250), down);
+        Assert.True(link.Pump(() => Math.Abs(Get<float>(app, "_x") - x0) + Math.Abs(Get<float>(app, "_z") - z0) > 5f));
     }
 
     [Fact]
