@@ -29,7 +29,7 @@ public static class GltfLoader
         var imageIndex = 0;
         foreach (var image in root.LogicalImages)
         {
-            var name = image.Name.Length > 0 ? image.Name : "image" + imageIndex;
+            var name = !string.IsNullOrEmpty(image.Name) ? image.Name : "image" + imageIndex;
             var decoded = Decode(image.Content.Content.ToArray(), name);
             // An image that fails to decode gets no map entry; materials that use it fall back to
             // the folder image or a flat colour.
@@ -194,7 +194,7 @@ public static class GltfLoader
                 // Embedded data uris and remote uris are left alone; only local file paths are
                 // checked.
                 if (uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase) || uri.Contains("://", StringComparison.Ordinal)) continue;
-                var relative = uri.Replace('/', Path.DirectorySeparatorChar);
+                var relative = Uri.UnescapeDataString(uri).Replace('/', Path.DirectorySeparatorChar);
                 if (File.Exists(Path.GetFullPath(Path.Combine(directory, relative)))) continue;
                 // The replacement is a data uri, so the image keeps its index and every texture
                 // reference to it still resolves.
