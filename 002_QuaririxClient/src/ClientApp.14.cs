@@ -120,10 +120,10 @@ internal sealed partial class ClientApp
                     ? MathF.Abs(px) > hx + 0.15f
                     : MathF.Abs(pz) > hz + 0.15f) return;
             best = k; yawOut = outward;
-            // Rotate the local hit back to world space. This is the inverse of the non-wall
-            // transform only, so wall faces land where that rotation puts them.
-            var wx = building.X + px * c - pz * s;
-            var wz = building.Z + px * s + pz * c;
+            // Rotate the local hit back to world space, using the inverse of whichever
+            // transform was applied above.
+            var wx = building.X + (standing ? px * c - pz * s : px * c + pz * s);
+            var wz = building.Z + (standing ? px * s + pz * c : -px * s + pz * c);
             // Push the hit point out along the face normal, so a sign placed there sits just in
             // front of the wall and not inside it.
             hitOut = new Vector3(wx + MathF.Sin(outward) * WorldSettleTime, baseY + py,
