@@ -76,13 +76,13 @@ internal sealed partial class ClientApp
 
         // Ties resolve in the order gather, profession node, workstation, prop, building, because
         // each test uses <= against the later kinds.
-        if (gather != null && best <= pbest2 && best <= pbest && best <= wbest
+        if (gather != null && best <= pbest2 && (pnode == null || best <= pbest) && best <= wbest
             && (building == null || best <= bbest))
         { TakeGather(gather); return; }
         if (pnode != null && pbest <= pbest2 && pbest <= best && pbest <= wbest
             && (building == null || pbest <= bbest))
         { TakeProfessionNode(pnode); return; }
-        if (ws != null && wbest <= pbest2 && wbest <= best && wbest <= pbest)
+        if (ws != null && wbest <= pbest2 && (gather == null || wbest <= best) && (pnode == null || wbest <= pbest))
         {
             if (building == null || wbest <= bbest) { TakeWorkstation(ws); return; }
         }
@@ -502,7 +502,7 @@ internal sealed partial class ClientApp
         var hz = lz * 0.5f;
         // The centre is the midpoint of the drag, rotated back to world space. At yaw 0, a drag
         // from (0,0) to (10,-6) gives lx 10, lz -6, w 10, d 6 and centre (5,-3).
-        cx = x0 + hx * cy + hz * sy;
-        cz = z0 - hx * sy + hz * cy;
+        cx = x0 + hx * cy - hz * sy;
+        cz = z0 + hx * sy + hz * cy;
     }
 }

@@ -105,6 +105,19 @@ public class StaffJobTests
         Call(app, "FillTerrain", 160f, 150f);     // fill takes only a solid paint
         Assert.Equal("Pick a solid ground paint first.", Status(app));
 
+        // A dragged flat pad sits on the drag's midpoint at any turn.
+        Set(app, "_brush", "flat");
+        Set(app, "_snap", false);
+        Set(app, "_placeYaw", 0.6f);
+        Call(app, "BeginShape", 140f, 150f);
+        Call(app, "FinishShape", 150f, 144f);
+        Assert.True(link.Pump(() => WorldGen.Zone.Flats.Any(f => MathF.Abs(f.X - 145f) < 0.1f && MathF.Abs(f.Z - 147f) < 0.1f)));
+
+        // A workstation is picked within its own reach when no gather or profession node is near.
+        Set(app, "_selectMode", true);
+        Call(app, "TrySelect", 153.9f, 112f);
+        Assert.Equal("forge_1", Get<string>(app, "_selId"));
+
         Set(app, "_brush", "sign_post_2");
         Call(app, "UseBuild", 156f, 140f);
         Assert.True(link.Pump(() => WorldGen.Zone.Props.Any(p => p.Kind == "sign_post_2")));
