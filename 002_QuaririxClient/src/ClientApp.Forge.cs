@@ -537,7 +537,7 @@ internal sealed partial class ClientApp
         string id = editing ? _forgeEditId : "custom_" + new string(_forgeName.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
         // "custom_" alone is 7 characters, so a shorter id means the name had no letters or digits
         // at all.
-        if (id.Length < 8) id = "custom_item";
+        if (!editing && id.Length < 8) id = "custom_item";
         if (!editing)
         {
             string baseId = id;

@@ -81,6 +81,14 @@ public class StaffJobTests
         Assert.True(link.Pump(() => Get<string>(app, "_deleteReport").StartsWith("Deleted ember axe")));
         Assert.False(Get<ContentDb>(app, "_content").Items.ContainsKey("custom_emberaxe"));
         Assert.DoesNotContain(Me(app).Bag, b => b.ItemId == "custom_emberaxe");
+
+        // Editing an item whose id is short keeps that id.
+        Call(app, "PopulateForgeFields", link.Server.Content.Items["bread"]);
+        Set(app, "_forgeName", "");
+        Type(app, 40, "rye bread");
+        Call(app, "SaveForgedItem");
+        Assert.True(link.Pump(() => link.Server.Content.Items["bread"].Name == "rye bread"));
+        Assert.False(link.Server.Content.Items.ContainsKey("custom_item"));
     }
 
     [Fact]
