@@ -472,6 +472,8 @@ internal sealed partial class ClientApp
                 var hz = MathF.Abs(p.Sz) * 0.5f;
                 AddLocal(p.X - hx, p.Y - hy, p.Z - hz);
                 AddLocal(p.X + hx, p.Y + hy, p.Z + hz);
+                AddLocal(p.X - hx, p.Y - hy, p.Z + hz);
+                AddLocal(p.X + hx, p.Y + hy, p.Z - hz);
             }
         }
         else
@@ -479,6 +481,8 @@ internal sealed partial class ClientApp
             // Without a kit entry, a prop is a 1.1 by 1.5 by 1.1 box standing on its base.
             AddLocal(-0.55f, 0f, -0.55f);
             AddLocal(0.55f, 1.5f, 0.55f);
+            AddLocal(-0.55f, 0f, 0.55f);
+            AddLocal(0.55f, 1.5f, -0.55f);
         }
 
         var p2 = new Vector3(pad);
