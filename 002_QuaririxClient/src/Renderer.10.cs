@@ -101,8 +101,8 @@ public sealed unsafe partial class Renderer : IDisposable
         // Both arms share a single angle, with the left one at 85% of it. This gives the
         // outstretched zombie pose, with the attack adding to it.
         float arm = casting ? -1.15f : -1.0f + stride * 0.4f + AttackArc(attack) * 0.7f;
-        DrawLimb(world, -0.58f, 1.4f, 0f, 0.14f, 0.52f, 0.14f, arm, rot * 0.76f);
-        DrawLimb(world,  0.58f, 1.4f, 0f, 0.14f, 0.52f, 0.14f, arm * 0.85f, rot * 0.82f);
+        DrawLimb(world, -0.58f, 1.4f, 0f, 0.14f, 0.52f, 0.14f, arm * 0.85f, rot * 0.76f);
+        DrawLimb(world,  0.58f, 1.4f, 0f, 0.14f, 0.52f, 0.14f, arm, rot * 0.82f);
         DrawBlade(world, 0.58f, arm, weapon, 0.5f, 0.08f);
     }
 
