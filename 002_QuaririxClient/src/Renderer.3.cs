@@ -127,7 +127,7 @@ public sealed partial class Renderer : IDisposable
         Look = Vector3.Normalize(target - eye);
         View = Matrix4x4.CreateLookAt(eye, target, Vector3.UnitY);
         Proj = Matrix4x4.CreatePerspectiveFieldOfView(
-            Math.Clamp(fovDegrees, 30f, 130f) * MathF.PI / FarPlane, Math.Max(0.1f, aspect), 0.15f, FarPlane);
+            Math.Clamp(fovDegrees, 30f, 130f) * MathF.PI / 180f, Math.Max(0.1f, aspect), 0.15f, FarPlane);
         ViewProj = View * Proj;
 
         _glContext.Viewport(0, 0, (uint)_width, (uint)_height);
