@@ -503,8 +503,9 @@ public sealed partial class Renderer : IDisposable
     /// for its whole footprint plus a rim.</summary>
     private static void MarkPad(float x, float z, float span, HashSet<(int, int)> into)
     {
-        // The footprint is at least 4 wide. Span 10 gives 5 + 2 = 7 on each side.
-        float margin = Math.Max(4f, span) * 0.5f + 2f;
+        // The footprint is at least 4 wide. The 1.42 factor covers the corners at any yaw, so
+        // span 10 gives 7.1 + 2 = 9.1 on each side.
+        float margin = Math.Max(4f, span) * 0.5f * 1.42f + 2f;
         MarkBox(x - margin, z - margin, x + margin, z + margin, into);
     }
 
