@@ -160,7 +160,10 @@ public sealed partial class Renderer : IDisposable
         {
             // When a direct body model draws, the actor is finished here with no procedural parts
             // or gear, but the world matrices are still published for attachments.
-            if (DrawBodyOr(world, skin, _ghosting ? 0.72f : 1f)) { ActorWorld = world; if (Matrix4x4.Invert(world, out var iw)) ActorWorldInv = iw; return; }
+            _pendingBodyModel = model;
+            bool bodyDrawn = DrawBodyOr(world, skin, _ghosting ? 0.72f : 1f);
+            _pendingBodyModel = "";
+            if (bodyDrawn) { ActorWorld = world; if (Matrix4x4.Invert(world, out var iw)) ActorWorldInv = iw; return; }
         }
         if (beast)
         {
