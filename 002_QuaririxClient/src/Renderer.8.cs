@@ -39,7 +39,7 @@ public sealed partial class Renderer : IDisposable {
         float fade = 1f - age;
         float radius = 0.4f + age * 1.4f;
         Glow(() => {
-            Draw(_disc, Matrix4x4.CreateScale(radius * 2f, radius * 2f, 1f)
+            Draw(_disc, Matrix4x4.CreateScale(radius * 2f, 1f, radius * 2f)
                 * Matrix4x4.CreateRotationX(MathF.PI / 2f)
                 * Matrix4x4.CreateTranslation(pos.X, ground, pos.Z),
                 new Vector3(0.45f, 0.6f, 1f));               // bluish shield ring
