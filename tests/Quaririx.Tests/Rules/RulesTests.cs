@@ -72,7 +72,7 @@ public class RulesTests
     [Fact]
     public void LookStringRoundTripsInTheCreationFormat()
     {
-        // The field order and number format character creation sends (ClientApp.8.cs).
+        // The field order and number format character creation sends (ClientApp.Forms.cs).
         const string sent = "3|5|1|2|1|4|0|2|8|5|6|1|1.25|0.9|3";
         var parts = NpcLooks.Unpack(sent);
         Assert.Equal(3, parts.Skin);

@@ -83,7 +83,7 @@ internal sealed partial class ClientApp
     private const int FocusForgeModelPath = F_CLIENTPATH_FORGE, FocusPropModelPath = F_CLIENTPATH_PROP;
     private const int FocusBuildModelPath = F_CLIENTPATH_BUILD, FocusSocketModel = SocketModelField, FocusSocketItemQuery = F_SOCKET_ITEM;
 
-    private static string ConfigPath { get; } = Path.Combine(SettingsDir, "config.json");
+    private static string ConfigPath => Path.Combine(SettingsDir, "config.json");
     private string _musicAsked = "", _ambience = "";
 
     /// <summary>The value after an option (<c>--name value</c> or <c>--name=value</c>), or null when the
