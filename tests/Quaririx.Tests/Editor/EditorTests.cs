@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Quaririx.Tests;
 
-/// <summary>E1-E8 on a copy of content/, through EditorContext and the registry as EditorForm calls them.</summary>
+/// <summary>The editor's jobs on a copy of content/, through EditorContext and the registry as EditorForm calls them.</summary>
 public class EditorTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "qx-editor-" + Guid.NewGuid().ToString("N"));
@@ -33,7 +33,7 @@ public class EditorTests : IDisposable
     private static ContentDb FromDisk(string dir) => ContentDb.Load(dir);
 
     [Fact]
-    public void E1_Open_LoadsTypesWithRows_AndNamesTheMissingFolder()
+    public void Open_LoadsTypesWithRows_AndNamesTheMissingFolder()
     {
         Assert.Contains("iron_sword", Ids("item"));
         Assert.Contains("wolf_cull", Ids("quest"));
@@ -44,7 +44,7 @@ public class EditorTests : IDisposable
     }
 
     [Fact]
-    public void E2_Filter_MatchesIdsIgnoringCase()
+    public void Filter_MatchesIdsIgnoringCase()
     {
         var hits = Ids("item").Where(id => id.IndexOf("SWORD", StringComparison.OrdinalIgnoreCase) >= 0).ToList();
         Assert.Equal(new[] { "iron_sword" }, hits);
@@ -54,7 +54,7 @@ public class EditorTests : IDisposable
     }
 
     [Fact]
-    public void E3_Grid_DropdownForReferences_ChecklistForLists_TextElsewhere()
+    public void Grid_DropdownForReferences_ChecklistForLists_TextElsewhere()
     {
         foreach (var type in _ctx.Content.Registry.Types) Inspector.Install(type.RowType);
         var quest = _ctx.Content.Quests["wolf_cull"];
@@ -77,7 +77,7 @@ public class EditorTests : IDisposable
     }
 
     [Fact]
-    public void E4_NewRow_TakesTheNextFreeId()
+    public void NewRow_TakesTheNextFreeId()
     {
         Assert.Equal("new_item", EditorContext.RowId(_ctx.NewRow(typeof(ItemDef))));
         Assert.Equal("new_item_2", EditorContext.RowId(_ctx.NewRow(typeof(ItemDef))));
@@ -100,7 +100,7 @@ public class EditorTests : IDisposable
         parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
     [Fact]
-    public void E5_Duplicate_IsADeepCopyUnderCopyIds()
+    public void Duplicate_IsADeepCopyUnderCopyIds()
     {
         var npc = _ctx.Content.Npcs["merchant_tom"];
         var copy = (NpcDef)_ctx.Duplicate(npc);
@@ -112,7 +112,7 @@ public class EditorTests : IDisposable
     }
 
     [Fact]
-    public void E6_Delete_RemovesTheRowAndSaveDropsItFromDisk()
+    public void Delete_RemovesTheRowAndSaveDropsItFromDisk()
     {
         Assert.True(_ctx.Delete("item", "iron_sword"));
         Assert.DoesNotContain("iron_sword", Ids("item"));
@@ -122,7 +122,7 @@ public class EditorTests : IDisposable
     }
 
     [Fact]
-    public void E7_SaveType_RekeysEditedIds_RefusesEmptyOrSharedIds_SaveAllWritesEveryType()
+    public void SaveType_RekeysEditedIds_RefusesEmptyOrSharedIds_SaveAllWritesEveryType()
     {
         _ctx.Content.Items["iron_sword"].Id = "steel_sword";
         Assert.Null(_ctx.NormalizeKeys("item"));
@@ -149,7 +149,7 @@ public class EditorTests : IDisposable
     }
 
     [Fact]
-    public void E8_Revert_ReloadsFromDisk()
+    public void Revert_ReloadsFromDisk()
     {
         _ctx.Content.Items["bread"].Name = "Stale Bread";
         _ctx.NewRow(typeof(ItemDef));

@@ -7,7 +7,7 @@ using static Quaririx.Tests.StubLink;
 
 namespace Quaririx.Tests;
 
-/// <summary>The player jobs (JOBS.md C2-C11) from the program's start: windowless clients talk to the
+/// <summary>The player jobs (account to professions) from the program's start: windowless clients talk to the
 /// server stand-in over loopback through their own Connect, Send and Apply.</summary>
 [Collection("WorldGen")]
 public class ServerJobTests
@@ -20,7 +20,7 @@ public class ServerJobTests
         Get<Dictionary<int, ActorView>>(app, "_actors").Values.FirstOrDefault(which);
 
     [Fact]
-    public void C2WrongPasswordIsToldAndAResetCodeSetsANewOne()
+    public void WrongPasswordIsToldAndAResetCodeSetsANewOne()
     {
         using var link = new StubLink();
         link.Player("ann", "Ann");
@@ -45,7 +45,7 @@ public class ServerJobTests
     }
 
     [Fact]
-    public void C3TestRealmIsOfferedAndEntered()
+    public void TestRealmIsOfferedAndEntered()
     {
         using var link = new StubLink("--test-realm");
         var app = link.Client();
@@ -72,7 +72,7 @@ public class ServerJobTests
     }
 
     [Fact]
-    public void C4CharactersAreMadeEnteredLeftAndDeleted()
+    public void CharactersAreMadeEnteredLeftAndDeleted()
     {
         using var link = new StubLink();
         var app = link.Player("cal", "Cal", 2);
@@ -95,7 +95,7 @@ public class ServerJobTests
     }
 
     [Fact]
-    public void C5PredictionAndAcknowledgementLandOnTheSameSpot()
+    public void PredictionAndAcknowledgementLandOnTheSameSpot()
     {
         using var link = new StubLink();
         var app = link.Player("dan", "Dan");
@@ -116,7 +116,7 @@ public class ServerJobTests
     }
 
     [Fact]
-    public void C6SkillsHitWithTheirOwnNumbersAndCooldown()
+    public void SkillsHitWithTheirOwnNumbersAndCooldown()
     {
         using var link = new StubLink();
         var app = link.Player("eve", "Eve");
@@ -134,7 +134,7 @@ public class ServerJobTests
     }
 
     [Fact]
-    public void C7TalkBuySellAndTrain()
+    public void TalkBuySellAndTrain()
     {
         using var link = new StubLink();
         var app = link.Player("fay", "Fay");
@@ -153,7 +153,7 @@ public class ServerJobTests
     }
 
     [Fact]
-    public void C8EquipBankAndActionBar()
+    public void EquipBankAndActionBar()
     {
         using var link = new StubLink("--role", "3");
         var app = link.Player("gus", "Gus");
@@ -203,7 +203,7 @@ public class ServerJobTests
     }
 
     [Fact]
-    public void C9QuestAcceptProgressAndAbandon()
+    public void QuestAcceptProgressAndAbandon()
     {
         using var link = new StubLink();
         var app = link.Player("hal", "Hal");
@@ -221,7 +221,7 @@ public class ServerJobTests
     }
 
     [Fact]
-    public void C10PartyTradeAndMailBetweenTwoPlayers()
+    public void PartyTradeAndMailBetweenTwoPlayers()
     {
         using var link = new StubLink();
         var ivy = link.Player("ivy", "Ivy");
@@ -253,7 +253,7 @@ public class ServerJobTests
     }
 
     [Fact]
-    public void C11ProfessionLearnCraftAndPetSummon()
+    public void ProfessionLearnCraftAndPetSummon()
     {
         using var link = new StubLink();
         var app = link.Player("kim", "Kim", 1);

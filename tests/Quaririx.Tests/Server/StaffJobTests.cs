@@ -8,7 +8,7 @@ using static Quaririx.Tests.StubLink;
 
 namespace Quaririx.Tests;
 
-/// <summary>The staff tools (JOBS.md C13-C18) from the program's start: a staff account (--role 4) in a
+/// <summary>The staff tools (GM panel, item designer, world, map, dungeon and socket editors) from the program's start: a staff account (--role 4) in a
 /// windowless client runs each tool through the client's own code against the server stand-in.</summary>
 [Collection("WorldGen")]
 public class StaffJobTests
@@ -39,7 +39,7 @@ public class StaffJobTests
     }
 
     [Fact]
-    public void C13GmPanelListsPlayersAndSetsTheClock()
+    public void GmPanelListsPlayersAndSetsTheClock()
     {
         using var link = new StubLink("--role", "4");
         var app = Staff(link);
@@ -56,7 +56,7 @@ public class StaffJobTests
     }
 
     [Fact]
-    public void C14ItemDesignerCreatesGivesAndDeletes()
+    public void ItemDesignerCreatesGivesAndDeletes()
     {
         using var link = new StubLink("--role", "4");
         var app = Staff(link);
@@ -92,7 +92,7 @@ public class StaffJobTests
     }
 
     [Fact]
-    public void C15WorldBuilderPlacesPaintsSignsAndSkins()
+    public void WorldBuilderPlacesPaintsSignsAndSkins()
     {
         using var link = new StubLink("--role", "4");
         var app = Staff(link);
@@ -163,7 +163,7 @@ public class StaffJobTests
     }
 
     [Fact]
-    public void C16MapBuilderAddsNpcsSpawnsEnemiesAndAreas()
+    public void MapBuilderAddsNpcsSpawnsEnemiesAndAreas()
     {
         using var link = new StubLink("--role", "4");
         var app = Staff(link);
@@ -240,7 +240,7 @@ public class StaffJobTests
     }
 
     [Fact]
-    public void C17DungeonEditorCreatesDoorsAndDeletes()
+    public void DungeonEditorCreatesDoorsAndDeletes()
     {
         using var link = new StubLink("--role", "4");
         var app = Staff(link);
@@ -264,7 +264,7 @@ public class StaffJobTests
     }
 
     [Fact]
-    public void C18SocketEditorSavesTheSidecarAndTheWorld()
+    public void SocketEditorSavesTheSidecarAndTheWorld()
     {
         using var link = new StubLink("--role", "4");
         var app = Staff(link);

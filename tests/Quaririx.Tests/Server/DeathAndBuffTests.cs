@@ -5,13 +5,13 @@ using static Quaririx.Tests.StubLink;
 
 namespace Quaririx.Tests;
 
-/// <summary>C6 death and buffs as mended in the stand-in: a GM kill leads to the ghost and the corpse
+/// <summary>Death and buffs in the stand-in: a GM kill leads to the ghost and the corpse
 /// resurrect; an eaten item with a timed effect shows as a buff for its row's duration.</summary>
 [Collection("WorldGen")]
-public class VerifyC6C11Tests
+public class DeathAndBuffTests
 {
     [Fact]
-    public void C6GmKillGivesAGhostThatResurrectsAtItsCorpse()
+    public void GmKillGivesAGhostThatResurrectsAtItsCorpse()
     {
         using var link = new StubLink("--role", "4");
         var gm = link.Player("gwen", "Gwen");
@@ -28,7 +28,7 @@ public class VerifyC6C11Tests
     }
 
     [Fact]
-    public void C6AnEatenItemWithADurationShowsAsABuff()
+    public void AnEatenItemWithADurationShowsAsABuff()
     {
         using var link = new StubLink();
         link.Server.Content.Items["bread"].StatBuffDuration = 600;
