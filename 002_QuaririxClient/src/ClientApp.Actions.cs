@@ -137,8 +137,8 @@ internal sealed partial class ClientApp {
     private void PlaySkillSound(SkillDef def) {
         string name = def.Sound.Length > 0 ? def.Sound : DefaultSkillSound(def);
         if (name.Length > 0) _sfx.Play(name, 1f);
-        // Arms the skill-sound guard for MapImageRebuildInterval after each skill sound.
-        _skillSoundGuard = MapImageRebuildInterval;
+        // Arms the skill-sound guard for 0.35 seconds after each skill sound.
+        _skillSoundGuard = 0.35f;
     }
 
     /// <summary>Skills without a sound of their own get one from how they behave, not their name.</summary>

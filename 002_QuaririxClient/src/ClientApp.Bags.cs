@@ -141,7 +141,7 @@ internal sealed partial class ClientApp
             var dragging = IsDragSource("bar:" + i);   // the icon is following the cursor instead
             _renderer.Fill(r.X, r.Y, r.W, r.H,
                 hovered ? ButtonHot : new Vector4(0.08f, 0.07f, 0.09f, 0.92f));
-            Frame(r, _armed.Length > 0 && hovered ? Gold : new Vector4(LoadingFadeOut, 0.36f, 0.18f, 1f), 2);
+            Frame(r, _armed.Length > 0 && hovered ? Gold : new Vector4(0.45f, 0.36f, 0.18f, 1f), 2);
 
             if (entry.Length > 0 && !dragging) _renderer.BlitIcon(BarIcon(entry), r.X + 6, r.Y + 8, 40, 40);
 
@@ -259,7 +259,7 @@ internal sealed partial class ClientApp
         if (_localPlayer is null) return;
 
         // The character sheet: stats down the left, the paperdoll and its equipment slots on the right.
-        var width = Math.Min(760f, UiWidth - BrushMax);
+        var width = Math.Min(760f, UiWidth - 32f);
         var height = Math.Min(540f, UiHeight - 110f);
         var r0 = new Rect(16, 72, width, height);
         var r = PanelRect("character", r0);
@@ -292,7 +292,7 @@ internal sealed partial class ClientApp
         _paper = new Rect(cx, dollTop + ghost + 8f, 180, 220);
         _renderer.Fill(_paper.X, _paper.Y, _paper.W, _paper.H, new Vector4(0.12f, 0.08f, 0.04f, 0.82f));
         DrawPaperdoll();
-        Frame(_paper, new Vector4(LoadingFadeOut, 0.28f, 0.12f, 1f));
+        Frame(_paper, new Vector4(0.45f, 0.28f, 0.12f, 1f));
 
         // The sheet runs down the panel's left and stops short of the left slot column.
         var textY = r.Y + PanelHeaderH + 8f + 28f;
@@ -381,7 +381,7 @@ internal sealed partial class ClientApp
         if (_dialog?.Shop is { Count: > 0 })
             _renderer.Text(r1.X + 36, r1.Y + 68, "Right-click an item to sell", Gold);
 
-        var left = r1.X + PanelHeaderH;
+        var left = r1.X + 28f;
         var top = r1.Y + 96;
         for (var i = 0; i < Inv; i++)
         {
@@ -400,7 +400,7 @@ internal sealed partial class ClientApp
 
         // The bag-equipment slots, each labelled with its bag's capacity.
         var rowTop = slotsTop + 22;
-        _renderer.Text(r1.X + PanelHeaderH, rowTop - 20, "Bag Slots", Gold);
+        _renderer.Text(r1.X + 28f, rowTop - 20, "Bag Slots", Gold);
         for (var i = 0; i < Slots.BagEquip.Length; i++)
         {
             var r = new Rect(left + i * 56, rowTop, 50, 50);
@@ -464,12 +464,12 @@ internal sealed partial class ClientApp
                 Panel(r1, def.Name);
             }
             PanelDragHandle("bagpanel:" + slot, r1, ParchmentTitleRect(r1));
-            _renderer.Text(r1.X + PanelHeaderH, r1.Y + 26, $"{def.Name} ({def.BagCapacity})", Gold);
+            _renderer.Text(r1.X + 28f, r1.Y + 26, $"{def.Name} ({def.BagCapacity})", Gold);
             if (Button("bagpanel-close:" + slot, new Rect(r1.X + r1.W - 26, r1.Y + 6, 20, 18), "x"))
                 ToggleBagPanel(slot);
             // Index -1 is the panel background, which catches drops that land on no particular
             // slot.
-            Hot("bagcontent:" + slot + ":-1", new Rect(r1.X + 16, r1.Y + 48, r1.W - BrushMax, r1.H - 56));
+            Hot("bagcontent:" + slot + ":-1", new Rect(r1.X + 16, r1.Y + 48, r1.W - 32f, r1.H - 56));
             const int BagCols = 4;
             var left = r1.X + 20;
             var top = r1.Y + 52;
@@ -483,7 +483,7 @@ internal sealed partial class ClientApp
                 // Counts show only for stacks of two or more, and not while that stack is being
                 // dragged.
                 if (contained is { Has: true, Count: > 1 } && !IsDragSource("bagcontent:" + slot + ":" + i))
-                    _renderer.Text(r.X + 4, r.Y + PanelHeaderH, contained.Count.ToString(), Ink);
+                    _renderer.Text(r.X + 4, r.Y + 28f, contained.Count.ToString(), Ink);
                 if (_dragLoc is { Container: 2 } && _dragLoc.ContainerIndex == slot && _dragLoc.SlotIndex == i)
                     Frame(r, Gold, 3);
             }
@@ -506,7 +506,7 @@ internal sealed partial class ClientApp
         else Panel(r, "Trade");
         PanelDragHandle("trade", r, ParchmentTitleRect(r));
 
-        _renderer.Text(r.X + PanelHeaderH, r.Y + 26, $"Trade with {_trade.OtherName}", Gold);
+        _renderer.Text(r.X + 28f, r.Y + 26, $"Trade with {_trade.OtherName}", Gold);
         if (Button("trade-close", new Rect(r.X + r.W - 30, r.Y + 6, 22, 18), "x"))
             Send(PacketType.TradeAction, new TradeRequest { Op = "cancel" });
 

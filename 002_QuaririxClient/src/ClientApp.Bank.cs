@@ -21,16 +21,16 @@ internal sealed partial class ClientApp
         // The bank's free area: a bag item dropped here goes to the end of the bank.
         Hot("bank", p);
         if (Button("bank-close", new Rect(p.X + p.W - 30f, p.Y + 4f, 24f, 20f), "x")) _dialog = null;
-        _renderer.Text(p.X + PanelHeaderH, p.Y + PanelHeaderH, "Bank", Gold, 2f);
+        _renderer.Text(p.X + 28f, p.Y + PanelHeaderH, "Bank", Gold, 2f);
 
         int filled = _localPlayer.Bank.Count(s => s.Has);
         // Bag 1 gives 20 slots and each later bag adds 10, so 1 bag is 20 slots and 5 bags are 60,
         // which matches the 60-cell grid drawn below.
         int ownedSlots = 20 + (_localPlayer.BankBagsUnlocked - 1) * 10;
-        _renderer.Text(p.X + PanelHeaderH, p.Y + 52f, $"{filled} / {ownedSlots} slots filled", ParchmentDim, 1f);
-        _renderer.Text(p.X + PanelHeaderH, p.Y + 68f, "Right-click or drag to withdraw/deposit", Gold, 1f);
+        _renderer.Text(p.X + 28f, p.Y + 52f, $"{filled} / {ownedSlots} slots filled", ParchmentDim, 1f);
+        _renderer.Text(p.X + 28f, p.Y + 68f, "Right-click or drag to withdraw/deposit", Gold, 1f);
 
-        float gx = p.X + PanelHeaderH, gy = p.Y + 96f;
+        float gx = p.X + 28f, gy = p.Y + 96f;
         // All 60 cells are always drawn so the grid keeps its full size; cells past the owned
         // count are shown as locked.
         for (var i = 0; i < 60; i++)
@@ -68,10 +68,10 @@ internal sealed partial class ClientApp
             // The cost table is indexed by the count already unlocked, so with 2 bags the price
             // read is entry 2, the one for bag 3. The guard above keeps the index at 4 or less.
             int cost = Quaririx.Shared.Rules.BankBagCosts[_localPlayer.BankBagsUnlocked];
-            var ur = new Rect(p.X + PanelHeaderH, p.Y + p.H - 42f, 320f, 26f);
+            var ur = new Rect(p.X + 28f, p.Y + p.H - 42f, 320f, 26f);
             bool afford = _localPlayer.Copper >= cost;
             var label = $"Unlock Bag {nextBag} (+10 slots) for {Quaririx.Shared.Money.Text(cost)}";
-            Vector4 uink = afford ? ButtonInk : new Vector4(0.85f, 0.4f, MapImageRebuildInterval, 1f);
+            Vector4 uink = afford ? ButtonInk : new Vector4(0.85f, 0.4f, 0.35f, 1f);
             // A click only sends the request when the purse covers the cost. The button still
             // draws when it does not, in a warning colour.
             if (Button("bank-unlock", ur, label, uink) && afford)
@@ -94,32 +94,32 @@ internal sealed partial class ClientApp
             _guildBankOpen = false;
             _focus = -1;
         }
-        _renderer.Text(p.X + PanelHeaderH, p.Y + PanelHeaderH, "Guild Bank", Gold, 2f);
+        _renderer.Text(p.X + 28f, p.Y + PanelHeaderH, "Guild Bank", Gold, 2f);
 
         // Members outside a guild, or without bank permission, see only a message. The gold
         // controls and the grid are never drawn for them.
         if (!gb.InGuild)
         {
-            _renderer.Text(p.X + PanelHeaderH, p.Y + 72f, "You are not in a guild.", ParchmentDim, 1f);
+            _renderer.Text(p.X + 28f, p.Y + 72f, "You are not in a guild.", ParchmentDim, 1f);
             return;
         }
         if (!gb.CanUse)
         {
-            _renderer.Text(p.X + PanelHeaderH, p.Y + 72f, "Only members with the Manage Bank permission may use it.", ParchmentDim, 1f);
+            _renderer.Text(p.X + 28f, p.Y + 72f, "Only members with the Manage Bank permission may use it.", ParchmentDim, 1f);
             return;
         }
 
         int maxSlots = gb.MaxSlots;
         int filled = gb.Slots.Count(s => s.Has);
-        _renderer.Text(p.X + PanelHeaderH, p.Y + 52f, $"{filled} / {maxSlots} slots filled", ParchmentDim, 1f);
-        _renderer.Text(p.X + PanelHeaderH, p.Y + 68f, "Right-click or drag to withdraw/deposit", Gold, 1f);
+        _renderer.Text(p.X + 28f, p.Y + 52f, $"{filled} / {maxSlots} slots filled", ParchmentDim, 1f);
+        _renderer.Text(p.X + 28f, p.Y + 68f, "Right-click or drag to withdraw/deposit", Gold, 1f);
 
         // Shared vault gold: deposit / withdraw through the GuildGoldBank field.
         float gy = p.Y + 88f;
-        _renderer.Text(p.X + PanelHeaderH, gy, "Vault:", ParchmentDim, 1f);
+        _renderer.Text(p.X + 28f, gy, "Vault:", ParchmentDim, 1f);
         // Vault copper is clamped to int.MaxValue before the cast, because DrawMoney takes an int
         // and a larger total would otherwise wrap.
-        DrawMoney(p.X + PanelHeaderH + _renderer.TextWidth("Vault: "), gy, (int)Math.Min(gb.Copper, int.MaxValue), Gold);
+        DrawMoney(p.X + 28f + _renderer.TextWidth("Vault: "), gy, (int)Math.Min(gb.Copper, int.MaxValue), Gold);
         _renderer.Text(p.X + 220f, gy, _guildBankGoldDeposit ? "Deposit" : "Withdraw", ParchmentDim, 1f);
         Field("field:104", new Rect(p.X + 284f, gy - 6f, 120f, 24f), _guildBankGold, 104, 1f);
         if (Button("guildbank-gold-go", new Rect(p.X + 410f, gy - 6f, 90f, 24f), "Go"))
@@ -134,7 +134,7 @@ internal sealed partial class ClientApp
 
         // The grid starts lower than the personal bank grid, at 122 instead of 96, to leave a row
         // for the vault gold controls.
-        float gx = p.X + PanelHeaderH, gy2 = p.Y + 122f;
+        float gx = p.X + 28f, gy2 = p.Y + 122f;
         for (var i = 0; i < 60; i++)
         {
             int col = i % 10, row = i / 10;
@@ -163,19 +163,19 @@ internal sealed partial class ClientApp
         if (gb.Cost > 0)
         {
             int nextBag = gb.BagsUnlocked + 1;
-            var ur = new Rect(p.X + PanelHeaderH, p.Y + p.H - 42f, 380f, 26f);
+            var ur = new Rect(p.X + 28f, p.Y + p.H - 42f, 380f, 26f);
             // The guild unlock is paid from vault copper, not from the player's purse.
             bool afford = gb.Copper >= gb.Cost;
             var label = $"Unlock Guild Bag {nextBag} (+10 slots) for {Quaririx.Shared.Money.Text(gb.Cost)}";
-            Vector4 uink = afford ? ButtonInk : new Vector4(0.85f, 0.4f, MapImageRebuildInterval, 1f);
+            Vector4 uink = afford ? ButtonInk : new Vector4(0.85f, 0.4f, 0.35f, 1f);
             if (Button("guildbank-unlock", ur, label, uink) && afford)
                 Send(PacketType.GuildBankUnlockRequest, new GuildBankUnlockRequest());
             if (!afford)
-                _renderer.Text(p.X + PanelHeaderH + 388f, p.Y + p.H - 36f, "Vault funds too low", new Vector4(0.85f, 0.4f, MapImageRebuildInterval, 1f), 1f);
+                _renderer.Text(p.X + 28f + 388f, p.Y + p.H - 36f, "Vault funds too low", new Vector4(0.85f, 0.4f, 0.35f, 1f), 1f);
         }
         else
         {
-            _renderer.Text(p.X + PanelHeaderH, p.Y + p.H - 36f, "The guild bank is fully unlocked.", ParchmentDim, 1f);
+            _renderer.Text(p.X + 28f, p.Y + p.H - 36f, "The guild bank is fully unlocked.", ParchmentDim, 1f);
         }
     }
     private void DrawSpellbook()
@@ -203,7 +203,7 @@ internal sealed partial class ClientApp
         float visibleTop = sy;
         float visibleBottom = pr.Y + pr.H - 48f;
         float viewportH = Math.Max(40f, visibleBottom - visibleTop);
-        _spellRect = new Rect(pr.X + BrushMax, visibleTop, pr.W - 64f, viewportH);
+        _spellRect = new Rect(pr.X + 32f, visibleTop, pr.W - 64f, viewportH);
 
         int rowHeight = 40;
         float contentHeight = spells.Count * rowHeight;
@@ -226,11 +226,11 @@ internal sealed partial class ClientApp
             // rounding at the edges.
             if (ry >= visibleTop - 0.5f && ry + 36f <= visibleBottom + 0.5f)
             {
-                var r = new Rect(pr.X + BrushMax, ry, pr.W - 64f, 36f);
+                var r = new Rect(pr.X + 32f, ry, pr.W - 64f, 36f);
                 Hot($"spell:{sd.Id}", r);
                 _renderer.Fill(r.X, r.Y, r.W, r.H, new Vector4(0.55f, 0.38f, 0.16f, 0.22f));
                 Frame(r, _armed == sd.Id ? Gold : new Vector4(0.45f, 0.28f, 0.12f, 0.55f), 1f);
-                _renderer.BlitIcon(SkillIcon(sd.Id), r.X + 4f, r.Y + 2f, BrushMax, BrushMax);
+                _renderer.BlitIcon(SkillIcon(sd.Id), r.X + 4f, r.Y + 2f, 32f, 32f);
                 var costText = $"{sd.ManaCost} mana";
                 _renderer.Text(r.X + 42f, r.Y + 4f, Fit(sd.Name, 180f, 2f), ParchmentInk, 2f);
                 _renderer.Text(r.X + 42f, r.Y + 22f, Fit(sd.Description, 200f, 1f), ParchmentDim, 1f);
@@ -248,9 +248,9 @@ internal sealed partial class ClientApp
             // above zero.
             float thumbH = Math.Max(18f, viewportH * viewportH / contentHeight);
             float thumbY = visibleTop + (viewportH - thumbH) * (_spellScroll / (float)maxScroll);
-            _renderer.Fill(_spellRect.X + _spellRect.W - BrushMax + 22f, visibleTop, 6f, viewportH,
+            _renderer.Fill(_spellRect.X + _spellRect.W - 32f + 22f, visibleTop, 6f, viewportH,
                 new Vector4(0.14f, 0.11f, 0.07f, 1f));
-            _renderer.Fill(_spellRect.X + _spellRect.W - BrushMax + 22f, thumbY, 6f, thumbH,
+            _renderer.Fill(_spellRect.X + _spellRect.W - 32f + 22f, thumbY, 6f, thumbH,
                 Gold);
         }
     }
@@ -280,7 +280,7 @@ internal sealed partial class ClientApp
         float textX = p.X + 40f;
         float textW = p.W - 80f;
         if (active.Count == 0) _renderer.Text(textX, y, "No active quests.", ParchmentDim, 2f);
-        var doneC = new Vector4(0.42f, WorldSettleTime, 0.05f, 1f);
+        var doneC = new Vector4(0.42f, 0.2f, 0.05f, 1f);
         foreach (var qp in active)
         {
             // Quests stop being drawn once the layout nears the bottom of the panel. The ones
@@ -290,7 +290,7 @@ internal sealed partial class ClientApp
             if (!_content.Quests.TryGetValue(qp.QuestId, out var q))
             {
                 _renderer.Text(textX, y, qp.QuestId, ParchmentInk, 2f);
-                y += PanelHeaderH;
+                y += 28f;
                 continue;
             }
             bool tracked = _trackedQuests.Contains(q.Id);

@@ -67,9 +67,9 @@ internal sealed partial class ClientApp
         float vpad = parchment ? Math.Max(14f, h * 0.08f) : 16f;
         float lineH = 16f;
         float top = box.Y + vpad;
-        // While typing is possible, BrushMax is reserved above the bottom padding for the input
+        // While typing is possible, 32 is reserved above the bottom padding for the input
         // field, so the transcript never draws under it.
-        float bottom = box.Y + box.H - (_chatOpen && !_showLog ? vpad + BrushMax : vpad);
+        float bottom = box.Y + box.H - (_chatOpen && !_showLog ? vpad + 32f : vpad);
         // At least one line is always shown, even when the box is shorter than a single line.
         int visible = Math.Max(1, (int)((bottom - top) / lineH));
         int count = _showLog ? _log.Count : _chatLog.Count;

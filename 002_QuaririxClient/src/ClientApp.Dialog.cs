@@ -7,10 +7,10 @@ namespace Quaririx.Client; internal sealed partial class ClientApp{void DrawDung
 var by=r.Y+r.H-56;
 // A player below the required level sees a disabled Travel button rather
 // than one that can only report refusal.
-if(!leaving&&(_localPlayer?.Level??0)<_dungeon.RequiredLevel){var disabled=new Rect(r.X+r.W*.5f-210f,by,200f,BrushMax);_renderer.Fill(disabled.X,disabled.Y,disabled.W,disabled.H,new Vector4(.1f,.09f,.08f,1));Frame(disabled,new Vector4(.4f,.36f,.3f,1),2f);var dlabel="Travel";var dtw=_renderer.TextWidth(dlabel,1f);_renderer.Text(disabled.X+(disabled.W-dtw)*.5f,disabled.Y+12f,dlabel,new Vector4(.45f,.42f,.38f,1),1f);}
-else if(Button("dungeon-travel",new Rect(r.X+r.W*.5f-210f,by,200f,BrushMax),"Travel")){Send(PacketType.DungeonRequest,new DungeonRequest{DungeonId=_dungeon.Id,Op=(byte)(leaving?2:1)});_dungeon=null;}
+if(!leaving&&(_localPlayer?.Level??0)<_dungeon.RequiredLevel){var disabled=new Rect(r.X+r.W*.5f-210f,by,200f,32f);_renderer.Fill(disabled.X,disabled.Y,disabled.W,disabled.H,new Vector4(.1f,.09f,.08f,1));Frame(disabled,new Vector4(.4f,.36f,.3f,1),2f);var dlabel="Travel";var dtw=_renderer.TextWidth(dlabel,1f);_renderer.Text(disabled.X+(disabled.W-dtw)*.5f,disabled.Y+12f,dlabel,new Vector4(.45f,.42f,.38f,1),1f);}
+else if(Button("dungeon-travel",new Rect(r.X+r.W*.5f-210f,by,200f,32f),"Travel")){Send(PacketType.DungeonRequest,new DungeonRequest{DungeonId=_dungeon.Id,Op=(byte)(leaving?2:1)});_dungeon=null;}
 // Cancel sends Op 3 for either direction, then closes the prompt.
-if(Button("dungeon-cancel",new Rect(r.X+r.W*.5f+10f,by,200f,BrushMax),"Cancel")){Send(PacketType.DungeonRequest,new DungeonRequest{DungeonId=_dungeon.Id,Op=3});_dungeon=null;}}
+if(Button("dungeon-cancel",new Rect(r.X+r.W*.5f+10f,by,200f,32f),"Cancel")){Send(PacketType.DungeonRequest,new DungeonRequest{DungeonId=_dungeon.Id,Op=3});_dungeon=null;}}
 // Full-screen cover shown while traveling: title, progress bar and a flavour line.
 void DrawLoadingScreen(){if(!_loadingActive)return;var alpha=1f;if(_loadingFadeOut>=0)alpha=Math.Clamp(_loadingFadeOut/LoadingFadeOut,0f,1f);_renderer.Fill(0,0,UiWidth,UiHeight,new Vector4(0,0,0,MathF.Min(1f,alpha*1.25f)));if(_renderer.HasCover)_renderer.DrawCover();_renderer.Fill(0,0,UiWidth,UiHeight,new Vector4(0,0,0,.35f*alpha));
 // An empty title falls back to "Traveling". The text fades with the same alpha as the cover.

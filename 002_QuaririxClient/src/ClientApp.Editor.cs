@@ -101,7 +101,7 @@ sealed partial class ClientApp
         // Kept at least 8 from the left edge when the window is too narrow to fit it beside the
         // 420 editor column.
         var x = Math.Max(8, UiWidth - 420 - width - 10);
-        var y = PanelHeaderH;
+        var y = 28f;
         var panel = new Rect(x, y, width, height);
         Panel(panel, "Customize");
         // Preview height is whatever the panel has left after about 360 for controls, kept within
@@ -395,7 +395,7 @@ sealed partial class ClientApp
         // and an 8 gap between.
         var colEnd = UiWidth - colWidth - 16f;
         var x = colEnd - width - gap;
-        var y = PanelHeaderH;
+        var y = 28f;
         var panel = new Rect(x, y, width, height + 30);
         Panel(panel, "Preview");
         _enemyStage = new Rect(panel.X + 8, panel.Y + 30, panel.W - 16, panel.H - 38);

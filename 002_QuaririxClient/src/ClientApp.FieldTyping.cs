@@ -185,9 +185,8 @@ internal sealed partial class ClientApp
             case F_MAIL_SUBJECT when c >= ' ':
                 if (_mailSubject.Length < 60) _mailSubject += c; break;
             case F_MAIL_BODY when c >= ' ':
-                // The mail body's length limit is DropFieldBase itself, so changing that constant
-                // also changes how long a mail body can be.
-                if (_mailBody.Length < DropFieldBase) _mailBody += c; break;
+                // The mail body holds at most 1000 characters.
+                if (_mailBody.Length < 1000) _mailBody += c; break;
             case F_MAIL_GOLD when c >= '0' && c <= '9':
                 if (_mailGold.Length < 7) _mailGold += c; break;
             case F_SIGN_LEFT when c >= ' ':

@@ -23,10 +23,10 @@ internal sealed partial class ClientApp
         float w = 400f;
 
         _renderer.Text(x, y, "Name", Dim); y += 16f;
-        Field("field:40", new Rect(x, y, w, PanelHeaderH), _forgeName, 40); y += 36f;
+        Field("field:40", new Rect(x, y, w, 28f), _forgeName, 40); y += 36f;
 
         _renderer.Text(x, y, "Slot", Dim); y += 16f;
-        if (Button("forge-slot", new Rect(x, y, w, PanelHeaderH),
+        if (Button("forge-slot", new Rect(x, y, w, 28f),
                 _forgeSlot.Length == 0 ? "goods" : _forgeSlot))
         {
             _forgeSlot = Next(_forgeSlot, ForgeSlots);
@@ -40,15 +40,15 @@ internal sealed partial class ClientApp
         _renderer.Text(x, y, "Shape", Dim); y += 16f;
         string[] choices = ShapesFor(_forgeSlot);
         // When a slot has no shapes, pressing the button changes nothing.
-        if (Button("forge-mesh", new Rect(x, y, w - 36f, PanelHeaderH), _forgeMesh.Length == 0 ? "none" : _forgeMesh) && choices.Length > 0)
+        if (Button("forge-mesh", new Rect(x, y, w - 36f, 28f), _forgeMesh.Length == 0 ? "none" : _forgeMesh) && choices.Length > 0)
             _forgeMesh = Next(_forgeMesh, choices);
         if (_renderer.HasIcon(_forgeMesh))
-            _renderer.BlitIcon(_forgeMesh, x + w - PanelHeaderH, y, PanelHeaderH, PanelHeaderH);
+            _renderer.BlitIcon(_forgeMesh, x + w - 28f, y, 28f, 28f);
         y += 36f;
 
         _renderer.Text(x, y, "Quality", Dim); y += 16f;
         var (qr, qg, qb) = Rarities.Rgb(_forgeRarity);
-        if (Button("forge-rare", new Rect(x, y, w, PanelHeaderH), "Quality: " + _forgeRarity,
+        if (Button("forge-rare", new Rect(x, y, w, 28f), "Quality: " + _forgeRarity,
             new System.Numerics.Vector4(qr, qg, qb, 1f)))
             _forgeRarity = Next(_forgeRarity, Rarities.Order);
         y += 34f;
@@ -63,7 +63,7 @@ internal sealed partial class ClientApp
         y = ForgeNumber(x, y, "Magic armor", "field:51", _forgeMagic, 51);
         y = ForgeNumber(x, y, "Min level", "field:55", _forgeLevel, 55);
         y = ForgeNumber(x, y, "Min stat", "field:43", _forgeStr, 43);
-        _renderer.Text(x + 196f, y - PanelHeaderH, "STR", Dim);
+        _renderer.Text(x + 196f, y - 28f, "STR", Dim);
 
         y = ForgeNumber(x, y, "Cost", "field:56", _forgeCost, 56, 128f);
         y = ForgeNumber(x, y, "Sell price", "field:57", _forgeSell, 57, 128f);
@@ -91,13 +91,13 @@ internal sealed partial class ClientApp
         y += 52f;
 
         float bottom = r.Y + r.H - 36f;
-        if (Button("forge-new", new Rect(x, bottom, 88f, PanelHeaderH), "New")) ResetForge();
+        if (Button("forge-new", new Rect(x, bottom, 88f, 28f), "New")) ResetForge();
         // The same button creates or updates, depending on whether an item is open for editing.
         string save = _forgeEditId.Length > 0 ? "Save changes" : "Create and give";
-        if (Button("forge-save", new Rect(x + 96f, bottom, 200f, PanelHeaderH), save)) SaveForgedItem();
+        if (Button("forge-save", new Rect(x + 96f, bottom, 200f, 28f), save)) SaveForgedItem();
 
         // The canvas takes what remains on the right.
-        float cx = x + w + PanelHeaderH;
+        float cx = x + w + 28f;
         float cw = r.X + r.W - 16f - cx;
         float cy = r.Y + 44f;
         var slotPatch = PaintAtlas.For(_forgeSlot, _forgeMesh);
@@ -171,7 +171,7 @@ internal sealed partial class ClientApp
         if (Button("tool-fill", new Rect(cx + 180f, py, 72f, 26f), _paintTool == "fill" ? "> Fill" : "Fill")) _paintTool = "fill";
         if (Button("tool-pick", new Rect(cx + 258f, py, 72f, 26f), _paintTool == "pick" ? "> Pick" : "Pick")) _paintTool = "pick";
 
-        py += BrushMax;
+        py += 32f;
         if (Button("tool-line", new Rect(cx, py, 74f, 26f), _paintTool == "line" ? "> Line" : "Line")) _paintTool = "line";
         if (Button("tool-box", new Rect(cx + 78f, py, 74f, 26f), _paintTool == "box" ? "> Box" : "Box")) _paintTool = "box";
         if (Button("tool-oval", new Rect(cx + 156f, py, 74f, 26f), _paintTool == "oval" ? "> Oval" : "Oval")) _paintTool = "oval";
@@ -179,7 +179,7 @@ internal sealed partial class ClientApp
         if (Button("tool-shade", new Rect(cx + 312f, py, 74f, 26f), _paintTool == "shade" ? "> Shade" : "Shade")) _paintTool = "shade";
         if (Button("tool-grad", new Rect(cx + 390f, py, 74f, 26f), _paintTool == "grad" ? "> Grad" : "Grad")) _paintTool = "grad";
 
-        py += PanelHeaderH;
+        py += 28f;
         _renderer.Text(cx, py, "Shift fills Box and Oval. Shift lightens Shade and Grad.", Dim);
         py += 18f;
         // The 1 and 5 buttons use <= and >=, so any out-of-range size still highlights its nearest
@@ -195,7 +195,7 @@ internal sealed partial class ClientApp
         }
 
         // Copy and Paste move a whole patch's colors.
-        py += BrushMax;
+        py += 32f;
         if (Button("tool-copy", new Rect(cx, py, 84f, 26f), _paintTool == "copy" ? "> Copy" : "Copy")) _paintTool = "copy";
         if (Button("tool-paste", new Rect(cx + 90f, py, 84f, 26f), _paintTool == "paste" ? "> Paste" : "Paste")) _paintTool = "paste";
         if (Button("forge-delete", new Rect(cx + 180f, py, 84f, 26f), "Delete"))
@@ -298,7 +298,7 @@ internal sealed partial class ClientApp
     {
         _renderer.Text(x, y, label, Dim);
         Field(id, new Rect(x + 112f, y - 4f, fieldWidth, 26f), value, focus, 2);
-        return y + BrushMax;
+        return y + 32f;
     }
 
     private float ForgePair(float x, float y, string aLabel, string aId, string aValue, int aFocus,
@@ -308,7 +308,7 @@ internal sealed partial class ClientApp
         Field(aId, new Rect(x + 56f, y - 4f, 72f, 26f), aValue, aFocus, 2);
         _renderer.Text(x + 200f, y, bLabel, Dim);
         Field(bId, new Rect(x + 256f, y - 4f, 72f, 26f), bValue, bFocus, 2);
-        return y + BrushMax;
+        return y + 32f;
     }
 
     private void PopulateForgeFields(ItemDef item)
@@ -563,7 +563,7 @@ internal sealed partial class ClientApp
         _content.Items[id] = new ItemDef
         {
             Id = id, Name = _forgeName.Trim(), Slot = _forgeSlot, Rarity = _forgeRarity,
-            Color = existing.Color is { Length: >= 3 } ? existing.Color : [LoadingFadeOut, 0.42f, 0.38f],
+            Color = existing.Color is { Length: >= 3 } ? existing.Color : [0.45f, 0.42f, 0.38f],
             Icon = _forgeMesh,
             Paint = paintArray,
             TwoHand = existing.TwoHand,

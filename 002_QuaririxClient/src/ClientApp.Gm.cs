@@ -478,7 +478,7 @@ internal sealed partial class ClientApp
         if (_mapTab > 4) _mapTab = 0;
         // The Areas tab gets a wider panel, up to 760; the others are a fixed 404.
         float width = _mapTab == 3 ? Math.Min(760, UiWidth - 40) : 404;
-        var panel = new Rect(UiWidth - width - 16, PanelHeaderH, width, Math.Min(880, UiHeight - 40));
+        var panel = new Rect(UiWidth - width - 16, 28f, width, Math.Min(880, UiHeight - 40));
         Panel(panel, "Map builder");
         float y = panel.Y + 36;
 

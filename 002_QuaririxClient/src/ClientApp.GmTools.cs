@@ -247,7 +247,7 @@ internal sealed partial class ClientApp
         {
             _renderer.Text(rx, ry, "Name", Dim);
             Field("field:130", new Rect(rx + 84, ry - 4, rw - 84, 24), _dgName, 130);
-            ry += PanelHeaderH;
+            ry += 28f;
             _renderer.Text(rx, ry, "Description", Dim);
             Field("field:131", new Rect(rx + 84, ry - 4, rw - 84, 24), _dgDesc, 131);
             ry += 30;
@@ -284,11 +284,11 @@ internal sealed partial class ClientApp
             _renderer.Text(rx, ry, "Spawn X/Z", Dim);
             Field("field:138", new Rect(rx + 110, ry - 4, 84, 24), _dgSpawnX, 138);
             Field("field:139", new Rect(rx + 198, ry - 4, 84, 24), _dgSpawnZ, 139);
-            ry += PanelHeaderH;
+            ry += 28f;
             _renderer.Text(rx, ry, "Respawn X/Z", Dim);
             Field("field:140", new Rect(rx + 110, ry - 4, 84, 24), _dgRespX, 140);
             Field("field:141", new Rect(rx + 198, ry - 4, 84, 24), _dgRespZ, 141);
-            ry += BrushMax;
+            ry += 32f;
 
             // Interior lighting spelled out rather than left as three bare boxes (pp-8t33),
             // with presets beside each value.
@@ -387,13 +387,13 @@ internal sealed partial class ClientApp
         _renderer.Text(leftX, top, "MODEL", Gold);
         top += 16;
         Field("field:320", new Rect(leftX, top, col, 24), _socketModel, 320);
-        top += PanelHeaderH;
+        top += 28f;
         // The model list is refreshed before it is drawn, so new files show this frame.
         RefreshSocketModels();
         var listR = new Rect(leftX, top, col, 132f);
         _socketListRect = listR;
         _renderer.Fill(listR.X, listR.Y, listR.W, listR.H, new Vector4(0.04f, 0.035f, 0.05f, 1f));
-        Frame(listR, new Vector4(0.4f, 0.34f, WorldSettleTime, 1f), 2f);
+        Frame(listR, new Vector4(0.4f, 0.34f, 0.2f, 1f), 2f);
         // Hot regions are bounded by the list while it draws, so rows scrolled outside it cannot
         // take clicks.
         _hotClip = listR;
@@ -572,13 +572,13 @@ internal sealed partial class ClientApp
         {
             SaveSocketOverride();
         }
-        top += PanelHeaderH;
+        top += 28f;
         // A blank or whitespace path sends nothing. The path is trimmed before it is sent.
         if (Button("socket-clear-world", new Rect(leftX, top, 284, 22), "Clear world sockets for this model") && _socketModel.Trim().Length > 0)
         {
             Send(PacketType.GmRequest, new GmRequest { Op = "socketdel", ModelPath = _socketModel.Trim() }, reliable: true);
         }
-        top += PanelHeaderH;
+        top += 28f;
         _renderer.Text(leftX, top, Fit("Sidecar ships with the build; world save is shared.", col), Dim);
         if (_itemModels.Contains(_socketModel.Trim()))
         {
@@ -629,17 +629,17 @@ internal sealed partial class ClientApp
         }
         // The box names itself (pp-1yop).
         var searchId = SocketItemSearchField;
-        _renderer.Text(band.X, band.Y + BrushMax, "SEARCH", Dim);
-        var sr = new Rect(band.X + 54, band.Y + PanelHeaderH, Math.Min(420, band.W - 60), 22);
+        _renderer.Text(band.X, band.Y + 32f, "SEARCH", Dim);
+        var sr = new Rect(band.X + 54, band.Y + 28f, Math.Min(420, band.W - 60), 22);
         Field("field:" + searchId, sr, _socketItemQuery, searchId);
         if (_socketItemQuery.Length == 0)
         {
-            _renderer.Text(sr.X + 8, sr.Y + 7, "type an item name or id...", new Vector4(0.55f, 0.50f, LoadingFadeOut, 1f));
+            _renderer.Text(sr.X + 8, sr.Y + 7, "type an item name or id...", new Vector4(0.55f, 0.50f, 0.45f, 1f));
         }
 
         var box = new Rect(band.X, band.Y + 56, band.W, Math.Max(24, band.H - 60));
         _renderer.Fill(box.X, box.Y, box.W, box.H, new Vector4(0.04f, 0.035f, 0.05f, 1f));
-        Frame(box, new Vector4(0.4f, 0.34f, WorldSettleTime, 1f), 2f);
+        Frame(box, new Vector4(0.4f, 0.34f, 0.2f, 1f), 2f);
 
         var slot = SlotOf(selected.Name);
         var listed = FilterSocketItems(selected);

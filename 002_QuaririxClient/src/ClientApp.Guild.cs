@@ -102,7 +102,7 @@ internal sealed partial class ClientApp
             // Cancelling restores the field from the guild's current MOTD, dropping any unsaved
             // text.
             if (Button("guild-motd-cancel", new Rect(body.X + body.W - 104, y, 104, 24), "Cancel")) { _guildMotdEdit = false; _guildMotdField = guild.Motd; }
-            y += PanelHeaderH;
+            y += 28f;
         }
         else
         {
@@ -122,7 +122,7 @@ internal sealed partial class ClientApp
             if (Button("guild-desc-save", new Rect(body.X + body.W - 104, y, 104, 28), "Save")) { SendGuild("setdesc", "", 0, 0, _guildDescField!, "", 0); _guildDescEdit = false; }
             y += 34;
             if (Button("guild-desc-cancel", new Rect(body.X + body.W - 104, y, 104, 24), "Cancel")) { _guildDescEdit = false; _guildDescField = guild.Description; }
-            y += PanelHeaderH;
+            y += 28f;
             // Nothing is drawn after the description block, so returning here only skips the
             // read-only branch below.
             return;

@@ -38,8 +38,8 @@ internal sealed partial class ClientApp
         if (hit)
         {
             // The nudge can raise or lower a wall-mounted sign, but the lift stays within
-            // WorldSettleTime to 12.
-            lift = Math.Clamp(lift + _signNudge, WorldSettleTime, 12);
+            // 0.2 to 12.
+            lift = Math.Clamp(lift + _signNudge, 0.2f, 12);
             // A face hit is rejected if it lies within 2 units of the zone edge on either axis.
             return wx > 2f && wz > 2f && wx < WorldGen.Zone.Size - 2 && wz < WorldGen.Zone.Size - 2;
         }
@@ -113,7 +113,7 @@ internal sealed partial class ClientApp
             var pz = lz + vz * k;
             // A hit must fall between a quarter unit above the base and just over the roof height,
             // so ground grazes and roof-line hits are skipped.
-            if (py < 0.25f || py > building.H + WorldSettleTime) return;
+            if (py < 0.25f || py > building.H + 0.2f) return;
             // The hit must lie within the face's width along its own axis, plus 0.15 of slack, so
             // the ray can still catch the face at a corner.
             if (alongZ
@@ -126,8 +126,8 @@ internal sealed partial class ClientApp
             var wz = building.Z + (standing ? px * s + pz * c : -px * s + pz * c);
             // Push the hit point out along the face normal, so a sign placed there sits just in
             // front of the wall and not inside it.
-            hitOut = new Vector3(wx + MathF.Sin(outward) * WorldSettleTime, baseY + py,
-                                 wz + MathF.Cos(outward) * WorldSettleTime);
+            hitOut = new Vector3(wx + MathF.Sin(outward) * 0.2f, baseY + py,
+                                 wz + MathF.Cos(outward) * 0.2f);
             tOut = k; any = true;
         }
         // Each call passes the face plane, the ray's start and direction on that axis, and the yaw
@@ -588,15 +588,15 @@ internal sealed partial class ClientApp
 
     private static Vector4 LogColor(byte kind) => kind switch
     {
-        1 => new(1f, MapImageRebuildInterval, 0.28f, 1f),
-        6 => new(1f, 0.82f, WorldSettleTime, 1f),
-        2 => new(MapImageRebuildInterval, 0.95f, LoadingFadeOut, 1f),
+        1 => new(1f, 0.35f, 0.28f, 1f),
+        6 => new(1f, 0.82f, 0.2f, 1f),
+        2 => new(0.35f, 0.95f, 0.45f, 1f),
         3 => new(0.75f, 0.75f, 0.75f, 1f),
-        4 => new(0.55f, LoadingFadeOut, 1f, 1f),
-        5 => new(1f, 0.84f, MapImageRebuildInterval, 1f),
+        4 => new(0.55f, 0.45f, 1f, 1f),
+        5 => new(1f, 0.84f, 0.35f, 1f),
         7 => new(0.55f, 0.78f, 1f, 1f),
         8 => new(0.95f, 0.8f, 0.3f, 1f),
-        9 => new(1f, 0.85f, MapImageRebuildInterval, 1f),
+        9 => new(1f, 0.85f, 0.35f, 1f),
         10 => new(0.6f, 0.95f, 0.55f, 1f),
         _ => new(0.92f, 0.9f, 0.82f, 1f)
     };

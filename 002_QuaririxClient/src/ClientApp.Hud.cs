@@ -17,23 +17,23 @@ internal sealed partial class ClientApp
     {
         // The panel is centered but its top never goes above 16 pixels, and its height shrinks on
         // short screens so the buttons along the bottom stay on screen.
-        Rect panel = new(UiWidth * 0.5f - 470, MathF.Max(16, UiHeight * 0.5f - 330), 940, Math.Min(660, UiHeight - BrushMax));
+        Rect panel = new(UiWidth * 0.5f - 470, MathF.Max(16, UiHeight * 0.5f - 330), 940, Math.Min(660, UiHeight - 32f));
         ParchmentPanel(panel, "Create a character");
         _createStage = new Rect(panel.X + 40, panel.Y + 72, 280, Math.Min(460f, panel.H - 120f));
-        _renderer.Fill(_createStage.X, _createStage.Y, _createStage.W, _createStage.H, new System.Numerics.Vector4(0.10f, 0.08f, 0.05f, MapImageRebuildInterval));
+        _renderer.Fill(_createStage.X, _createStage.Y, _createStage.W, _createStage.H, new System.Numerics.Vector4(0.10f, 0.08f, 0.05f, 0.35f));
         DrawCreateStage();
-        Frame(_createStage, new System.Numerics.Vector4(LoadingFadeOut, 0.28f, 0.12f, 0.8f), 1);
+        Frame(_createStage, new System.Numerics.Vector4(0.45f, 0.28f, 0.12f, 0.8f), 1);
 
         float rx = panel.X + 350;
         float y = panel.Y + 72;
         float col = 250;
         _renderer.Text(rx, y, "Name", ParchmentDim, 1);
-        Field("field:4", new Rect(rx + 70, y - 6, 220, PanelHeaderH), _charName, 4, 2);
+        Field("field:4", new Rect(rx + 70, y - 6, 220, 28f), _charName, 4, 2);
         y += 36;
         // Clamped so that a stale index outside the class list still picks a valid class to draw.
         string cls = ClassOrder[Math.Clamp(_classIndex, 0, ClassOrder.Length - 1)];
         _renderer.Text(rx, y, "Class", ParchmentDim, 1);
-        if (Button("class-prev", new Rect(rx + 70, y - 6, BrushMax, PanelHeaderH), "<"))
+        if (Button("class-prev", new Rect(rx + 70, y - 6, 32f, 28f), "<"))
         {
             // Adding the length before subtracting one keeps the modulo non-negative, so going
             // back from the first class lands on the last.
@@ -41,17 +41,17 @@ internal sealed partial class ClientApp
             ApplyClassLook();
         }
         _renderer.Text(rx + 112, y, ClassName(cls), ParchmentInk, 2);
-        if (Button("class-next", new Rect(rx + 250, y - 6, BrushMax, PanelHeaderH), ">"))
+        if (Button("class-next", new Rect(rx + 250, y - 6, 32f, 28f), ">"))
         {
             _classIndex = (_classIndex + 1) % ClassOrder.Length;
             ApplyClassLook();
         }
-        y += PanelHeaderH;
+        y += 28f;
         if (_content.Classes.TryGetValue(cls, out ClassDef? def))
         {
             _renderer.Text(rx, y, Fit(def.Description, 520, 1), ParchmentDim, 1);
         }
-        y += PanelHeaderH;
+        y += 28f;
         // Each option row returns the y for the next row, so the order of these calls is the order
         // the rows appear on screen.
         y = LookOpt(rx, y, col, "Sex", NpcLooks.GenderNames, _charGender, (i) => _charGender = i);
@@ -70,11 +70,11 @@ internal sealed partial class ClientApp
         // The last row's returned y is discarded because nothing is placed below it.
         _ = LookOpt(rx, y, col, "Hat color", NpcLooks.ClothNames, _charHatColor, (i) => _charHatColor = i);
 
-        if (Button("create", new Rect(panel.X + panel.W - 420, panel.Y + panel.H - 56, 180, BrushMax), "Create"))
+        if (Button("create", new Rect(panel.X + panel.W - 420, panel.Y + panel.H - 56, 180, 32f), "Create"))
         {
             CreateCharacter();
         }
-        if (Button("create-back", new Rect(panel.X + panel.W - 220, panel.Y + panel.H - 56, 160, BrushMax), "Back"))
+        if (Button("create-back", new Rect(panel.X + panel.W - 220, panel.Y + panel.H - 56, 160, 32f), "Back"))
         {
             _creating = false;
         }
@@ -129,7 +129,7 @@ internal sealed partial class ClientApp
         (float r, float g, float b) = NpcLooks.EyeAt(i);
         Rect swatch = new(x + 110 + col + 8, y - 4, 22, 22);
         _renderer.Fill(swatch.X, swatch.Y, swatch.W, swatch.H, new System.Numerics.Vector4(r, g, b, 1));
-        Frame(swatch, new System.Numerics.Vector4(LoadingFadeOut, 0.28f, 0.12f, 0.9f), 1);
+        Frame(swatch, new System.Numerics.Vector4(0.45f, 0.28f, 0.12f, 0.9f), 1);
         return y + 26f;
     }
     /// <summary>
@@ -329,7 +329,7 @@ internal sealed partial class ClientApp
 
         _renderer.Fill(x, y, width, 34, new System.Numerics.Vector4(0.05f, 0.04f, 0.03f, 0.85f * fade));
         Frame(new Rect(x, y, width, 34), new System.Numerics.Vector4(0.9f, 0.7f, 0.25f, fade), 2);
-        _renderer.Text(x + 20, y + 8, _notice, new System.Numerics.Vector4(1f, 0.85f, MapImageRebuildInterval, fade), 2);
+        _renderer.Text(x + 20, y + 8, _notice, new System.Numerics.Vector4(1f, 0.85f, 0.35f, fade), 2);
     }
 
     /// <summary>Bar shown while the hero is mid profession action.</summary>
@@ -368,7 +368,7 @@ internal sealed partial class ClientApp
         {
             _renderer.Text(textX, y, "Cooking is open to every hero. Learning it is free.", ParchmentDim, 1);
             y += 18;
-            if (Button("cook-join", new Rect(textX, y, 180, PanelHeaderH), "Learn Cooking"))
+            if (Button("cook-join", new Rect(textX, y, 180, 28f), "Learn Cooking"))
             {
                 Send(PacketType.ProfessionLearn, new ProfessionRequest { Op = "learn", ProfessionId = "cooking" });
             }
@@ -390,7 +390,7 @@ internal sealed partial class ClientApp
             bool earned = i <= rankIndex;
             _renderer.Fill(chip.X, chip.Y, chip.W, chip.H,
                 earned ? new System.Numerics.Vector4(0.55f, 0.38f, 0.16f, 0.40f)
-                       : new System.Numerics.Vector4(WorldSettleTime, 0.18f, 0.14f, MapImageRebuildInterval));
+                       : new System.Numerics.Vector4(0.2f, 0.18f, 0.14f, 0.35f));
             Frame(chip, earned ? Gold : new System.Numerics.Vector4(0.4f, 0.3f, 0.15f, 0.6f), 1f);
             string cookLabel = rank.Name;
             // The label is centered in its chip but never starts closer than 3 pixels to the edge,
@@ -398,7 +398,7 @@ internal sealed partial class ClientApp
             _renderer.Text(chip.X + Math.Max(3, (chip.W - _renderer.TextWidth(cookLabel, 1f)) * 0.5f),
                 chip.Y + 6, cookLabel, earned ? ParchmentInk : ParchmentDim, 1f);
         }
-        y += PanelHeaderH;
+        y += 28f;
         if (_dialog.CookingAtMaxRank)
         {
             _renderer.Text(textX, y, "You have reached Master Cooking.", ParchmentDim, 1);
@@ -411,11 +411,11 @@ internal sealed partial class ClientApp
             bool cookAfford = _localPlayer != null && _localPlayer.Copper >= _dialog.CookingNextCost;
             _renderer.Text(textX, y, "Next rank: " + _dialog.CookingNextRank, ParchmentInk, 1);
             y += 16;
-            _renderer.Text(textX, y, "Cost:", cookAfford ? ParchmentInk : new System.Numerics.Vector4(0.85f, 0.4f, MapImageRebuildInterval, 1f), 1);
+            _renderer.Text(textX, y, "Cost:", cookAfford ? ParchmentInk : new System.Numerics.Vector4(0.85f, 0.4f, 0.35f, 1f), 1);
             DrawMoney(textX + _renderer.TextWidth("Cost: ", 1f), y, _dialog.CookingNextCost,
-                cookAfford ? ParchmentInk : new System.Numerics.Vector4(0.85f, 0.4f, MapImageRebuildInterval, 1f));
+                cookAfford ? ParchmentInk : new System.Numerics.Vector4(0.85f, 0.4f, 0.35f, 1f));
             y += 22;
-            if (Button("cook-rank", new Rect(textX, y, 180, PanelHeaderH), "Train " + _dialog.CookingNextRank))
+            if (Button("cook-rank", new Rect(textX, y, 180, 28f), "Train " + _dialog.CookingNextRank))
             {
                 Send(PacketType.ProfessionRequest, new ProfessionRequest { Op = "learnrank" });
             }
@@ -466,7 +466,7 @@ internal sealed partial class ClientApp
         float y = UiHeight - 206;
         _renderer.Fill(x, y, w, h, new System.Numerics.Vector4(0.05f, 0.05f, 0.06f, 0.9f));
         Frame(new Rect(x, y, w, h), Gold, 2f);
-        Bar(x + 3, y + 3, w - 6, h - 6, _localPlayer.FeedProgress, new System.Numerics.Vector4(MapImageRebuildInterval, 0.8f, 0.50f, 1f));
+        Bar(x + 3, y + 3, w - 6, h - 6, _localPlayer.FeedProgress, new System.Numerics.Vector4(0.35f, 0.8f, 0.50f, 1f));
         float tw = _renderer.TextWidth(label, 1f);
         _renderer.Text(x + (w - tw) * 0.5f, y + 7, label, Ink, 1f);
     }

@@ -63,11 +63,11 @@ internal sealed partial class ClientApp {
       return;
     }
     if (_texOpen && _texList.W > 0f && _texList.Contains(m.X, m.Y)) {
-      _texScroll = Math.Clamp(_texScroll - (int)MathF.Round(wheel.Y * BrushMax), 0, _texMaxScroll);
+      _texScroll = Math.Clamp(_texScroll - (int)MathF.Round(wheel.Y * 32f), 0, _texMaxScroll);
       return;
     }
     if (_buildMode && _catalogCats.Contains(m.X, m.Y)) {
-      _catScroll = Math.Max(0, _catScroll - (int)MathF.Round(wheel.Y * PanelHeaderH));
+      _catScroll = Math.Max(0, _catScroll - (int)MathF.Round(wheel.Y * 28f));
       return;
     }
     if (_buildMode && _catalog.Contains(m.X, m.Y)) {

@@ -14,7 +14,7 @@ internal sealed partial class ClientApp
     // The whole map is drawn as one picture, rebuilt only when something on it changes.
     private float DrawRegionTab(Rect panel, float y)
     {
-        float w = panel.W - BrushMax;
+        float w = panel.W - 32f;
         _renderer.Text(panel.X + 16, y, Fit("Scroll to zoom. Drag the map to pan. Click a gold dot to edit an area.", (int)w), Dim);
         y += 18;
 
@@ -41,7 +41,7 @@ internal sealed partial class ClientApp
             _regionPvp = !_regionPvp;
             _gmStatus = _regionPvp ? "This area is now a player-vs-player zone." : "This area is now a safe zone.";
         }
-        y += BrushMax;
+        y += 32f;
 
         _renderer.Text(panel.X + 16, y + 4, "Mode:", Dim);
         if (Button("weather-mode-always", new Rect(panel.X + 60, y, 100, 26), "Permanent", _regionWeatherMode == WeatherMode.Always ? Gold : Dim))
@@ -64,7 +64,7 @@ internal sealed partial class ClientApp
             _regionWeatherMode = WeatherMode.Never;
             _gmStatus = "Weather mode set to Off.";
         }
-        y += BrushMax;
+        y += 32f;
 
         // Custom weather settings
         if (_regionWeatherMode == WeatherMode.Random)
@@ -99,7 +99,7 @@ internal sealed partial class ClientApp
             }
             y += 30;
         }
-        y += BrushMax;
+        y += 32f;
         // The map height tracks the panel but stays between 220 and 500.
         float mh = Math.Min(500, Math.Max(220, panel.H - 330));
         Rect map = new(panel.X + 16, y, w, mh);
@@ -117,10 +117,10 @@ internal sealed partial class ClientApp
         PlotDraft(map, minX, minZ, span);
 
         float hx = RegionX(map, _x, minX, span), hz = RegionY(map, _z, minZ, span);
-        if (map.Contains(hx, hz)) _renderer.Fill(hx - 3, hz - 3, 6, 6, new Vector4(MapImageRebuildInterval, 0.75f, 1, 1));
+        if (map.Contains(hx, hz)) _renderer.Fill(hx - 3, hz - 3, 6, 6, new Vector4(0.35f, 0.75f, 1, 1));
 
-        if (Button("region-out", new Rect(map.X + 6, map.Y + 6, PanelHeaderH, 22), "-")) SetRegionZoom(_regionZoom / 1.6f, map.X + map.W * 0.5f, map.Y + map.H * 0.5f);
-        if (Button("region-in", new Rect(map.X + 38, map.Y + 6, PanelHeaderH, 22), "+")) SetRegionZoom(_regionZoom * 1.6f, map.X + map.W * 0.5f, map.Y + map.H * 0.5f);
+        if (Button("region-out", new Rect(map.X + 6, map.Y + 6, 28f, 22), "-")) SetRegionZoom(_regionZoom / 1.6f, map.X + map.W * 0.5f, map.Y + map.H * 0.5f);
+        if (Button("region-in", new Rect(map.X + 38, map.Y + 6, 28f, 22), "+")) SetRegionZoom(_regionZoom * 1.6f, map.X + map.W * 0.5f, map.Y + map.H * 0.5f);
         // Zoom below 1.2 reads as 1x, so the first zoom-out step back toward 1 does not show as
         // 1.0x.
         string zoomLabel = _regionZoom < 1.2f ? "1x" : _regionZoom.ToString("0.#") + "x";
@@ -168,7 +168,7 @@ internal sealed partial class ClientApp
         }
         if (_regionId.Length > 0 && Button("region-del", new Rect(panel.X + 256, y, 128, 26), "Remove area"))
             Send(PacketType.GmCommand, new GmRequest { Op = "region", A = _regionId, N = 2 }, true);
-        y += BrushMax;
+        y += 32f;
 
         // Pick a named area, so an edit can target the exact one and not another with the same name.
         foreach (TownDef town in WorldGen.Zone.Towns)
@@ -217,7 +217,7 @@ internal sealed partial class ClientApp
 
     private void EnsureWorldMap()
     {
-        const int size = 320;
+        const int size = MapImageSize;
         long key = WorldMapKey();
         if (_mapImage != null && _mapImageSize == size && _mapImageKey == key)
         {
@@ -438,13 +438,13 @@ internal sealed partial class ClientApp
     // place you go to read where you are. The teleport toggle shows only for guide ranks.
     private void DrawPlayerMap()
     {
-        float w = Math.Min(1000, UiWidth - BrushMax);
-        float h = Math.Min(780, UiHeight - BrushMax);
+        float w = Math.Min(1000, UiWidth - 32f);
+        float h = Math.Min(780, UiHeight - 32f);
         // Centres the window, at most 1000 by 780.
         Rect panel = new((UiWidth - w) * 0.5f, (UiHeight - h) * 0.5f, w, h);
         Panel(panel, "World Map");
 
-        if (Button("pmap-close", new Rect(panel.X + panel.W - 34, panel.Y + 4, PanelHeaderH, 22), "X"))
+        if (Button("pmap-close", new Rect(panel.X + panel.W - 34, panel.Y + 4, 28f, 22), "X"))
         {
             _playerMapOpen = false;
         }
@@ -468,11 +468,11 @@ internal sealed partial class ClientApp
         DrawPlayerMarker(map, minX, minZ, span);
         DrawCompass(map);
 
-        if (Button("pmap-out", new Rect(map.X + 6, map.Y + 6, PanelHeaderH, 22), "-"))
+        if (Button("pmap-out", new Rect(map.X + 6, map.Y + 6, 28f, 22), "-"))
         {
             SetPlayerMapZoom(_playerMapZoom / 1.6f, map.X + map.W * 0.5f, map.Y + map.H * 0.5f);
         }
-        if (Button("pmap-in", new Rect(map.X + 38, map.Y + 6, PanelHeaderH, 22), "+"))
+        if (Button("pmap-in", new Rect(map.X + 38, map.Y + 6, 28f, 22), "+"))
         {
             SetPlayerMapZoom(_playerMapZoom * 1.6f, map.X + map.W * 0.5f, map.Y + map.H * 0.5f);
         }
@@ -540,7 +540,7 @@ internal sealed partial class ClientApp
             _renderer.Fill(hx - sx * 4 - 2, hz - sz * 4 - 2, 4, 4, arrow);
             _renderer.Fill(hx + sx * 4 - 2, hz + sz * 4 - 2, 4, 4, arrow);
         }
-        _renderer.Fill(mx - 5, my - 5, 10, 10, new Vector4(WorldSettleTime, 0.55f, 1f, 1f));
+        _renderer.Fill(mx - 5, my - 5, 10, 10, new Vector4(0.2f, 0.55f, 1f, 1f));
         Frame(new Rect(mx - 6, my - 6, 12, 12), Vector4.One);
     }
 
@@ -584,8 +584,8 @@ internal sealed partial class ClientApp
         Vector4 grave = new(0.78f, 0.8f, 0.86f, 1f);
         _renderer.Fill(cx - 4, cy - 7, 8, 12, grave);
         _renderer.Fill(cx - 5, cy + 3, 10, 3, new Vector4(0.5f, 0.52f, 0.58f, 1f));
-        _renderer.Fill(cx - 1, cy - 5, 2, 7, new Vector4(MapImageRebuildInterval, 0.55f, 0.85f, 1f));
-        _renderer.Fill(cx - 3, cy - 3, 6, 2, new Vector4(MapImageRebuildInterval, 0.55f, 0.85f, 1f));
+        _renderer.Fill(cx - 1, cy - 5, 2, 7, new Vector4(0.35f, 0.55f, 0.85f, 1f));
+        _renderer.Fill(cx - 3, cy - 3, 6, 2, new Vector4(0.35f, 0.55f, 0.85f, 1f));
         Frame(new Rect(cx - 6, cy - 8, 12, 16), new Vector4(0.4f, 0.6f, 0.9f, 0.9f));
     }
 
@@ -666,7 +666,7 @@ internal sealed partial class ClientApp
     {
         // On a shaped area the mark is the shape, with the name at the centre.
         // outline false leaves only the name.
-        Vector4 color = on ? Gold : new Vector4(0.85f, 0.75f, MapImageRebuildInterval, 0.95f);
+        Vector4 color = on ? Gold : new Vector4(0.85f, 0.75f, 0.35f, 0.95f);
         if (outline && town.Shaped)
         {
             // An odd trailing number has no partner and is ignored.

@@ -743,7 +743,7 @@ internal sealed partial class ClientApp
         // still attacking.
         if (entry.Anim == (byte)Anim.Attack && was != (byte)Anim.Attack)
         {
-            actor.Attack = MapImageRebuildInterval;     // swing for the same beat the server counts it on
+            actor.Attack = 0.35f;     // swing for the same beat the server counts it on
         }
         if (entry.Anim == (byte)Anim.Attack && was != (byte)Anim.Attack && _localPlayer is not null
             && entry.Id == _localPlayer.EntityId && _skillSoundGuard <= 0f)
@@ -759,7 +759,7 @@ internal sealed partial class ClientApp
         if (combat.EntityId != 0 && combat.EntityId == _localPlayer?.EntityId && combat.Kind is (byte)CombatKind.PlayerDamage or (byte)CombatKind.Fatal)
         {
             var heavy = combat.Kind == (byte)CombatKind.Fatal || (_localPlayer?.Hp <= 0f);
-            BeginShake(heavy ? 0.22f : 0.09f, heavy ? LoadingFadeOut : 0.25f);
+            BeginShake(heavy ? CameraDefaults.ShakeHit : CameraDefaults.ShakeFill, heavy ? CameraDefaults.ShakeBigSeconds : CameraDefaults.ShakeSmallSeconds);
         }
         PlayCombatSound(combat);
         // 'Kind' says what it is and the client decides how to look at it.

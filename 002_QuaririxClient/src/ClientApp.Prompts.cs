@@ -198,10 +198,10 @@ sealed partial class ClientApp
         var mh = 192f;
         var mr = new Rect(UiWidth * 0.5f - mw * 0.5f, UiHeight * 0.5f - mh * 0.5f, mw, mh);
         ParchmentPanel(mr, "Split Stack");
-        _renderer.Text(mr.X + BrushMax, mr.Y + 56f, Fit(_splitLabel, mr.W - BrushMax * 2f), ParchmentInk);
-        _renderer.Text(mr.X + BrushMax, mr.Y + 74f, $"How many? (1-{Math.Max(1, _splitMax)})", ParchmentDim);
+        _renderer.Text(mr.X + 32f, mr.Y + 56f, Fit(_splitLabel, mr.W - 32f * 2f), ParchmentInk);
+        _renderer.Text(mr.X + 32f, mr.Y + 74f, $"How many? (1-{Math.Max(1, _splitMax)})", ParchmentDim);
         var fw = 140f;
-        var left = mr.X + BrushMax;
+        var left = mr.X + 32f;
         Field("field:217", new Rect(left, mr.Y + 96f, fw, 28f), _splitAmount, 217);
         if (Button("split-minus", new Rect(left + fw + 8f, mr.Y + 96f, 34f, 28f), "-"))
             NudgeSplit(-1);
@@ -235,10 +235,10 @@ sealed partial class ClientApp
         var mh = 192f;
         var mr = new Rect(UiWidth * 0.5f - mw * 0.5f, UiHeight * 0.5f - mh * 0.5f, mw, mh);
         ParchmentPanel(mr, "Trade Stack");
-        _renderer.Text(mr.X + BrushMax, mr.Y + 56f, Fit(_tradeOfferLabel, mr.W - BrushMax * 2f), ParchmentInk);
-        _renderer.Text(mr.X + BrushMax, mr.Y + 74f, $"How many to trade? (1-{Math.Max(1, _tradeOfferMax)})", ParchmentDim);
+        _renderer.Text(mr.X + 32f, mr.Y + 56f, Fit(_tradeOfferLabel, mr.W - 32f * 2f), ParchmentInk);
+        _renderer.Text(mr.X + 32f, mr.Y + 74f, $"How many to trade? (1-{Math.Max(1, _tradeOfferMax)})", ParchmentDim);
         var fw = 140f;
-        var left = mr.X + BrushMax;
+        var left = mr.X + 32f;
         Field("field:218", new Rect(left, mr.Y + 96f, fw, 28f), _tradeOfferAmount, 218);
         if (Button("tradeoffer-minus", new Rect(left + fw + 8f, mr.Y + 96f, 34f, 28f), "-"))
             NudgeTradeOffer(-1);

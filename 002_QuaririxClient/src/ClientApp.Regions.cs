@@ -491,7 +491,7 @@ internal sealed partial class ClientApp
             Card(panel.X + 12, y, 380, 26);
             _renderer.Text(panel.X + 20, y + 9, "No drops yet. Add an item below.", Dim);
             // An empty drop list still reserves vertical space, so the rows below do not jump.
-            return y + BrushMax;
+            return y + 32f;
         }
 
         // The loop iterates over a copy because the "x" button removes the row during the loop.

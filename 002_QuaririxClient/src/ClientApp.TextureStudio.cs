@@ -115,15 +115,15 @@ internal sealed partial class ClientApp
         Hot("tex-bg", tex);
 
         var ty = tex.Y + 40f;
-        Field("field:58", new Rect(tex.X + 12f, ty, 220f, PanelHeaderH), _texName, 58, 1f);
-        if (Button("tex-new", new Rect(tex.X + 240f, ty, 72f, PanelHeaderH), "New"))
+        Field("field:58", new Rect(tex.X + 12f, ty, 220f, 28f), _texName, 58, 1f);
+        if (Button("tex-new", new Rect(tex.X + 240f, ty, 72f, 28f), "New"))
         {
             _texName = "Stone";
             // A new texture fills every cell with one opaque colour, so it starts with no
             // transparent holes.
             Array.Fill(_texPaint, 0xC4A574);
         }
-        if (Button("tex-save", new Rect(tex.X + 318f, ty, 80f, PanelHeaderH), "Save"))
+        if (Button("tex-save", new Rect(tex.X + 318f, ty, 80f, 28f), "Save"))
         {
             SaveTexPrefab();
         }
@@ -148,7 +148,7 @@ internal sealed partial class ClientApp
         }
 
         _renderer.Text(tex.X + 140f, ty + 6f, "Shift fills. Shift lightens.", Dim);
-        ty += PanelHeaderH;
+        ty += 28f;
         // Swatches in rows of sixteen.
         for (var i = 0; i < PaintPalette.Length; i++)
         {
@@ -188,11 +188,11 @@ internal sealed partial class ClientApp
         var listTop = ty;
         var bottomMargin = tex.Y + tex.H - 14f;
         // The list is always at least one row tall, even when the panel is short.
-        var listH = Math.Max(BrushMax, bottomMargin - listTop);
+        var listH = Math.Max(32f, bottomMargin - listTop);
         _texList = new Rect(tex.X + 12f, listTop, tex.W - 24f, listH);
-        // Scroll range is total row height minus the visible height. For 10 rows of BrushMax in a
+        // Scroll range is total row height minus the visible height. For 10 rows of 32 px in a
         // list 3 rows tall, that leaves 7 rows of travel, and never less than 0.
-        _texMaxScroll = (int)Math.Max(0f, _textures.Count * BrushMax - listH);
+        _texMaxScroll = (int)Math.Max(0f, _textures.Count * 32f - listH);
         // The clamp runs every frame, so deleting textures or resizing the window cannot leave the
         // list scrolled past its end.
         _texScroll = Math.Clamp(_texScroll, 0, _texMaxScroll);
@@ -203,25 +203,25 @@ internal sealed partial class ClientApp
         {
             // The half-pixel slack stops float rounding from hiding a row that fits exactly at the
             // top or bottom edge.
-            if (ly >= listTop - 0.5f && ly + PanelHeaderH <= bottomMargin + 0.5f)
+            if (ly >= listTop - 0.5f && ly + 28f <= bottomMargin + 0.5f)
             {
-                var swatch = new Rect(tex.X + 12f, ly, PanelHeaderH, PanelHeaderH);
+                var swatch = new Rect(tex.X + 12f, ly, 28f, 28f);
                 Hot("texdrag:" + texDef.Id, swatch);
-                _renderer.BlitPaint("texui:" + texDef.Id, texDef.Pixels, swatch.X, swatch.Y, PanelHeaderH, PanelHeaderH, 0, 0, 1, 1);
-                if (Button("texedit:" + texDef.Id, new Rect(tex.X + 46f, ly, tex.W - 66f, PanelHeaderH), texDef.Name))
+                _renderer.BlitPaint("texui:" + texDef.Id, texDef.Pixels, swatch.X, swatch.Y, 28f, 28f, 0, 0, 1, 1);
+                if (Button("texedit:" + texDef.Id, new Rect(tex.X + 46f, ly, tex.W - 66f, 28f), texDef.Name))
                 {
                     LoadTex(texDef);   // Loading copies a shared prefab into the paint buffer.
                 }
             }
 
-            ly += BrushMax;
+            ly += 32f;
         }
 
         if (_texMaxScroll > 0)
         {
             // The thumb is sized by the visible share of the list, with a minimum of 18 px so it
             // stays easy to grab in a long list.
-            var thumb = Math.Max(18f, listH * listH / (_textures.Count * BrushMax));
+            var thumb = Math.Max(18f, listH * listH / (_textures.Count * 32f));
             // The thumb moves from the top to (listH - thumb) in step with the scroll position.
             var thumbY = listTop + (listH - thumb) * _texScroll / _texMaxScroll;
             _renderer.Fill(_texList.X + _texList.W - 6f, listTop, 6f, listH, new Vector4(0.14f, 0.11f, 0.07f, 1f));
@@ -713,7 +713,7 @@ internal sealed partial class ClientApp
         DrawStatus(x, panel.Y + panel.H + 12f, loginFormW);
         const float bottomMargin = 52f;                  // Window-bottom clearance for the bottom button rows.
         // The button row sits near the bottom of the window, but never above the end of the form.
-        var buttonY = Math.Max(y + PanelHeaderH, UiHeight - bottomMargin);
+        var buttonY = Math.Max(y + 28f, UiHeight - bottomMargin);
         const float buttonRowGap = 264f;                 // Two-button row width, with an 8 px gap between the Exit and gear buttons.
         const float buttonW = 220f;                      // Exit button width.
         const float buttonH = 36f;                       // Standard login button row height.
@@ -766,7 +766,7 @@ internal sealed partial class ClientApp
     private float DrawRegister(float x, float y, float formW)
     {
         const float LabelGap = 12f;
-        const float TitleGap = PanelHeaderH;
+        const float TitleGap = 28f;
         const float FieldStepY = 68f;
         const float ActionButtonH = 36f;
         const float SecondColumnX = 206f;           // Back button x, the form's second column.
@@ -797,7 +797,7 @@ internal sealed partial class ClientApp
     private float DrawForgot(float x, float y, float formW)
     {
         const float LabelGap = 12f;
-        const float TitleGap = PanelHeaderH;
+        const float TitleGap = 28f;
         const float FieldStepY = 68f;
         const float ActionButtonH = 36f;
         _renderer.Text(x, y, "Reset password", ParchmentDim, 2f);

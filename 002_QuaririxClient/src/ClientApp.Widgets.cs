@@ -377,7 +377,7 @@ internal sealed partial class ClientApp
 
     private static Rect ParchmentTitleRect(Rect rect)
     {
-        return new Rect(rect.X + PanelHeaderH, rect.Y + 16f, rect.W - 2f * PanelHeaderH, BrushMax);
+        return new Rect(rect.X + 28f, rect.Y + 16f, rect.W - 2f * 28f, 32f);
     }
 
     private bool PanelMoved(string id)
@@ -463,12 +463,12 @@ internal sealed partial class ClientApp
             // Proportional mapping across the resize, only from a real previous
             // layout; the first placement just clamps the current rect.
             _chatX = 8f + _chatAx * Math.Max(0f, UiWidth - _chatW - 16f);
-            _chatY = PanelHeaderH + _chatAy * Math.Max(0f, UiHeight - _chatH - 36f);
+            _chatY = 28f + _chatAy * Math.Max(0f, UiHeight - _chatH - 36f);
         }
         // The final clamp runs for default, custom and remapped placements alike, keeping an
-        // 8-pixel margin at the sides and the top below the header height.
+        // 8-pixel margin at the sides and the top at least 28 pixels down.
         _chatX = Math.Clamp(_chatX, 8f, Math.Max(8f, UiWidth - _chatW - 8f));
-        _chatY = Math.Clamp(_chatY, PanelHeaderH, Math.Max(PanelHeaderH, UiHeight - _chatH - 8f));
+        _chatY = Math.Clamp(_chatY, 28f, Math.Max(28f, UiHeight - _chatH - 8f));
         // Both spans are floored at 1 so a chat as wide or tall as the screen cannot divide by
         // zero when computing the anchors.
         float spanX = Math.Max(1f, UiWidth - _chatW - 16f);
@@ -477,7 +477,7 @@ internal sealed partial class ClientApp
         // next resize can re-place it proportionally; e.g. chat X 400 on a span of 784 gives an
         // anchor of about 0.50.
         _chatAx = Math.Clamp((_chatX - 8f) / spanX, 0f, 1f);
-        _chatAy = Math.Clamp((_chatY - PanelHeaderH) / spanY, 0f, 1f);
+        _chatAy = Math.Clamp((_chatY - 28f) / spanY, 0f, 1f);
         _chatRefW = UiWidth;
         _chatRefH = UiHeight;
     }

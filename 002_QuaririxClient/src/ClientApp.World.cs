@@ -83,10 +83,10 @@ internal sealed partial class ClientApp
                 {
                     bool on = sp.Id == _selectedSpawn;
                     Vector3 ring = !sp.Enabled
-                        ? new Vector3(LoadingFadeOut, WorldSettleTime, WorldSettleTime)
+                        ? new Vector3(0.45f, 0.2f, 0.2f)
                         : on
                             ? new Vector3(1f, 1f, 0.85f)
-                            : new Vector3(0.95f, 0.85f, WorldSettleTime);
+                            : new Vector3(0.95f, 0.85f, 0.2f);
                     _renderer.DrawRing(sp.X, sp.Z, ring, 0f);
                 }
 
@@ -98,7 +98,7 @@ internal sealed partial class ClientApp
                     foreach (ActorView a in _actors.Values)
                     {
                         if (a.Kind == 2 && a.Template.Equals(_selectedNpc, StringComparison.OrdinalIgnoreCase))
-                            _renderer.DrawRing(a.X, a.Z, new Vector3(0.3f, 0.85f, LoadingFadeOut), 0f);
+                            _renderer.DrawRing(a.X, a.Z, new Vector3(0.3f, 0.85f, 0.45f), 0f);
                     }
                 }
 
@@ -108,7 +108,7 @@ internal sealed partial class ClientApp
             if (_localPlayer is { Ghost: true })
             {
                 _renderer.DrawRing(_localPlayer.CorpseX, _localPlayer.CorpseZ, new Vector3(0.55f, 0.78f, 1f), 0f);
-                _renderer.DrawRing(_localPlayer.CorpseX, _localPlayer.CorpseZ, new Vector3(MapImageRebuildInterval, 0.55f, 0.9f), 0.7f);
+                _renderer.DrawRing(_localPlayer.CorpseX, _localPlayer.CorpseZ, new Vector3(0.35f, 0.55f, 0.9f), 0.7f);
             }
             // A dead body, kind 4, gets no target ring, even while it stays selected.
             if (_localPlayer?.TargetId is { } targetId && _actors.TryGetValue(targetId, out ActorView? targetActor) &&
@@ -167,7 +167,7 @@ internal sealed partial class ClientApp
                         y += CreatureBodies.HoverHeight(mesh) + MathF.Sin(_time * 2f + a.Phase) * 0.12f;
                     else if (CreatureBodies.IsAquatic(mesh) &&
                              WorldGen.TryWater(a.X, a.Z, ref waterSurface, ref waterFloor, ref waterDepth))
-                        y = MathF.Max(y, waterSurface - MapImageRebuildInterval);
+                        y = MathF.Max(y, waterSurface - 0.35f);
                 }
 
                 if (mounted)
@@ -243,7 +243,7 @@ internal sealed partial class ClientApp
             float time, float y)
         {
             // Item color drives the horse body and mane; default is brown, the mane a darker shade.
-            Vector3 color = new(0.48f, 0.33f, WorldSettleTime);
+            Vector3 color = new(0.48f, 0.33f, 0.2f);
             // Item colours shorter than three entries are ignored, and the default colour is kept.
             if (mountItemId.Length > 0 && _content.Items.TryGetValue(mountItemId, out ItemDef? item) &&
                 item.Color is { Length: >= 3 })
@@ -285,7 +285,7 @@ internal sealed partial class ClientApp
             _renderer.HelmFamily = _renderer.ChestFamily = _renderer.LegsFamily = _renderer.BootsFamily =
                 _renderer.MainFamily = _renderer.OffFamily = "";
             _renderer.BeginPreview((int)_npcStage.X, (int)_npcStage.Y, (int)_npcStage.W, (int)_npcStage.H, 1.8f);
-            _renderer.DrawActor(Vector3.Zero, _time * LoadingFadeOut, NpcPreviewColors(), "", 2, 0f, 0f, 0f, false, false,
+            _renderer.DrawActor(Vector3.Zero, _time * 0.45f, NpcPreviewColors(), "", 2, 0f, 0f, 0f, false, false,
                 false, _time, model: _npcModelPath.Trim());
             _renderer.EndPreview();
             _renderer.BlitPreview();
@@ -299,7 +299,7 @@ internal sealed partial class ClientApp
                 _renderer.MainFamily = _renderer.OffFamily = "";
             _renderer.BeginPreview((int)_enemyStage.X, (int)_enemyStage.Y, (int)_enemyStage.W, (int)_enemyStage.H,
                 1.8f);
-            _renderer.DrawActor(Vector3.Zero, _time * LoadingFadeOut, EnemyPreviewColors(), EnemyMesh(), 3, 0f, 0f, 0f,
+            _renderer.DrawActor(Vector3.Zero, _time * 0.45f, EnemyPreviewColors(), EnemyMesh(), 3, 0f, 0f, 0f,
                 false, false, false, _time, model: _enemyModelPath.Trim());
             _renderer.EndPreview();
             _renderer.BlitPreview();
@@ -381,7 +381,7 @@ internal sealed partial class ClientApp
             // Values at or below 0.1 are treated as unset, which keeps a zero speed from freezing
             // prediction.
             float s = _ackSpeed > 0.1f ? _ackSpeed : (_localPlayer != null && _localPlayer.MoveSpeed > 0.1f ? _localPlayer.MoveSpeed : 5.2f);
-            float sprintMult = LoadingWorldHold;
+            float sprintMult = 1.1f;
             // The ack speed already includes sprint when the server was sprinting. Dividing first
             // and then re-multiplying avoids applying the factor twice. For example, with a factor
             // of 1.5, an ack of 7.8 gives a base of 5.2, and a sprinting input predicts at 7.8
@@ -422,7 +422,7 @@ internal sealed partial class ClientApp
         // Fly camera walk in build mode. Hold Shift for the fast speed.
         private void FlyPredict(float dt)
         {
-            float flySpeed = (Held(Key.ShiftLeft) || Held(Key.ShiftRight)) ? PanelHeaderH : 14f;
+            float flySpeed = (Held(Key.ShiftLeft) || Held(Key.ShiftRight)) ? 28f : 14f;
             MoveInput(out float f, out float s);
             // Diagonal input is normalised so it is not faster than a single axis. For example, f
             // = s = 1 gives a magnitude of 1.41, which is scaled to 0.707 each.
@@ -440,7 +440,7 @@ internal sealed partial class ClientApp
             _z += (cz * f - cy * s) * flySpeed * dt;
             if (!Typing() && Held(Binds["Jump"])) _flyY += flySpeed * dt;
             if (!Typing() && (Held(Key.X) || Held(Key.ControlLeft))) _flyY -= flySpeed * dt;
-            float floor = WorldGen.Height(_x, _z) + WorldSettleTime;
+            float floor = WorldGen.Height(_x, _z) + 0.2f;
             // Fly height stays within 80 m above the ground floor. X/Z stay 4 m inside the zone
             // edge.
             _flyY = Math.Clamp(_flyY, floor, floor + 80f);
@@ -687,7 +687,7 @@ internal sealed partial class ClientApp
                 float sqrDist = sx * sx + sz * sz;
                 if (sqrDist > maxSqrDist) continue;
                 // Beasts use a different segment height than the 1.6 m used for humanoids.
-                float topH = Quaririx.Shared.CreatureBodies.IsBeast(a.Template) ? LoadingWorldHold : 1.6f;
+                float topH = Quaririx.Shared.CreatureBodies.IsBeast(a.Template) ? 1.1f : 1.6f;
                 float anchorY = WorldGen.Stand(a.X, a.Z) + a.Air;
                 Vector3 foot = new(a.X, anchorY, a.Z), top = new(a.X, anchorY + topH, a.Z);
                 // When the top point does not project but the foot does, the segment collapses to

@@ -228,7 +228,7 @@ public sealed partial class Renderer : IDisposable
     {
         // Any length other than 32·32 is checked against the other size below. Sizes that do not
         // match return 0, and BlitPaint then draws nothing.
-        int width = paint.Length == 32 * 32 ? 32 : MaxBones;
+        int width = paint.Length == 32 * 32 ? 32 : 64;
         int height = paint.Length == 32 * 32 ? 32 : 48;
         if (paint.Length != width * height) return 0;
         int key = paint.Length;
