@@ -357,7 +357,7 @@ internal sealed partial class ClientApp
                 Dive = predDive, Seq = seq, Sprint = predSprint,
             });
             // Predict locally with exactly the input that was sent.
-            MPredict(sendF, sendS, predYaw, predJump, flyRequested, predDive, predMounted, predSprint,
+            PredictMove(sendF, sendS, predYaw, predJump, flyRequested, predDive, predMounted, predSprint,
                 dt);
             // The speed is captured at send time so that later replay does not depend on a speed
             // that has since changed.
@@ -391,7 +391,7 @@ internal sealed partial class ClientApp
             return s;
         }
 
-        private void MPredict(float forward, float strafe, float yaw, bool jump, bool fly, bool dive,
+        private void PredictMove(float forward, float strafe, float yaw, bool jump, bool fly, bool dive,
             bool mounted, bool sprint, float dt)
         {
             float speed = CurrentSpeed(sprint);
