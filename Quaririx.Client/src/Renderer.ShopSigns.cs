@@ -510,7 +510,7 @@ public sealed partial class Renderer : IDisposable
                 Draw(_box,
                     Matrix4x4.CreateScale(0.18f, 0.04f, 0.042f) *
                     Matrix4x4.CreateRotationZ(0.7f) *
-                    Matrix4x4.CreateTranslation(-0.12f, boardY - 0.12f, iconZ) * world,
+                    Matrix4x4.CreateTranslation(0.12f, boardY - 0.12f, iconZ) * world,
                     new Vector3(0.55f, 0.32f, 0.16f));
                 Draw(_box,
                     Matrix4x4.CreateScale(0.06f, 0.44f, 0.04f) *
@@ -520,7 +520,7 @@ public sealed partial class Renderer : IDisposable
                 Draw(_box,
                     Matrix4x4.CreateScale(0.18f, 0.04f, 0.042f) *
                     Matrix4x4.CreateRotationZ(-0.7f) *
-                    Matrix4x4.CreateTranslation(0.12f, boardY - 0.12f, iconZ) * world,
+                    Matrix4x4.CreateTranslation(-0.12f, boardY - 0.12f, iconZ) * world,
                     new Vector3(0.55f, 0.32f, 0.16f));
                 break;
             case "sign_fletcher":
